@@ -42,7 +42,7 @@ namespace MelriVan
 
         public InfoRow Add(string name, object value) { return Add(name, value, 0, null); }
         public InfoRow Add(string name, object value, int status) { return Add(name, value, status, null); }
-        public InfoRow Add(string name, object value, int status, string tip)
+        public InfoRow Add(string name, object value, int status = 0, string tip = null)
         {
             // Current culture, because these values are shown to the user.
             string v = value == null ? null : Convert.ToString(value, System.Globalization.CultureInfo.CurrentCulture);
@@ -54,7 +54,7 @@ namespace MelriVan
             Add(r);
             return r;
         }
-        public InfoRow AddLink(string name, object value, int status, string page, string find)
+        public InfoRow AddLink(string name, object value, int status, string page, string find = null)
         {
             InfoRow r = Add(name, value, status, null);
             // The link is set only when the row was kept.

@@ -12,6 +12,8 @@ namespace MelriVan {
   public class OvGpu { public string Name, Vendor, Driver, DriverDate, Mode; public long Vram; public bool Integrated; }
   // One storage drive.
   public class OvDrive { public string Model, Bus, Media; public long Bytes; public int Health; }
+  // One yes/no fact; Known is false where the PC didn't say either way.
+  public class OvFlag { public string Name, Tip; public bool Has, Known = true; public OvFlag(string name, bool has, string tip) { Name = name; Has = has; Tip = tip; } }
 
   // Everything shown on the Overview tab: the compact summary (CPU name, speed, cores,
   // memory, GPU, drives) and the detailed facts behind it (features, security settings).

@@ -11,7 +11,7 @@ namespace MelriVan
         public const string Version = "1.9.7";
     }
 
-    public enum PageKind { Info, Sensors, Benchmark, SpeedTest, MemTest }
+    public enum PageKind { Info, Sensors, Benchmark, SpeedTest, MemTest, Rows = Info, Normal = Info }
 
     public enum SKind { Percent, Temp, Rate, MHz, Rpm, Volt, Watt, Bytes, Plain }
 

@@ -195,10 +195,10 @@ namespace MelriVan {
                 shareRows.G(@"Share: \\" + Environment.MachineName + @"\" + name);
                 shareRows.Add("Folder", path);
                 if (!string.IsNullOrEmpty(Wmi.S(sh, "Description"))) shareRows.Add("Description", Wmi.S(sh, "Description"));
-                long conns = Wmi.L(sh, "CurrentUsers");
+                long shareConns = Wmi.L(sh, "CurrentUsers");
                 // The connection count exists only on MSFT_SmbShare, so it is shown only in that
                 // mode.
-                if (hasSmb) shareRows.Add("Connected right now", conns == 0 ? "Nobody" : (conns + (conns == 1 ? " connection" : " connections")), 0);
+                if (hasSmb) shareRows.Add("Connected right now", shareConns == 0 ? "Nobody" : (shareConns + (shareConns == 1 ? " connection" : " connections")), 0);
 
                 var aces = hasSmb ? ParseSddl(Wmi.S(sh, "SecurityDescriptor")) : new List<Ace>();
                 if (aces.Count > 0) shareRows.Add("Share permissions", Who(aces, a => a.Allow),
