@@ -1,0 +1,1 @@
+namespace StandIns { public static class SpeedServer { public static void Start(int port) { } } }

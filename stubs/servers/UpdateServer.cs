@@ -1,0 +1,1 @@
+namespace StandIns { public static class UpdateServer { public static void Start(int port, string folder) { } } }
