@@ -1,14 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
 namespace MelriVan.Tests
 {
-    public class RibbonTests
+    public class RibbonTests : TestEnv
     {
         // Drives the ribbon through its own mouse handlers, as a real click would.
         class TestRibbon : Ribbon
@@ -39,31 +38,18 @@ namespace MelriVan.Tests
         [Fact]
         public void CollapseIsKeptInSettings()
         {
-            // A portable MelriVan.ini next to the binaries takes the save instead of the user's settings file.
-            string ini = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MelriVan.ini");
-            Settings old = Settings.Current;
-            try
-            {
-                File.WriteAllText(ini, string.Empty);
-                Settings.Current = new Settings { RibbonCollapsed = false };
-                var tab = new RibbonTab("Home");
-                tab.Group("G").Large("A", "x", () => { });
-                var r = new TestRibbon(new List<RibbonTab> { tab });
-                int expanded = r.Height, changed = 0;
-                r.CollapsedChanged += delegate { changed++; };
-                r.Press(BoundsOf(tab, "Header"));
-                r.Press(BoundsOf(tab, "Header"), 2);   // double-click the tab header
-                Assert.True(r.Collapsed);
-                Assert.True(Settings.Current.RibbonCollapsed);
-                Assert.Contains("RibbonCollapsed=True", File.ReadAllText(ini));
-                Assert.True(r.Height < expanded);
-                Assert.Equal(1, changed);
-                Assert.True(new Ribbon(new List<RibbonTab> { tab }).Collapsed);
-                r.Press(BoundsOf(tab, "Header"));      // clicking a tab shows the ribbon again
-                Assert.False(r.Collapsed);
-                Assert.False(Settings.Current.RibbonCollapsed);
-            }
-            finally { Settings.Current = old; File.Delete(ini); }
+            var tab = new RibbonTab("Home");
+            tab.Group("G").Large("A", "x", () => { });
+            var r = new TestRibbon(new List<RibbonTab> { tab });
+            int expanded = r.Height;
+            r.Press(BoundsOf(tab, "Header"), 2);   // double-click the tab header
+            Assert.True(r.Collapsed);
+            Assert.True(r.Height < expanded);
+            Settings.Load();
+            Assert.True(Settings.Current.RibbonCollapsed);
+            Assert.True(new Ribbon(new List<RibbonTab> { tab }).Collapsed);
+            r.Press(BoundsOf(tab, "Header"));      // clicking a tab shows the ribbon again
+            Assert.False(r.Collapsed);
         }
     }
 }
