@@ -58,7 +58,7 @@ namespace MelriVan
             findBox.TextChanged += delegate { if (dashboard != null && dashboard.Visible) dashboard.SetFilter(findBox.Text); };
             ribbon = new Ribbon(BuildTabs());
 
-            nav = new TreeView { Dock = DockStyle.Fill, HideSelection = false, FullRowSelect = true, ShowLines = false, ItemHeight = Dpi.S(22), BorderStyle = BorderStyle.None };
+            nav = new TreeView { Dock = DockStyle.Fill, HideSelection = false, FullRowSelect = true, ShowLines = false, ItemHeight = Dpi.S(22), BorderStyle = BorderStyle.None, Font = Font };
             var tips = new ToolTip { AutoPopDelay = 30000 };
             TreeNode group = null;
             foreach (PageDef p in Pages.All)

@@ -1,7 +1,7 @@
 using Xunit;
 namespace MelriVan.Tests
 {
-    public class InfoViewTests
+    public class InfoViewTests : TestEnv
     {
         [Fact]
         public void WrapKeepsBreaksFitsWidthAndKeepsLongWordsWhole()
