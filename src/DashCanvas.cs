@@ -70,7 +70,6 @@ namespace MelriVan
             menu.Items.Add("Choose cards...", null, delegate { using (var f = new CardPicker()) f.ShowDialog(FindForm()); });
             // Choose cards, Reset layout and Hide save through DashCards.Save, whose Settings.Apply
             // raises Changed: the cards slide to what was saved.
-            Settings.Changed += OnSettingsChanged;
         }
 
         // Text to look for: a card whose title holds it keeps all its facts, any other keeps
@@ -524,17 +523,8 @@ namespace MelriVan
             try { Clipboard.SetText(text); } catch { }
         }
 
-        void OnSettingsChanged(object sender, EventArgs e)
-        {
-            if (IsDisposed) return;
-            if (InvokeRequired) { BeginInvoke(new Action(delegate { OnSettingsChanged(sender, e); })); return; }
-            Relayout(true);
-        }
-
         protected override void Dispose(bool disposing)
         {
-            // Settings.Changed is static, so the handler must go or it keeps this control alive.
-            Settings.Changed -= OnSettingsChanged;
             if (disposing)
             {
                 anim.Dispose();

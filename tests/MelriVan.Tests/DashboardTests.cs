@@ -5,7 +5,7 @@ using Xunit;
 
 namespace MelriVan.Tests
 {
-    public class DashboardTests
+    public class DashboardTests : TestEnv
     {
         class Canvas : DashCanvas
         {
