@@ -251,7 +251,7 @@ namespace MelriVan
                     if (bench == null) { bench = new BenchView { Dock = DockStyle.Fill, Visible = false }; Add(bench); bench.RefreshResults(); }
                     return bench;
                 case PageKind.SpeedTest:
-                    if (speedTest == null) { speedTest = new SpeedTestView { Dock = DockStyle.Fill, Visible = false }; Add(speedTest); }
+                    if (speedTest == null) { speedTest = new SpeedTestView { Dock = DockStyle.Fill, Visible = false }; speedTest.RowOpened += OpenRow; Add(speedTest); }
                     return speedTest;
                 case PageKind.MemTest:
                     if (memTest == null) { memTest = new MemTestView { Dock = DockStyle.Fill, Visible = false }; Add(memTest); }

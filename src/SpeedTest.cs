@@ -194,10 +194,15 @@ namespace MelriVan
                     if (dnsServers[i] != r.Gateway && dnsServers[i] != "1.1.1.1" && dnsServers[i] != "8.8.8.8" && dnsServers[i] != "9.9.9.9")
                         targets.Add(new KeyValuePair<string, string>("DNS server" + (dnsServers.Count > 1 ? " " + (i + 1) : ""), dnsServers[i]));
 
-            // Well-known public servers on the internet.
+            // Well-known public servers on the internet, or the test server where
+            // MELRIVAN_SPEEDTEST_BASE points the test elsewhere.
+            if (Base != "https://speed.cloudflare.com") targets.Add(new KeyValuePair<string, string>("Internet - test server", new Uri(Base).Host));
+            else
+            {
             targets.Add(new KeyValuePair<string, string>("Internet - Cloudflare", "1.1.1.1"));
             targets.Add(new KeyValuePair<string, string>("Internet - Google", "8.8.8.8"));
             targets.Add(new KeyValuePair<string, string>("Internet - Quad9", "9.9.9.9"));
+            }
 
             for (int i = 0; i < targets.Count; i++)
             {

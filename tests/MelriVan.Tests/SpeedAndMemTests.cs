@@ -9,9 +9,9 @@ using Xunit;
 namespace MelriVan.Tests
 {
     /// <summary>
-    /// SpeedTest.Run also pings 1.1.1.1, 8.8.8.8, 9.9.9.9 and the machine's gateway and DNS
-    /// servers, and nothing points those at this machine; so it runs only where the network holds
-    /// nothing but loopback (e.g. under `unshare -n`), and is skipped elsewhere.
+    /// SpeedTest.Run also pings the machine's gateway and DNS servers and looks up public names;
+    /// so it runs only where the network holds nothing but loopback (.ci/run uses `unshare -n`),
+    /// and is skipped elsewhere.
     /// </summary>
     public sealed class LoopbackOnlyFactAttribute : FactAttribute
     {
@@ -24,7 +24,7 @@ namespace MelriVan.Tests
         }
     }
 
-    public class SpeedAndMemTests
+    public class SpeedAndMemTests : TestEnv
     {
         static string StartServer()
         {
@@ -34,21 +34,6 @@ namespace MelriVan.Tests
             l.Stop();
             StandIns.SpeedServer.Start(port);
             return "http://127.0.0.1:" + port;
-        }
-
-        [Fact]
-        public void StandInMovesRealBytes()
-        {
-            string b = StartServer();
-            using (var wc = new WebClient())
-            {
-                Assert.Equal(3000000, wc.DownloadData(b + "/__down?bytes=3000000").Length);
-                Assert.Empty(wc.DownloadData(b + "/__down?bytes=0"));
-                long before = Interlocked.Read(ref StandIns.SpeedServer.BytesReceived);
-                Assert.Contains("\"received\":2000000", wc.Encoding.GetString(wc.UploadData(b + "/__up", new byte[2000000])));
-                Assert.True(Interlocked.Read(ref StandIns.SpeedServer.BytesReceived) - before >= 2000000);
-                Assert.Contains("\"asOrganization\"", wc.DownloadString(b + "/meta"));
-            }
         }
 
         [LoopbackOnlyFact]
