@@ -18,7 +18,7 @@ namespace MelriVan.Tests
             Assert.Equal(0, Cli.Run(new[] { "/report", "out.txt" }));
             string text = File.ReadAllText("out.txt");
             Assert.DoesNotContain("<html", text);
-            Assert.Contains("Processor (CPU)", text);
+            Assert.Contains("Windows 11 Readiness", text);
             Assert.Equal(1, Cli.Run(new[] { "/report" }));
         }
 
