@@ -40,7 +40,8 @@ namespace MelriVan
         Graphics measure;
         Font fText, fBold, fTitle, fLetter;
         int fontSize;
-        int laidHeight = -1, laidWidth = -1;
+        int laidHeight = -1;
+        bool raisingHeight;
         bool tipActive = true, raisingAnimated;
         string filter = string.Empty, tipKey;
 
@@ -190,15 +191,19 @@ namespace MelriVan
                 if (c == dragCard || (animate && !c.Draw.IsEmpty)) c.Draw.Size = c.Target.Size;
                 else c.Draw = c.Target;
             }
-            laidWidth = Width;
             if (animate) anim.Start();
             Invalidate();
+            // The view's handler sets the width and lays out again; a change of height inside it
+            // is not raised again, or two widths could hand the layout back and forth for ever.
             if (height != laidHeight)
             {
                 laidHeight = height;
-                raisingAnimated = animate;
-                try { if (HeightChanged != null) HeightChanged(this, EventArgs.Empty); }
-                finally { raisingAnimated = false; }
+                if (!raisingHeight)
+                {
+                    raisingAnimated = animate; raisingHeight = true;
+                    try { if (HeightChanged != null) HeightChanged(this, EventArgs.Empty); }
+                    finally { raisingAnimated = false; raisingHeight = false; }
+                }
             }
             return height;
         }
@@ -294,12 +299,6 @@ namespace MelriVan
             }
             if (!moving && dragCard == null) anim.Stop();
             Invalidate();
-        }
-
-        protected override void OnResize(EventArgs e)
-        {
-            base.OnResize(e);
-            if (laidWidth >= 0 && Width != laidWidth) Relayout(false);
         }
 
         protected override void OnPaint(PaintEventArgs e)
