@@ -18,7 +18,7 @@ namespace MelriVan.Tests
             Assert.Equal(0, Cli.Run(new[] { "/report", "out.txt" }));
             string text = File.ReadAllText("out.txt");
             Assert.DoesNotContain("<html", text);
-            Assert.Contains("Windows 11 Readiness", text);
+            Assert.Contains("WINDOWS 11 READINESS", text);
             Assert.Equal(1, Cli.Run(new[] { "/report" }));
         }
 
