@@ -23,6 +23,7 @@ namespace MelriVan.Tests
             // Under Mono the data folder (ApplicationData) follows XDG_CONFIG_HOME.
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Dir, "config"));
             Environment.CurrentDirectory = Dir;
+            Environment.SetEnvironmentVariable("MELRIVAN_HOST_DATA", null);
             Settings.Current = new Settings { AutoUpdate = false, Animations = false };
         }
 
@@ -30,6 +31,15 @@ namespace MelriVan.Tests
         {
             Environment.CurrentDirectory = oldDir;
             try { Directory.Delete(Dir, true); } catch { }
+        }
+
+        /// <summary>Writes a file of the PC's data (stubs/README.md) and points the Windows stand-in at it.</summary>
+        protected void HostData(string file, string json)
+        {
+            string path = Path.Combine(Dir, "host", file);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, json);
+            Environment.SetEnvironmentVariable("MELRIVAN_HOST_DATA", Path.Combine(Dir, "host"));
         }
 
         /// <summary>Runs UI work on an STA thread and rethrows what it threw.</summary>
