@@ -58,7 +58,7 @@ namespace MelriVan
             findBox.TextChanged += delegate { if (dashboard != null && dashboard.Visible) dashboard.SetFilter(findBox.Text); };
             ribbon = new Ribbon(BuildTabs());
 
-            nav = new TreeView { Dock = DockStyle.Fill, HideSelection = false, FullRowSelect = true, ShowLines = false, ItemHeight = Dpi.S(22), BorderStyle = BorderStyle.None, Font = Font };
+            nav = new TreeView { Dock = DockStyle.Fill, HideSelection = true, FullRowSelect = true, ShowLines = false, ItemHeight = Dpi.S(22), BorderStyle = BorderStyle.None, Font = Font };
             var tips = new ToolTip { AutoPopDelay = 30000 };
             TreeNode group = null;
             foreach (PageDef p in Pages.All)
@@ -70,7 +70,7 @@ namespace MelriVan
             }
             nav.ShowNodeToolTips = true;
             nav.ExpandAll();
-            nav.AfterSelect += (s, e) => { var p = e.Node.Tag as PageDef; if (p != null && !navigating) ShowPage(p, null, false); };
+            nav.AfterSelect += (s, e) => { MarkSelected(); var p = e.Node.Tag as PageDef; if (p != null && !navigating) ShowPage(p, null, false); };
 
             machine = new MachinePanel();
             machine.Copied += text => Say(text);
@@ -101,8 +101,7 @@ namespace MelriVan
             Controls.Add(ribbon);
 
             Settings.Changed += OnSettingsChanged;
-            Theme.Apply(this);
-            info.ApplySettings();
+            ApplySettings();
         }
 
         protected override void OnShown(EventArgs e)
@@ -186,7 +185,7 @@ namespace MelriVan
 
         void ShowPage(PageDef p, string find, bool rebuild)
         {
-            if (current != null && current != p) Leave(current);
+            if (current != null && current != p) { Leave(current); findBox.Text = string.Empty; }
             current = p;
             SelectNode(p);
             Text = "MelriVan - " + p.Title;
@@ -266,7 +265,6 @@ namespace MelriVan
             content.Controls.Add(view);
             view.BringToFront();
             overlay.BringToFront();
-            Theme.Apply(view);
         }
 
         void Leave(PageDef p)
@@ -438,21 +436,36 @@ namespace MelriVan
             catch (Exception ex) { Say("Couldn't restart as Administrator: " + ex.Message); }
         }
 
+        /// <summary>Theme, font and tooltips for the window and every view it has made.</summary>
+        void ApplySettings()
+        {
+            Font = new Font("Segoe UI", Settings.Current.FontSize);
+            Theme.Apply(this);
+            MarkSelected();
+            info.ApplySettings();
+            ribbon.ApplySettings();
+            machine.ApplySettings();
+            meter.ApplySettings();
+            if (dashboard != null) dashboard.ApplySettings();
+            if (sensors != null) sensors.ApplySettings();
+            if (bench != null) bench.ApplySettings();
+            if (speedTest != null) speedTest.ApplySettings();
+            if (memTest != null) memTest.ApplySettings();
+        }
+
+        /// <summary>The open page stays marked in the list, in the theme's accent, when the list hasn't the focus.</summary>
+        void MarkSelected()
+        {
+            foreach (TreeNode n in nav.Nodes)
+                foreach (TreeNode c in new[] { n }.Concat(n.Nodes.Cast<TreeNode>()))
+                    c.ForeColor = c == nav.SelectedNode ? Theme.Current.Accent : Color.Empty;
+        }
+
         void OnSettingsChanged(object sender, EventArgs e)
         {
             UI(() =>
             {
-                Font = new Font("Segoe UI", Settings.Current.FontSize);
-                Theme.Apply(this);
-                info.ApplySettings();
-                ribbon.ApplySettings();
-                machine.ApplySettings();
-                meter.ApplySettings();
-                if (dashboard != null) dashboard.ApplySettings();
-                if (sensors != null) sensors.ApplySettings();
-                if (bench != null) bench.ApplySettings();
-                if (speedTest != null) speedTest.ApplySettings();
-                if (memTest != null) memTest.ApplySettings();
+                ApplySettings();
                 if (Settings.Current.ShowAlerts) Alerts.StartWatching(); else Alerts.StopWatching();
                 // Serials and units are written into the rows, so other pages are collected again when next opened.
                 lock (cache) { cache.Clear(); if (current != null && current.Build != null && info.Rows != null) cache[current.Key] = info.Rows; }

@@ -151,7 +151,7 @@ namespace MelriVan
             var statusBar = new Panel { Dock = DockStyle.Top, Height = Dpi.S(30), Tag = "panel",
                 Padding = new Padding(Dpi.S(8), Dpi.S(4), Dpi.S(8), Dpi.S(4)) };
             progress = new ProgressBar { Dock = DockStyle.Right, Width = Dpi.S(260), Maximum = 1000 };
-            status = new Label { Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleLeft,
+            status = new Label { Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleLeft, AutoEllipsis = true,
                 Text = "Ready. The test uses " + Fmt.Bytes(MemTest.DefaultSize()) + " of the free memory; close other programs to test more of it." };
             statusBar.Controls.Add(status);
             statusBar.Controls.Add(progress);

@@ -38,7 +38,7 @@ namespace MelriVan
             progress = new ProgressBar { Dock = DockStyle.Right, Width = Dpi.S(260), Maximum = 1000 };
             live = new Label { Dock = DockStyle.Right, Width = Dpi.S(120), TextAlign = ContentAlignment.MiddleRight,
                 Font = new Font(Font, FontStyle.Bold) };
-            status = new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft,
+            status = new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true,
                 Text = "Ready. The test takes about half a minute; other downloads running at the same time lower the result." };
             statusBar.Controls.Add(status);
             statusBar.Controls.Add(live);

@@ -91,7 +91,7 @@ namespace MelriVan {
                     // Only statuses 2 and 3 are flagged in plain text. Status 1, good, needs no
                     // marker.
                     string warn = r.Status == 2 ? "  <-- warning" : r.Status == 3 ? "  <-- PROBLEM" : "";
-                    sb.AppendLine("  " + (r.Name + ":").PadRight(w) + r.Value + warn);
+                    sb.AppendLine("  " + (r.Name + ": ").PadRight(w) + r.Value + warn);
                 }
             }
             if (sensors != null && sensors.Count > 0) {
