@@ -21,12 +21,20 @@ namespace MelriVan.Tests
             rows.Add("Processor", "Intel Core i7");
             rows.Add("Memory", "16 GB");
             rows.Add("Graphics", "Intel UHD 770");
-            // Needs no window: the control's Find selects the row this rule picks.
-            Assert.Equal(0, InfoView.FindNext(rows, "INTEL", -1));
-            Assert.Equal(2, InfoView.FindNext(rows, "intel", 0));
-            Assert.Equal(0, InfoView.FindNext(rows, "Intel", 2));     // wraps round to the first row
-            Assert.Equal(1, InfoView.FindNext(rows, "gb", 1));        // the selected row itself, last
-            Assert.Equal(-1, InfoView.FindNext(rows, "AMD", 0));
+            OnSta(() =>
+            {
+                using (var view = new InfoView())
+                {
+                    view.SetRows(rows);
+                    Assert.True(view.Find("INTEL"));
+                    Assert.Equal("Processor", view.Selected.Name);
+                    Assert.True(view.Find("intel"));
+                    Assert.Equal("Graphics", view.Selected.Name);
+                    Assert.True(view.Find("Intel"));     // wraps round to the first row
+                    Assert.Equal("Processor", view.Selected.Name);
+                    Assert.False(view.Find("AMD"));
+                }
+            });
         }
     }
 }

@@ -67,9 +67,9 @@ namespace MelriVan.Tests
             Assert.Equal(100, last);
 
             // The right file passes the size and checksum checks. Being this very build, it is then refused at the
-            // last check before the swap: not newer, or (with no "Belvelor LLC" company in the build) not a MelriVan build.
+            // last check before the swap: it isn't newer.
             string same = Updater.Install(Check("latest.json"), null, CancellationToken.None);
-            Assert.Matches("isn't a MelriVan build|isn't newer", same);
+            Assert.Contains("isn't newer", same);
             Assert.True(File.Exists(self) && !File.Exists(self + ".old"));
         }
     }
