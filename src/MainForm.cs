@@ -192,7 +192,7 @@ namespace MelriVan
             Control view = ViewFor(p);
             foreach (Control c in content.Controls) if (c != overlay && c != view) c.Visible = false;
             view.Visible = true;
-            if (p == sensorsPage) sensors.Activate();
+            if (p.Kind == PageKind.Sensors) sensors.Activate();
             ribbon.RefreshState();
             if (p.Build == null) { overlay.Visible = false; Shown_(p); return; }
 
@@ -225,8 +225,6 @@ namespace MelriVan
             t.Start();
         }
 
-        PageDef sensorsPage;
-
         Control ViewFor(PageDef p)
         {
             if (p.Key == "summary")
@@ -244,7 +242,6 @@ namespace MelriVan
             {
                 case PageKind.Sensors:
                     if (sensors == null) { sensors = new SensorView { Dock = DockStyle.Fill, Visible = false }; Add(sensors); }
-                    sensorsPage = p;
                     return sensors;
                 case PageKind.Benchmark:
                     if (bench == null) { bench = new BenchView { Dock = DockStyle.Fill, Visible = false }; Add(bench); bench.RefreshResults(); }

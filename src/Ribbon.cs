@@ -47,7 +47,7 @@ namespace MelriVan {
             }
         }
 
-        public RibbonTab SelectedTab {
+        RibbonTab SelectedTab {
             get { return selected; }
             set { if (value == selected || !Tabs.Contains(value)) return; selected = value; Relayout(); Invalidate(); }
         }

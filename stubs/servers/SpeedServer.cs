@@ -15,9 +15,6 @@ namespace StandIns
 {
     public static class SpeedServer
     {
-        /// <summary>Payload bytes sent by /__down and received by /__up since the start.</summary>
-        public static long BytesSent, BytesReceived;
-
         static readonly byte[] Chunk = NewChunk();
 
         static byte[] NewChunk()
@@ -76,7 +73,6 @@ namespace StandIns
                 {
                     int k = (int)Math.Min(Chunk.Length, n);
                     s.Write(Chunk, 0, k);
-                    Interlocked.Add(ref BytesSent, k);
                     n -= k;
                 }
             }
@@ -89,7 +85,7 @@ namespace StandIns
             using (Stream s = ctx.Request.InputStream)
             {
                 int k;
-                while ((k = s.Read(buf, 0, buf.Length)) > 0) { total += k; Interlocked.Add(ref BytesReceived, k); }
+                while ((k = s.Read(buf, 0, buf.Length)) > 0) total += k;
             }
             Text(ctx.Response, 200, "application/json", "{\"received\":" + total + "}");
         }
