@@ -70,7 +70,8 @@ namespace MelriVan
             });
             menu.Items.Add("Choose cards...", null, delegate { using (var f = new CardPicker()) f.ShowDialog(FindForm()); });
             // Choose cards, Reset layout and Hide save through DashCards.Save, whose Settings.Apply
-            // raises Changed: the cards slide to what was saved.
+            // raises Changed: DashboardView.ApplySettings lays the cards out again with Relayout(false),
+            // so they jump to what was saved.
         }
 
         // Text to look for: a card whose title holds it keeps all its facts, any other keeps
@@ -156,7 +157,22 @@ namespace MelriVan
             }
             if (temps.Count == 0)
                 rows.Insert(0, new InfoRow(ThermalId, "Temperatures", Native.IsAdmin ? "None reported by this PC" : "None found - run MelriVan as Administrator to read more sensors"));
+            // What the System log recorded over the last 30 days, read in the background at most every 10 minutes.
+            ThermalHistory.Refresh();
+            if (ThermalHistory.Shutdowns >= 0)
+            {
+                rows.Add(HistoryRow("Shutdowns to cool off", ThermalHistory.Shutdowns + ThermalHistory.Hibernates, ThermalHistory.LastShutdown,
+                    "Times Windows shut down or hibernated because the PC was too hot (Kernel-Power events 86 and 88 in the System log)."));
+                rows.Add(HistoryRow("Slowdowns to cool off", ThermalHistory.Slowdowns, ThermalHistory.LastSlowdown,
+                    "Times the firmware slowed the processor down (Kernel-Processor-Power event 37 in the System log), often to keep it from overheating."));
+            }
             return rows;
+        }
+
+        static InfoRow HistoryRow(string name, int count, DateTime last, string tip)
+        {
+            return new InfoRow(ThermalId, name, count == 0 ? "None in " + ThermalHistory.Days + " days"
+                : count + " in " + ThermalHistory.Days + " days, last " + Fmt.Date(last)) { Status = count > 0 ? Status.Warn : Status.Good, Tip = tip };
         }
 
         // Lays the cards out for the current width and returns the height they need. With

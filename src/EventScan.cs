@@ -648,7 +648,7 @@ namespace MelriVan
                 "A program stopped working and was closed by Windows.",
                 "Update or reinstall the program. If it names a module such as a plug-in or a graphics DLL, update that. "
                 + "Crashes in many programs at once point to memory, drivers or security software."), app),
-                (p, m) => p.Count > 3 && p[3].Length > 0 ? "in " + p[3] + (p.Count > 1 && p[1].Length > 0 ? ", version " + p[1] : "") : null));
+                (p, m) => p.Count > 3 && p[3].Length > 0 ? "in " + p[3] + (p.Count > 4 && p[4].Length > 0 ? ", version " + p[4] : "") : null));
             l.Add(Describe(Split(R("Program crashes", A, "Application Hang", new[] { 1002 }, 2,
                 "Program stopped responding",
                 "A program froze ('Not responding') and was closed.",

@@ -28,6 +28,9 @@ namespace MelriVan
         readonly MeterPanel meter;
         readonly StatusStrip statusBar;
         readonly ToolStripStatusLabel statusText;
+        readonly Panel updateBar;
+        readonly Label updateText;
+        UpdateInfo offered;
         readonly Dictionary<string, RowList> cache = new Dictionary<string, RowList>();
         DashboardView dashboard;
         SensorView sensors;
@@ -91,6 +94,17 @@ namespace MelriVan
             statusText = new ToolStripStatusLabel { Spring = true, TextAlign = ContentAlignment.MiddleLeft, Text = Native.IsAdmin ? "Running as Administrator" : "Not running as Administrator - some details need it" };
             statusBar.Items.Add(statusText);
 
+            // The start-up update check's bar, under the ribbon: nothing is downloaded until Update now.
+            updateText = new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true, UseMnemonic = false };
+            var updateNow = new Button { Text = "Update now", AutoSize = true, Dock = DockStyle.Right };
+            var updateClose = new Button { Text = "Close", AutoSize = true, Dock = DockStyle.Right };
+            updateNow.Click += delegate { updateBar.Visible = false; UpdateCheck.Offer(this, offered); };
+            updateClose.Click += delegate { updateBar.Visible = false; };
+            updateBar = new Panel { Dock = DockStyle.Top, Height = Dpi.S(36), Tag = "panel", Visible = false, Padding = new Padding(Dpi.S(10), Dpi.S(4), Dpi.S(10), Dpi.S(4)) };
+            updateBar.Controls.Add(updateText);
+            updateBar.Controls.Add(updateNow);
+            updateBar.Controls.Add(updateClose);
+
             // Docked controls added last take their edge first: the ribbon and status bar span the
             // whole width, then the left panel and the meter, and the page fills the rest.
             Controls.Add(content);
@@ -98,6 +112,7 @@ namespace MelriVan
             Controls.Add(split);
             Controls.Add(left);
             Controls.Add(statusBar);
+            Controls.Add(updateBar);
             Controls.Add(ribbon);
 
             Settings.Changed += OnSettingsChanged;
@@ -113,7 +128,7 @@ namespace MelriVan
             if (Settings.Current.ShowAlerts) Alerts.StartWatching();
             // One snapshot a run feeds the Changes page; it's saved once the window is up.
             if (Settings.Current.AutoSnapshot) new Thread(Snapshot.AutoSave) { IsBackground = true, Priority = ThreadPriority.BelowNormal, Name = "MelriVan snapshot" }.Start();
-            Updater.AutoCheck(u => UI(() => UpdateCheck.Run(this)));
+            Updater.AutoCheck(u => UI(() => OfferUpdate(u)));
         }
 
         protected override void OnFormClosing(FormClosingEventArgs e)
@@ -158,7 +173,10 @@ namespace MelriVan
             home.Group("MelriVan")
                 .Small("Run as Administrator", "shield", RunAsAdmin, "Restart MelriVan with administrator rights: some details (TPM, BitLocker, print history, security logs) need them.", null, null, () => !Native.IsAdmin)
                 .Small("Check for updates", "update", () => UpdateCheck.Run(this), "See whether a newer version of MelriVan is available, and install it.");
-            return new List<RibbonTab> { home };
+            var view = new RibbonTab("View");
+            view.Group("Panels")
+                .Large("Core meter", "cores", ToggleMeter, "Show or hide the core meter down the right edge of the window.", null, () => Settings.Current.ShowCoreMeter);
+            return new List<RibbonTab> { home, view };
         }
 
         // ---------------------------------------------------------------- pages
@@ -363,7 +381,8 @@ namespace MelriVan
             else if (link.StartsWith("@quic:"))
             {
                 err = QuicTest.SetPolicy(link == "@quic:off");
-                if (err == null && current != null) Rebuild(current.Key);
+                // The speed-test page has no Build: its view shows its last result's rows again.
+                if (err == null && current != null) { if (current.Kind == PageKind.SpeedTest) speedTest.ShowLast(); else Rebuild(current.Key); }
             }
             else if (link.Contains("://") || link.Contains(":\\")) Start(link);
             else Navigate(link, find);
@@ -427,10 +446,26 @@ namespace MelriVan
         {
             try
             {
-                Process.Start(new ProcessStartInfo(Application.ExecutablePath) { UseShellExecute = true, Verb = "runas" });
+                // The elevated copy waits for this one to close (Updater.StartupHousekeeping), and so for its single-instance claim.
+                Process.Start(new ProcessStartInfo(Application.ExecutablePath, "--wait-pid " + Process.GetCurrentProcess().Id) { UseShellExecute = true, Verb = "runas" });
                 Close();
             }
             catch (Exception ex) { Say("Couldn't restart as Administrator: " + ex.Message); }
+        }
+
+        /// <summary>The right-edge core meter on or off, kept in the settings; applying them shows or hides it.</summary>
+        void ToggleMeter()
+        {
+            Settings.Current.ShowCoreMeter = !Settings.Current.ShowCoreMeter;
+            Settings.Apply();
+        }
+
+        /// <summary>The start-up check found a newer version: the bar under the ribbon names it.</summary>
+        void OfferUpdate(UpdateInfo u)
+        {
+            offered = u;
+            updateText.Text = "MelriVan " + u.VersionText + " is available - you have " + Program.Version + ". Nothing is downloaded until you click Update now.";
+            updateBar.Visible = true;
         }
 
         /// <summary>Theme, font and tooltips for the window and every view it has made.</summary>
@@ -465,7 +500,7 @@ namespace MelriVan
                 ApplySettings();
                 if (Settings.Current.ShowAlerts) Alerts.StartWatching(); else Alerts.StopWatching();
                 // Serials and units are written into the rows, so other pages are collected again when next opened.
-                lock (cache) { cache.Clear(); if (current != null && current.Build != null && info.Rows != null) cache[current.Key] = info.Rows; }
+                lock (cache) { cache.Clear(); if (current != null && current.Build != null && info.Rows != null && ViewFor(current) == info) cache[current.Key] = info.Rows; }
             });
         }
 

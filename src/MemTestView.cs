@@ -9,7 +9,7 @@ using System.Windows.Forms;
 
 namespace MelriVan
 {
-    /// <summary>One pass of the memory test: how much was tested and how many bits read back wrong.</summary>
+    /// <summary>One pass of the memory test: how much was tested (read back at least once) and how many bits read back wrong.</summary>
     public class MemPass
     {
         public long Bytes, Errors;
@@ -48,17 +48,18 @@ namespace MelriVan
             var pass = new MemPass();
             var blocks = new System.Collections.Generic.List<IntPtr>();
             var sizes = new System.Collections.Generic.List<long>();
+            long size = 0;
             try
             {
                 for (long left = bytes & ~7L; left > 0; left -= Block)
                 {
                     long n = Math.Min(Block, left);
-                    try { blocks.Add(Marshal.AllocHGlobal(new IntPtr(n))); sizes.Add(n); pass.Bytes += n; }
+                    try { blocks.Add(Marshal.AllocHGlobal(new IntPtr(n))); sizes.Add(n); size += n; }
                     catch (OutOfMemoryException) { break; }
                 }
                 // Each pattern is written across all blocks, then all of it is read back, so the
                 // data sits in memory for a while before being checked.
-                double steps = Patterns.Length * 2.0 * Math.Max(1, pass.Bytes), done = 0;
+                double steps = Patterns.Length * 2.0 * Math.Max(1, size), done = 0;
                 const long Slice = 4L << 20;
                 for (int p = 0; p < Patterns.Length; p++)
                     for (int verify = 0; verify < 2; verify++)
@@ -80,6 +81,8 @@ namespace MelriVan
                                         ulong diff = w[i] ^ (addr ? ~(index + (ulong)i) : pat);
                                         if (diff != 0) pass.Errors += Bits(diff);
                                     }
+                                // The first read-back reaches every byte once; the later ones test the same bytes again.
+                                if (verify == 1 && p == 0) pass.Bytes += words * 8;
                                 index += (ulong)words;
                                 done += words * 8;
                                 progress(done / steps);

@@ -407,10 +407,10 @@ namespace MelriVan {
             // is Windows 8. Anything lower, including a failed parse that leaves 0, is treated as
             // SMB 2.1.
             string maxVersion = build >= 10240 ? "3.1.1" : (build >= 9600 ? "3.02" : (build >= 9200 ? "3.0" : "2.1"));
-            // This takes the text after the first hyphen of the description. Example: "3.02" gives
-            // "supports encryption." Every text SmbVersionText returns for the four values above
-            // must contain a hyphen.
-            r.Add("Highest version this Windows supports", "SMB " + maxVersion + "  -  " + SmbVersionText(maxVersion).Split('-')[1].Trim(),
+            // This takes the text after the first " - " of the description, so hyphens inside it
+            // ("tamper-proof") stay. Example: "3.02" gives "supports encryption." Every text
+            // SmbVersionText returns for the four values above must contain " - ".
+            r.Add("Highest version this Windows supports", "SMB " + maxVersion + "  -  " + SmbVersionText(maxVersion).Split(new[] { " - " }, 2, StringSplitOptions.None)[1].Trim(),
                 0, "SMB (Server Message Block) is the protocol Windows uses for shared folders, mapped drives and network printers. Newer versions are faster and much more secure:\n  - SMB 1.0: obsolete, insecure - spread the WannaCry and NotPetya worms\n  - SMB 2.0 / 2.1: Windows Vista / 7 era, no encryption\n  - SMB 3.0 / 3.02: Windows 8 / 8.1, adds encryption\n  - SMB 3.1.1: Windows 10 / 11 - current and most secure\nTwo computers always use the highest version they BOTH support.");
 
             // Which versions this PC lets other computers connect with.

@@ -16,6 +16,7 @@ namespace MelriVan
         ListView history;
         ToolTip tip;
         CancellationTokenSource cts;
+        SpeedResult last;
         volatile bool running;
 
         /// <summary>A row of the results was opened (its Link: another page or an action such as @quic:off).</summary>
@@ -136,11 +137,17 @@ namespace MelriVan
             // A cancelled run keeps the rows of the last finished test on screen; SpeedTest saved
             // nothing for it.
             if (r == null || r.Cancelled) { status.Text = "Cancelled. Nothing was added to the history."; return; }
-            info.SetRows(SpeedTest.Rows(r));
+            info.SetRows(SpeedTest.Rows(last = r));
             status.Text = r.Error != null ? "Finished with a problem: " + r.Error
                 : "Done: " + (r.DownMbps < 0 ? "-" : r.DownMbps.ToString("0.0")) + " Mbps down, "
                   + (r.UpMbps < 0 ? "-" : r.UpMbps.ToString("0.0")) + " Mbps up.";
             LoadHistory();
+        }
+
+        /// <summary>The last test's rows again, read anew after a change they show (the browsers' QUIC policy).</summary>
+        public void ShowLast()
+        {
+            if (last != null) info.SetRows(SpeedTest.Rows(last));
         }
 
         /// <summary>Posted to the UI thread; dropped once the control is gone.</summary>

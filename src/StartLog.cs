@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Threading;
 
 namespace MelriVan
 {
@@ -28,19 +27,22 @@ namespace MelriVan
     /// <summary>One window per user session: a second copy quits before showing anything.</summary>
     public static class SingleInstance
     {
-        static Mutex mutex;
+        // A lock on a file in the data folder, held for the life of the process: unlike a named
+        // mutex under Mono, other processes see it, on Windows and elsewhere alike.
+        static FileStream held;
 
         public static bool Claim()
         {
-            try
-            {
-                bool created;
-                mutex = new Mutex(true, @"Local\MelriVan-" + Environment.UserName, out created);
-                if (!created) StartLog.Write("another copy is already running - quitting");
-                return created;
-            }
-            // Where the mutex can't be made, the window opens rather than never.
+            try { held = new FileStream(Path.Combine(Settings.DataFolder, "running.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite); }
+            // Where the lock file can't be made, the window opens rather than never.
             catch { return true; }
+            try { held.Lock(0, 1); return true; }
+            catch (IOException)
+            {
+                held.Dispose();
+                StartLog.Write("another copy is already running - quitting");
+                return false;
+            }
         }
     }
 }

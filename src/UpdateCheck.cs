@@ -31,9 +31,14 @@ namespace MelriVan
                 MessageBox.Show(owner, "You have the newest version of MelriVan (" + Program.Version + ").", Title, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
+            Offer(owner, u);
+        }
 
+        /// <summary>The offer of a newer version found by a check (here, or the start-up check's bar), and its install.</summary>
+        public static void Offer(IWin32Window owner, UpdateInfo u)
+        {
             DialogResult choice;
-            using (var offer = new Offer(u)) choice = offer.ShowDialog(owner);
+            using (var offer = new OfferForm(u)) choice = offer.ShowDialog(owner);
             if (choice == DialogResult.Ignore) { Settings.Current.SkippedVersion = u.VersionText; Settings.Current.Save(); }
             if (choice != DialogResult.OK) return;
 
@@ -56,9 +61,9 @@ namespace MelriVan
         }
 
         // The new version, when it was published and its notes, with the three choices.
-        sealed class Offer : Form
+        sealed class OfferForm : Form
         {
-            public Offer(UpdateInfo u)
+            public OfferForm(UpdateInfo u)
             {
                 Text = Title;
                 Icon = Program.AppIcon;
@@ -72,12 +77,15 @@ namespace MelriVan
 
                 var header = new Label
                 {
-                    Dock = DockStyle.Top, Height = Dpi.S(60), Tag = "header",
+                    Dock = DockStyle.Top, Tag = "header",
                     Padding = new Padding(Dpi.S(16), Dpi.S(12), Dpi.S(16), 0),
                     Font = new Font("Segoe UI", Settings.Current.FontSize + 1),
                     Text = "MelriVan " + u.VersionText + " is available\r\nYou have version " + Program.Version +
                            (u.Published > DateTime.MinValue ? "; the new one was published " + u.Published.ToString("d MMMM yyyy") : "") + "."
                 };
+                // As tall as its text, which wraps onto a third line with a larger font or a long month.
+                header.Height = header.Padding.Vertical + Dpi.S(10) + TextRenderer.MeasureText(header.Text, header.Font,
+                    new Size(ClientSize.Width - header.Padding.Horizontal, 0), TextFormatFlags.WordBreak).Height;
                 var notes = new TextBox
                 {
                     Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical,

@@ -237,8 +237,9 @@ namespace MelriVan.StandIn
         // ------------------------------------------------------------------ times
 
         /// <summary>An ISO 8601 time ("2024-11-08T10:15:00Z", with an offset, or local when it has
-        /// none), or a negative ISO 8601 duration ("-P2DT3H") meaning that long before now. The
-        /// result is local time, as Windows hands it to the program.</summary>
+        /// none), or a negative ISO 8601 duration ("-P2DT3H") meaning that long before today's local
+        /// midnight, a point that stays put across restarts, so an event is the same event at every
+        /// start. The result is local time, as Windows hands it to the program.</summary>
         public static DateTime Time(string s)
         {
             s = (s ?? string.Empty).Trim();
@@ -246,7 +247,7 @@ namespace MelriVan.StandIn
             {
                 TimeSpan d = XmlConvert.ToTimeSpan(s);
                 if (d > TimeSpan.Zero) d = d.Negate();
-                return DateTime.Now + d;
+                return DateTime.Today + d;
             }
             DateTimeOffset dto;
             bool zoned = s.EndsWith("Z", StringComparison.OrdinalIgnoreCase) || System.Text.RegularExpressions.Regex.IsMatch(s, @"T.*[+-]\d\d:?\d\d$");

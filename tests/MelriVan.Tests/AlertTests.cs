@@ -36,7 +36,10 @@ namespace MelriVan.Tests
             HostData("events/System.json", "[" + Shutdown + "]");
             string err;
             Alerts.Dismiss(Alerts.Recent(out err));
-            Settings.Load();   // as at the next start
+            // As at the next start, a little later: the log is read anew and the event is still the one dismissed.
+            Settings.Load();
+            System.Threading.Thread.Sleep(1500);
+            HostData("events/System.json", "[" + Shutdown + "]");
             Assert.Empty(Alerts.Recent(out err));
             Assert.Single(Alerts.Recent(out err, true));
             HostData("events/System.json", "[" + Shutdown + "," + Shutdown.Replace("-PT1H", "-PT1M") + "]");

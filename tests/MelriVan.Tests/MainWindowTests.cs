@@ -47,10 +47,10 @@ namespace MelriVan.Tests
             return seen;
         }
 
-        static RibbonItem Command(MainForm main, string text)
+        static RibbonItem Command(MainForm main, string text, string tab = "Home")
         {
             var ribbon = main.Controls.OfType<Ribbon>().Single();
-            return ribbon.Tabs.SelectMany(t => t.Groups).SelectMany(g => g.Items).Single(i => i.Text == text);
+            return ribbon.Tabs.Single(t => t.Text == tab).Groups.SelectMany(g => g.Items).Single(i => i.Text == text);
         }
 
         static T View<T>(Control c) where T : Control
@@ -69,6 +69,77 @@ namespace MelriVan.Tests
                 Assert.True(Pump(() => shown().Key == "os"));
                 Assert.Same(Pages.Find("os"), main.CurrentPage);
                 Assert.NotEmpty(main.Info.Rows);
+            });
+        }
+
+        [Fact]
+        public void ASecondCopyQuitsWhileTheFirstIsOpen()
+        {
+            Assert.True(SingleInstance.Claim());
+            string exe = typeof(MainForm).Assembly.Location;
+            bool mono = Type.GetType("Mono.Runtime") != null;
+            using (var second = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(mono ? "mono" : exe, mono ? "\"" + exe + "\"" : "") { UseShellExecute = false }))
+            {
+                bool quit = second.WaitForExit(30000);
+                if (!quit) second.Kill();
+                Assert.True(quit);
+            }
+            Assert.Contains("another copy is already running", File.ReadAllText(Path.Combine(Settings.DataFolder, "start.log")));
+        }
+
+        [Fact]
+        public void SummaryKeepsItsCardsAfterALayoutChange()
+        {
+            WithMain("os", (main, shown) =>
+            {
+                main.Navigate("summary", null);
+                Assert.True(Pump(() => shown().Key == "summary"));
+                var canvas = View<DashCanvas>(main);
+                Assert.Contains(canvas.Cards, c => c.Id == "This computer");
+                DashCards.Save(DashCards.Order(), new HashSet<string> { "Security" });
+                Application.DoEvents();   // the window applies the saved layout
+                main.Navigate("cpu", null);
+                Assert.True(Pump(() => shown().Key == "cpu"));
+                main.Navigate("summary", null);
+                Assert.True(Pump(() => shown().Key == "summary"));
+                Assert.Contains(canvas.Cards, c => c.Id == "This computer");
+                Assert.DoesNotContain(canvas.Cards, c => c.Id == "Security");
+            });
+        }
+
+        [Fact]
+        public void ViewTabShowsAndHidesTheCoreMeterAndKeepsTheChoice()
+        {
+            WithMain("win11", (main, shown) =>
+            {
+                var meter = View<MeterPanel>(main);
+                var item = Command(main, "Core meter", "View");
+                Assert.False(meter.Visible || item.Checked);
+                item.Click();
+                Assert.True(Pump(() => meter.Visible) && item.Checked);
+                Settings.Load();   // as at the next start
+                Assert.True(Settings.Current.ShowCoreMeter);
+                item.Click();
+                Assert.True(Pump(() => !meter.Visible));
+            });
+        }
+
+        [LoopbackOnlyFact]
+        public void QuicActionShowsTheSpeedTestRowsAgain()
+        {
+            Environment.SetEnvironmentVariable("MELRIVAN_SPEEDTEST_BASE", SpeedAndMemTests.StartServer());
+            WithMain("speedtest", (main, shown) =>
+            {
+                var view = View<SpeedTestView>(main);
+                var rows = View<InfoView>(view);
+                View<Button>(view).PerformClick();   // Start
+                Assert.True(Pump(() => rows.Rows != null && rows.Rows.Any(r => r.Name == "Turn QUIC off"), 120));
+                Assert.DoesNotContain(rows.Rows, r => r.Name == "Undo");
+                main.OpenLink("@quic:off", null);
+                Assert.Contains(rows.Rows, r => r.Name == "Undo");
+                Assert.Contains("QUIC turned off by policy", rows.Rows.Single(r => r.Name == "Browser setting").Value);
+                main.OpenLink("@quic:on", null);
+                Assert.DoesNotContain(rows.Rows, r => r.Name == "Undo");
             });
         }
 

@@ -26,7 +26,7 @@ namespace MelriVan.Tests
 
     public class SpeedAndMemTests : TestEnv
     {
-        static string StartServer()
+        internal static string StartServer()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
@@ -72,6 +72,7 @@ namespace MelriVan.Tests
             p = MemTest.RunPass(256L << 20, f => calls++, () => calls >= 2);
             Assert.True(p.Cancelled);
             Assert.Equal(2, calls);
+            Assert.Equal(0, p.Bytes);   // stopped while the first pattern was written: nothing read back yet
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -12,7 +13,7 @@ namespace MelriVan.Tests
 {
     // Updater against the stand-in update server (stubs/servers/UpdateServer.cs), serving a latest.json and a copy
     // of this build's MelriVan.exe from a temp folder.
-    public class UpdateTests : IClassFixture<UpdateTests.Feeds>
+    public class UpdateTests : TestEnv, IClassFixture<UpdateTests.Feeds>
     {
         public sealed class Feeds : IDisposable
         {
@@ -62,7 +63,8 @@ namespace MelriVan.Tests
         {
             string self = Application.ExecutablePath;
             int last = -1;
-            string bad = Updater.Install(Check("tampered.json"), p => last = p, CancellationToken.None);
+            // WebClient reports progress on pool threads, in no set order: the highest report is the one that counts.
+            string bad = Updater.Install(Check("tampered.json"), p => last = Math.Max(last, p), CancellationToken.None);
             Assert.Contains("checksum mismatch", bad);
             Assert.Equal(100, last);
 
@@ -71,6 +73,44 @@ namespace MelriVan.Tests
             string same = Updater.Install(Check("latest.json"), null, CancellationToken.None);
             Assert.Contains("isn't newer", same);
             Assert.True(File.Exists(self) && !File.Exists(self + ".old"));
+        }
+
+        [Fact]
+        public void StartUpCheckShowsABarWhoseUpdateNowOpensTheOffer()
+        {
+            Settings.Current.AutoUpdate = true;
+            Settings.Current.UpdateUrl = Base + "latest.json";
+            Settings.Current.ShowCoreMeter = false;
+            Func<Control, IEnumerable<Control>> all = null;
+            all = c => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(all(x)));
+            OnSta(() =>
+            {
+                using (var main = new MainForm())
+                {
+                    main.Show();
+                    Func<Button> now = () => all(main).OfType<Button>().FirstOrDefault(b => b.Text == "Update now" && b.Visible);
+                    string offered = null;
+                    var t = new System.Windows.Forms.Timer { Interval = 100 };
+                    t.Tick += delegate
+                    {
+                        var offer = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != main && f.Modal);
+                        if (offer == null) return;
+                        t.Stop();
+                        offered = string.Join("\n", all(offer).Select(c => c.Text));
+                        offer.Close();
+                    };
+                    try
+                    {
+                        Assert.True(Pump(() => now() != null, 30));
+                        Assert.Contains(all(now().Parent), c => c.Text.StartsWith("MelriVan 99.1 is available"));
+                        t.Start();
+                        now().PerformClick();
+                        Assert.Contains("MelriVan 99.1 is available", offered);
+                        Assert.Null(now());
+                    }
+                    finally { main.Close(); }
+                }
+            });
         }
     }
 }
