@@ -2268,6 +2268,7 @@ namespace MelriVan
                 }
                 catch { }
             }
+            foreach (var p in procs) p.Dispose();
             return r;
         }
 

@@ -124,7 +124,7 @@ public static class Alerts {
             {
                 int seen = 0;
                 for (EventRecord e = r.ReadEvent();
-                     e != null && seen < 5000; e = r.ReadEvent(), seen++)
+                     e != null; e = ++seen < 5000 ? r.ReadEvent() : null)
                 {
                     using (e)
                     {

@@ -203,9 +203,10 @@ namespace MelriVan
                 if (gm.Success)
                 {
                     string num = gm.Groups[1].Value;
-                    // Five-digit numbers carry a two-digit generation, four-digit ones a single
-                    // digit: "1355" gives 1, "12400" gives 12, "8250" gives 8.
-                    int gen = num.Length == 5 ? int.Parse(num.Substring(0, 2)) : int.Parse(num.Substring(0, 1));
+                    // Five-digit numbers and four-digit ones starting with 1 (10th generation and
+                    // later mobile parts) carry a two-digit generation, other four-digit ones a
+                    // single digit: "1355" gives 13, "12400" gives 12, "8250" gives 8.
+                    int gen = num.Length == 5 || num[0] == '1' ? int.Parse(num.Substring(0, 2)) : int.Parse(num.Substring(0, 1));
                     why = "Intel Core " + gen + "th generation - " + (gen >= 8 ? "supported" : "NOT on Microsoft's list");
                     return gen >= 8 ? 1 : 3;
                 }

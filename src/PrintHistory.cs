@@ -78,7 +78,8 @@ public static class PrintHistory
             { ReverseDirection = true };
         using (var r = new EventLogReader(q))
         {
-            EventRecord ev = r.ReadEvent();
+            // No record is read past max, so none is left undisposed.
+            EventRecord ev = list.Count < max ? r.ReadEvent() : null;
             while (ev != null && list.Count < max)
             {
                 using (ev)
@@ -93,7 +94,7 @@ public static class PrintHistory
                     if (long.TryParse(P(ev, 7), out n)) job.Pages = n;
                     list.Add(job);
                 }
-                ev = r.ReadEvent();
+                ev = list.Count < max ? r.ReadEvent() : null;
             }
         }
     }

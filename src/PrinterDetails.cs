@@ -371,8 +371,9 @@ namespace MelriVan
         static string UrlHost(string s)
         {
             if (string.IsNullOrEmpty(s)) return null;
-            Match m = Regex.Match(s, @"://\[?([^/:\]\s]+)");
-            return m.Success ? m.Groups[1].Value : null;
+            // A bracketed IPv6 address is taken whole from between its brackets.
+            Match m = Regex.Match(s, @"://(?:\[([^\]\s]+)\]|([^/:\]\s]+))");
+            return m.Success ? m.Groups[1].Value + m.Groups[2].Value : null;
         }
     }
 }

@@ -129,8 +129,9 @@ namespace MelriVan {
                     Source = "Registered with Windows Security Center"
                 };
                 // IsDefender is found by name here because step 3 looks this entry up by that flag
-                // instead of adding a second Defender row.
-                item.IsDefender = (item.Name ?? string.Empty).IndexOf("Defender", StringComparison.OrdinalIgnoreCase) >= 0;
+                // instead of adding a second Defender row. "Defender" must be a whole word, so
+                // "Bitdefender" is not taken for it.
+                item.IsDefender = WholeWord(item.Name ?? string.Empty, "Defender");
                 FileDetails(Wmi.S(p, "pathToSignedProductExe"), item);
                 list.Add(item);
             }
@@ -179,8 +180,12 @@ namespace MelriVan {
                 string state = Wmi.S(svc, "State") ?? "";
                 bool running = state == "Running";
 
-                // if Security Center already listed this product, enrich that entry instead of duplicating
-                var existing = list.FirstOrDefault(p => SameVendor(p.Name, hit[1]));
+                // if Security Center already listed this product, enrich that entry instead of duplicating;
+                // a Center entry named for another known product of the vendor, or a service-detected
+                // entry of another product, is not this product
+                var existing = list.FirstOrDefault(p => p.FromCenter
+                    ? SameVendor(p.Name, hit[1]) && !Known.Any(k => k[1] != hit[1] && SameVendor(k[1], hit[1]) && p.Name.IndexOf(k[0], StringComparison.OrdinalIgnoreCase) >= 0)
+                    : p.Name == hit[1]);
                 if (existing != null) {
                     // A matched service is recorded if none is yet, or if it is running and the
                     // stored one is not, so a running service is preferred over a stopped sibling.
@@ -195,8 +200,8 @@ namespace MelriVan {
                     if (!existing.FromCenter) existing.Active |= running;
                     continue;
                 }
-                // Several services from one vendor collapse into this entry, since later hits find
-                // it through SameVendor above.
+                // Several services of one product collapse into this entry, since later hits find
+                // it by its name above.
                 var extra = new SecProduct {
                     Name = hit[1],
                     Category = hit[2],

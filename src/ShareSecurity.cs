@@ -114,10 +114,10 @@ namespace MelriVan {
                     if (!IsBroad(rid)) continue;
                     FileSystemRights rt = ar.FileSystemRights;
                     // Only Allow rules for broad principals count. Full control gives 3, any
-                    // Modify bit gives 2, and read-only gives 0, because this measures write
-                    // exposure only.
+                    // write or delete bit of Modify gives 2, and read-only (Read & Execute, whose
+                    // bits Modify also holds) gives 0, because this measures write exposure only.
                     int lvl = (rt & FileSystemRights.FullControl) == FileSystemRights.FullControl ? 3
-                            : (rt & FileSystemRights.Modify) != 0 ? 2 : 0;
+                            : (rt & (FileSystemRights.Modify & ~FileSystemRights.ReadAndExecute)) != 0 ? 2 : 0;
                     if (lvl > worst) { worst = lvl; who = rid; }
                 }
                 return worst;
@@ -186,9 +186,10 @@ namespace MelriVan {
                         "Windows creates C$, ADMIN$ and IPC$ automatically so administrators and management tools (RMM, backup, deployment) can reach the PC. They require administrator credentials and are normal.");
                     continue;
                 }
+                // A printer share has ShareType 1 on MSFT_SmbShare and Type 1 on Win32_Share.
                 // print$ is named here too because it may not carry ShareType 1. The special-share
                 // test above skips it before this point only when its flag is set.
-                if (Wmi.L(sh, "ShareType") == 1 || name.Equals("print$", StringComparison.OrdinalIgnoreCase)) {
+                if (Wmi.L(sh, hasSmb ? "ShareType" : "Type") == 1 || name.Equals("print$", StringComparison.OrdinalIgnoreCase)) {
                     shareRows.Add(name, "Printer share", 0); continue;
                 }
                 userShares++;

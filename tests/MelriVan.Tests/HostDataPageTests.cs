@@ -20,6 +20,34 @@ namespace MelriVan.Tests
         }
 
         [Fact]
+        public void SecurityPageKeepsEachProductApart()
+        {
+            // Bitdefender holds the letters of "Defender", and Cisco's endpoint agent and DNS filter are two products.
+            HostData(@"wmi/root_SecurityCenter2/AntiVirusProduct.json", @"[{ ""displayName"": ""Bitdefender Antivirus"", ""productState:uint32"": 266240 }]");
+            HostData(@"wmi/root_Microsoft_Windows_Defender/MSFT_MpComputerStatus.json", @"[{ ""AMRunningMode"": ""Passive Mode"",
+                ""AMProductVersion"": ""4.18.24090.11"", ""AntivirusSignatureVersion"": ""1.421.1183.0"", ""RealTimeProtectionEnabled"": false }]");
+            HostData(@"wmi/root_cimv2/Win32_Service.json", @"[
+                { ""Name"": ""CiscoAMP"", ""DisplayName"": ""Cisco Secure Endpoint 8.2.1"", ""State"": ""Running"", ""StartMode"": ""Auto"" },
+                { ""Name"": ""csc_umbrellaagent"", ""DisplayName"": ""Cisco Umbrella Roaming Client"", ""State"": ""Running"", ""StartMode"": ""Auto"" } ]");
+            Memo.Clear();
+            var rows = Collect.Security();
+            var bd = rows.Single(r => r.Name == "Bitdefender Antivirus");
+            Assert.Equal("Active, Antivirus", bd.Value);
+            Assert.DoesNotContain("1.421.1183.0", bd.Tip);
+            Assert.Contains(rows, r => r.Name == "Cisco Secure Endpoint (AMP)" && r.Tip.Contains("CiscoAMP"));
+            Assert.Contains(rows, r => r.Name == "Cisco Umbrella" && r.Tip.Contains("csc_umbrellaagent"));
+        }
+
+        [Fact]
+        public void PrintersPageReadsABracketedIpv6Host()
+        {
+            HostData(@"wmi/root_cimv2/Win32_Printer.json", @"[{ ""Name"": ""Lab printer"", ""DriverName"": ""Microsoft IPP Class Driver"",
+                ""PortName"": ""http://[fd00::25]:631/ipp/print"", ""PrinterStatus:uint16"": 3 }]");
+            var rows = Collect.Printers();
+            Assert.Contains(rows, r => r.Name == "IP address" && r.Value == "fd00::25");
+        }
+
+        [Fact]
         public void EventPageListsABlueScreenWithItsOccurrences()
         {
             // A look-back the other tests don't use, so no earlier scan is reused.
