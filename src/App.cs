@@ -484,6 +484,8 @@ namespace MelriVan
             // The menu is built once per card and returns this card's finding, so each card's menu
             // acts on its own event.
             var menu = AiHelp.Menu(delegate { return f; });
+            // The menu and the card's two fonts go with the card when the strip is rebuilt.
+            item.Disposed += delegate { menu.Dispose(); ai.Font.Dispose(); line1.Font.Dispose(); };
             var arrow = Link("▾", delegate { menu.Show(Cursor.Position); }, "Pick which AI assistant to ask, or just copy the question.");
             arrow.Margin = new Padding(Dpi.S(2), 0, 0, 0);
             ai.ContextMenuStrip = menu;

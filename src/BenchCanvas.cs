@@ -92,9 +92,9 @@ namespace MelriVan {
             using (var fb = new Font("Segoe UI", Settings.Current.FontSize, FontStyle.Bold))
             using (var fore = new SolidBrush(th.Fore))
             using (var muted = new SolidBrush(th.Muted))
-            using (var acc = new SolidBrush(th.Accent)) {
-                var ell = new StringFormat { LineAlignment = StringAlignment.Center,
-                    Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
+            using (var acc = new SolidBrush(th.Accent))
+            using (var ell = new StringFormat { LineAlignment = StringAlignment.Center,
+                    Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap }) {
                 int y = Dpi.S(8);
                 var order = TestOrder();
                 if (order.Count == 0) {

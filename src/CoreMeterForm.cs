@@ -124,13 +124,15 @@ namespace MelriVan
                 (r, s) => tips.Add(new KeyValuePair<Rectangle, string>(r, s)));
         }
 
-        // closing the window must hand the sampler back, or it keeps running in the background.
+        // closing the window must hand the sampler back, or it keeps running in the background,
+        // and release its fonts.
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
             // Unsubscribing before Stop means no late sample calls BeginInvoke on a closed form.
             CoreSampler.Updated -= OnSample;
             CoreSampler.Stop();
             base.OnFormClosed(e);
+            fRow.Dispose(); fRowBold.Dispose();
         }
 
         // panel with double buffering and redraw on resize (both are protected on Panel)

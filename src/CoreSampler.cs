@@ -57,8 +57,8 @@ public static class CoreSampler
             if (users == 0 || --users > 0) return;
             if (timer != null) { timer.Dispose(); timer = null; }
             // Old samples are dropped so the first rates after a restart are not computed across
-            // the pause.
-            prev.Clear();
+            // the pause. A tick still running holds prev's lock, so the clear waits for it.
+            lock (prev) prev.Clear();
         }
     }
 
@@ -98,7 +98,7 @@ public static class CoreSampler
         if (Interlocked.CompareExchange(ref busy, 1, 0) != 0) return;
         try
         {
-            if (Fake) SampleFake(); else SampleReal();
+            if (Fake) SampleFake(); else lock (prev) SampleReal();
             var u = Updated;
             if (u != null) u();
         }

@@ -197,7 +197,7 @@ namespace MelriVan
                     s.At = DateTime.UtcNow;
                 }
                 // Throws if the same key was first filled with a list of another element type.
-                return new List<T>((List<T>)s.Value);
+                return s.Value == null ? new List<T>() : new List<T>((List<T>)s.Value);
             }
         }
 

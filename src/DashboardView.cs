@@ -190,8 +190,9 @@ namespace MelriVan
         protected override void Dispose(bool disposing)
         {
             // SensorHub.Instance is long-lived, so this handler has to be removed or the hub keeps
-            // a reference to the disposed view.
+            // a reference to the disposed view, and a Start of this view's is paired with its Stop.
             SensorHub.Instance.Updated -= OnSensors;
+            Deactivate();
             base.Dispose(disposing);
         }
     }

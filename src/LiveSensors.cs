@@ -203,17 +203,17 @@ public class LoadingOverlay : Control
         {
             // Dots as well as the spinner, so a long wait still shows motion.
             string dots = Anim.On ? new string('.', 1 + (int)(now * 3) % 3) : "...";
-            var tf = new StringFormat { Alignment = StringAlignment.Center };
-            g.DrawString(title + dots.PadRight(3), big, b,
-                new RectangleF(0, spin.Bottom + Dpi.S(16), Width, Dpi.S(30)), tf);
+            using (var tf = new StringFormat { Alignment = StringAlignment.Center })
+                g.DrawString(title + dots.PadRight(3), big, b,
+                    new RectangleF(0, spin.Bottom + Dpi.S(16), Width, Dpi.S(30)), tf);
         }
 
         using (var small = new Font("Segoe UI", Settings.Current.FontSize))
         using (var b = new SolidBrush(t.Muted))
         {
-            var tf = new StringFormat { Alignment = StringAlignment.Center };
-            g.DrawString(detail, small, b,
-                new RectangleF(Dpi.S(20), spin.Bottom + Dpi.S(48), Width - Dpi.S(40), Dpi.S(60)), tf);
+            using (var tf = new StringFormat { Alignment = StringAlignment.Center })
+                g.DrawString(detail, small, b,
+                    new RectangleF(Dpi.S(20), spin.Bottom + Dpi.S(48), Width - Dpi.S(40), Dpi.S(60)), tf);
         }
 
         // Indeterminate bar under the note: motion rather than an invented fraction.

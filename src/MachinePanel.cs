@@ -21,6 +21,7 @@ namespace MelriVan
         readonly List<Label[]> lines = new List<Label[]>();   // value label per row (Name is lines[i][0])
         readonly System.Windows.Forms.Timer publicTimer = new System.Windows.Forms.Timer { Interval = 600000 };
         string publicIp = "checking...", publicNote = string.Empty;
+        int publicRun;   // the newest public check; only its answer is shown
         static readonly string[] Names = new[] { "Computer", "Domain", "User", "Connection", "Local IP", "DNS", "MAC", "Public IP" };
 
         public MachinePanel()
@@ -261,6 +262,7 @@ namespace MelriVan
         // Public IP - fetched in the background.
         void RefreshPublic()
         {
+            int run = ++publicRun;
             new Thread(delegate()
             {
                 string ip = null, err = null;
@@ -278,13 +280,13 @@ namespace MelriVan
                 // Anything that does not parse as an IP address counts as a failure and shows
                 // "unavailable".
                 IPAddress ok; if (ip != null && !IPAddress.TryParse(ip.Trim(), out ok)) ip = null;   // reject "<html>" or similar responses
-                // These fields are written on the worker thread and read by ShowPublic on the UI
-                // thread after BeginInvoke.
-                publicIp = ip != null ? ip.Trim() : "unavailable";
+                // The fields are written together on the UI thread after BeginInvoke, and only by
+                // the newest check, so an older check that ends later leaves them alone.
+                string addr = ip != null ? ip.Trim() : "unavailable";
                 // The note credits api.ipify.org even when the address came from the fallback
                 // source.
-                publicNote = ip != null ? "Checked " + DateTime.Now.ToString("h:mm tt") + " (from api.ipify.org)." : "Couldn't reach the internet to check" + (err != null ? " (" + err + ")" : string.Empty) + ". Offline, or a firewall/proxy blocks it.";
-                try { if (!IsDisposed && IsHandleCreated) BeginInvoke(new Action(ShowPublic)); } catch { }
+                string note = ip != null ? "Checked " + DateTime.Now.ToString("h:mm tt") + " (from api.ipify.org)." : "Couldn't reach the internet to check" + (err != null ? " (" + err + ")" : string.Empty) + ". Offline, or a firewall/proxy blocks it.";
+                try { if (!IsDisposed && IsHandleCreated) BeginInvoke(new Action(delegate { if (run != publicRun) return; publicIp = addr; publicNote = note; ShowPublic(); })); } catch { }
             }) { IsBackground = true, Name = "MelriVan public IP" }.Start();
         }
 

@@ -72,7 +72,8 @@ namespace MelriVan {
             Theme th = Theme.Current;
             g.SmoothingMode = SmoothingMode.AntiAlias;
             // Drawing uses content coordinates from here on; the scroll offset is negative, so
-            // scrolling moves the content up.
+            // scrolling moves the content up. TextRenderer keeps this offset only with
+            // PreserveGraphicsTranslateTransform, which every text drawn here passes.
             g.TranslateTransform(AutoScrollPosition.X, AutoScrollPosition.Y);
             // Hover regions are rebuilt on every paint so they match the current layout and scroll
             // position.
@@ -81,16 +82,16 @@ namespace MelriVan {
                 g.DrawLine(gridPen, 0, -AutoScrollPosition.Y, 0, Height - AutoScrollPosition.Y);
 
             int x = Dpi.S(12), w = ClientSize.Width - Dpi.S(22), y = Dpi.S(10);
-            TextRenderer.DrawText(g, "CORE METER", fHead, new Point(x, y), th.Accent);
+            TextRenderer.DrawText(g, "CORE METER", fHead, new Point(x, y), th.Accent, TextFormatFlags.PreserveGraphicsTranslateTransform);
 
             string pop = "Pop out";
             Size ps = TextRenderer.MeasureText(pop, fHead);
             popRect = new Rectangle(x + w - ps.Width, y, ps.Width, ps.Height);
-            TextRenderer.DrawText(g, pop, fHead, popRect.Location, th.Accent);
+            TextRenderer.DrawText(g, pop, fHead, popRect.Location, th.Accent, TextFormatFlags.PreserveGraphicsTranslateTransform);
             tips.Add(new KeyValuePair<Rectangle, string>(popRect, "Open the core meter in its own small window that can stay on top of other programs."));
             y += Dpi.S(20);
 
-            TextRenderer.DrawText(g, cpuName, fRow, new Rectangle(x, y, w, Dpi.S(18)), th.Muted, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
+            TextRenderer.DrawText(g, cpuName, fRow, new Rectangle(x, y, w, Dpi.S(18)), th.Muted, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.PreserveGraphicsTranslateTransform);
             tips.Add(new KeyValuePair<Rectangle, string>(new Rectangle(x, y, w, Dpi.S(18)), cpuName));
             y += Dpi.S(22);
 
@@ -98,9 +99,9 @@ namespace MelriVan {
             Line(g, x, y, w, "Load", double.IsNaN(load) ? "-" : load.ToString("0") + " %", load,
                 "How busy the whole processor is right now - the same number Task Manager shows.");
             y += Dpi.S(20);
-            TextRenderer.DrawText(g, "Average clock", fRow, new Point(x, y), th.Muted);
+            TextRenderer.DrawText(g, "Average clock", fRow, new Point(x, y), th.Muted, TextFormatFlags.PreserveGraphicsTranslateTransform);
             TextRenderer.DrawText(g, double.IsNaN(avg) ? "-" : avg.ToString("0") + " MHz", fBold,
-                new Rectangle(x, y, w, Dpi.S(18)), th.Fore, TextFormatFlags.Right);
+                new Rectangle(x, y, w, Dpi.S(18)), th.Fore, TextFormatFlags.Right | TextFormatFlags.PreserveGraphicsTranslateTransform);
             tips.Add(new KeyValuePair<Rectangle, string>(new Rectangle(x, y, w, Dpi.S(18)),
                 "Average speed of all cores right now. Above the processor's base clock means turbo boost is working; far below while the PC is busy suggests it is slowing down for heat or power (see the Thermal card)."));
             y += Dpi.S(26);
@@ -119,7 +120,7 @@ namespace MelriVan {
 
         private void Line(Graphics g, int x, int y, int w, string label, string value, double pct, string tipText) {
             Theme th = Theme.Current;
-            TextRenderer.DrawText(g, label, fRow, new Point(x, y), th.Muted);
+            TextRenderer.DrawText(g, label, fRow, new Point(x, y), th.Muted, TextFormatFlags.PreserveGraphicsTranslateTransform);
             int vw = Dpi.S(52), bx = x + Dpi.S(44), bw = w - Dpi.S(44) - vw;
             Rectangle track = new Rectangle(bx, y + Dpi.S(5), bw, Dpi.S(9));
             using (GraphicsPath p = HwDraw.Round(track, Dpi.S(3)))
@@ -133,7 +134,7 @@ namespace MelriVan {
                 using (SolidBrush fb = new SolidBrush(HwDraw.LoadColor(pct)))
                     g.FillPath(fb, p);
             }
-            TextRenderer.DrawText(g, value, fBold, new Rectangle(x + w - vw, y, vw, Dpi.S(18)), th.Fore, TextFormatFlags.Right);
+            TextRenderer.DrawText(g, value, fBold, new Rectangle(x + w - vw, y, vw, Dpi.S(18)), th.Fore, TextFormatFlags.Right | TextFormatFlags.PreserveGraphicsTranslateTransform);
             tips.Add(new KeyValuePair<Rectangle, string>(new Rectangle(x, y, w, Dpi.S(18)), tipText));
         }
 
@@ -175,6 +176,7 @@ namespace MelriVan {
                 // balanced.
                 if (running) { running = false; CoreSampler.Stop(); }
                 tip.Dispose();
+                if (fRow != null) { fRow.Dispose(); fBold.Dispose(); fHead.Dispose(); }
             }
             base.Dispose(disposing);
         }

@@ -186,6 +186,7 @@ namespace MelriVan
                     g.SetClip(sp);
                     g.FillRectangle(trim, shroud.X, shroud.Bottom - shroud.Height / 9, shroud.Width, shroud.Height / 9);
                     g.Clip = save;
+                    save.Dispose();
                 }
             }
             // two fans: a dark opening, seven blades (an arc and a spoke each) and a hub

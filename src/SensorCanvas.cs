@@ -49,8 +49,8 @@ namespace MelriVan
             using (var mutedBrush = new SolidBrush(t.Muted))
             using (var accBrush = new SolidBrush(t.Accent))
             using (var gridPen = new Pen(t.Grid))
+            using (var sfLeft = new StringFormat { LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap })
             {
-                var sfLeft = new StringFormat { LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
                 int y = Dpi.S(6);
                 g.DrawString("Sensor", fontBold, mutedBrush, new Rectangle(nameX, y, valX - nameX, rowH), sfLeft);
                 g.DrawString("Current", fontBold, mutedBrush, new Rectangle(valX, y, minX - valX, rowH), sfLeft);

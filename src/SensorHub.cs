@@ -21,6 +21,7 @@ namespace MelriVan
         readonly object sync = new object();
         readonly object sampleLock = new object();
         readonly HashSet<string> driveTempKeys = new HashSet<string>();
+        readonly Dictionary<string, int> gpuNumbers = new Dictionary<string, int>();   // adapter luid -> its "Graphics n"
         readonly Dictionary<string, Dictionary<string, Dictionary<string, CounterSample>>> prev =
             new Dictionary<string, Dictionary<string, Dictionary<string, CounterSample>>>();
 
@@ -412,9 +413,10 @@ namespace MelriVan
             {
                 // Adapters with no busy engine and no dedicated memory in use, such as idle
                 // virtual or render-only adapters, are skipped. Numbering counts only the adapters
-                // that are shown.
+                // that are shown, and an adapter keeps its number once given, so one skipped in a
+                // later pass doesn't hand its number to the next.
                 if (kv.Value.Count == 0 || (kv.Value.Values.All(x => x <= 0) && !mem.Keys.Any(k => k.Contains(kv.Key) && mem[k].ContainsKey("Dedicated Usage") && mem[k]["Dedicated Usage"] > 0))) continue;
-                n++;
+                if (!gpuNumbers.TryGetValue(kv.Key, out n)) gpuNumbers[kv.Key] = n = gpuNumbers.Count + 1;
                 string grp = d2.Count > 1 ? "Graphics " + n : "Graphics";
                 double overall = Math.Min(100, kv.Value.Values.Max());
                 Set(grp, "GPU usage", SKind.Percent, overall,

@@ -19,6 +19,7 @@ namespace MelriVan
     {
         private readonly ToolTip tip = new ToolTip { AutoPopDelay = 30000, InitialDelay = 300 };
         private bool loading;
+        private Font lookFont;
         private CheckBox dark, tips, serials, anim;
         private RadioButton standard, metric;
         private Label warnLbl, badLbl;
@@ -255,9 +256,14 @@ namespace MelriVan
 
         private void ApplyLook()
         {
-            // A new Font is created on every settings change, so text size follows FontSize
-            // instantly.
-            Font = new Font("Segoe UI", Settings.Current.FontSize);
+            // A new Font is created when FontSize changes, so text size follows it instantly;
+            // the one made before is released once the form has the new one.
+            if (lookFont == null || lookFont.Size != Settings.Current.FontSize)
+            {
+                Font old = lookFont;
+                Font = lookFont = new Font("Segoe UI", Settings.Current.FontSize);
+                if (old != null) old.Dispose();
+            }
             Theme.Apply(this);
             tip.Active = Settings.Current.ShowTooltips;
         }

@@ -227,11 +227,12 @@ namespace MelriVan
             catch
             {
                 // Fallback: put the body on the clipboard so the user can still paste it
-                // somewhere.
-                Copy(body.Text);
+                // somewhere; the message says whether that worked.
+                bool copied = Copy(body.Text);
                 MessageBox.Show(this,
                     "Windows doesn't have a default email program set up, so nothing opened.\r\n\r\n" +
-                    "The message has been copied - paste it into any email (or use the Gmail / Outlook.com buttons).",
+                    (copied ? "The message has been copied - paste it into any email (or use the Gmail / Outlook.com buttons)."
+                            : "The message couldn't be copied either - use the Gmail / Outlook.com buttons, or try again."),
                     "Share MelriVan", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
         }

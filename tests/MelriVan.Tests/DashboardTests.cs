@@ -46,6 +46,13 @@ namespace MelriVan.Tests
         }
 
         [Fact]
+        public void MemoCountsANullResultAsEmpty()
+        {
+            Memo.Clear();
+            Assert.Empty(Memo.Get<string>("null list", 30, () => null));
+        }
+
+        [Fact]
         public void ClickOpensThePageOrTheFactsLink()
         {
             using (var c = Make("", "Live usage|Thermal"))
