@@ -371,7 +371,7 @@ namespace MelriVan
                 if (u.SignedInNow) parts.Add("signed in now");
                 if (u.Disabled) parts.Add("disabled");
                 // Only enabled accounts unused for over 90 days are flagged.
-                int sev = u.Disabled ? 0 : (u.LastSignIn.HasValue && (DateTime.Now - u.LastSignIn.Value).TotalDays > 90 ? 2 : (u.IsAdmin ? 0 : 0));
+                int sev = u.Disabled ? 0 : (u.LastSignIn.HasValue && (DateTime.Now - u.LastSignIn.Value).TotalDays > 90 ? 2 : 0);
                 r.Add(u.Name, string.Join("  -  ", parts.ToArray()), sev,
                     u.Name + "\nType: " + u.Kind + "\nAdministrator: " + u.Admin +
                     "\nLast signed in: " + (u.LastSignIn.HasValue ? When(u.LastSignIn) : "never") +

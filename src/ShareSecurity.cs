@@ -378,7 +378,7 @@ namespace MelriVan {
             // LINQ OrderByDescending is stable, so findings of equal severity keep the order in
             // which they were found.
             foreach (var f in findings.OrderByDescending(x => x.Severity))
-                list.Add(f.Title, f.Severity == 0 ? "Note" : (f.Severity == 3 ? "Serious" : "Review"), f.Severity == 0 ? 0 : f.Severity,
+                list.Add(f.Title, f.Severity == 0 ? "Note" : (f.Severity == 3 ? "Serious" : "Review"), f.Severity,
                     "What's wrong: " + f.Detail + "\n\nHow to fix: " + f.Fix);
             list.AddRange(extra);
             return list;
