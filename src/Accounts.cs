@@ -339,7 +339,7 @@ namespace MelriVan
                           (stale > 0 ? ", " + stale + " not used in 90+ days" : "");
             // Severity 2 when there are more than two enabled admins or any stale account,
             // otherwise 0.
-            return Tuple.Create(text, (admins > 2 || stale > 0) ? 2 : 0);
+            return Tuple.Create(text, (admins > 2 || stale > 0) ? Status.Warn : Status.None);
         }
 
         public static RowList Page()
@@ -351,14 +351,14 @@ namespace MelriVan
             r.G("At a glance");
             int admins = all.Count(delegate(UserLine u) { return u.IsAdmin && !u.Disabled; });
             r.Add("Accounts", (all.Count(delegate(UserLine u) { return !u.Disabled; })) + " active" +
-                (all.Any(delegate(UserLine u) { return u.Disabled; }) ? ", " + all.Count(delegate(UserLine u) { return u.Disabled; }) + " disabled" : ""), 0);
+                (all.Any(delegate(UserLine u) { return u.Disabled; }) ? ", " + all.Count(delegate(UserLine u) { return u.Disabled; }) + " disabled" : ""), Status.None);
             r.Add("Administrators", admins + (admins == 1 ? " account" : " accounts") +
-                (admins > 0 ? ": " + string.Join(", ", all.Where(delegate(UserLine u) { return u.IsAdmin && !u.Disabled; }).Select(delegate(UserLine u) { return u.Name; }).ToArray()) : ""), admins > 2 ? 2 : 0,
+                (admins > 0 ? ": " + string.Join(", ", all.Where(delegate(UserLine u) { return u.IsAdmin && !u.Disabled; }).Select(delegate(UserLine u) { return u.Name; }).ToArray()) : ""), admins > 2 ? Status.Warn : Status.None,
                 "Accounts with full control of this PC. Day-to-day work should be done with a standard account; fewer administrators means less damage if one account is compromised.");
             var latest = all.Where(delegate(UserLine u) { return u.LastSignIn.HasValue; }).OrderByDescending(delegate(UserLine u) { return u.LastSignIn; }).FirstOrDefault();
-            if (latest != null) r.Add("Most recent sign-in", latest.Name + "  -  " + When(latest.LastSignIn), 0);
+            if (latest != null) r.Add("Most recent sign-in", latest.Name + "  -  " + When(latest.LastSignIn), Status.None);
             var now = all.Where(delegate(UserLine u) { return u.SignedInNow; }).Select(delegate(UserLine u) { return u.Name; }).ToList();
-            if (now.Count > 0) r.Add("Signed in right now", string.Join(", ", now.ToArray()), 1);
+            if (now.Count > 0) r.Add("Signed in right now", string.Join(", ", now.ToArray()), Status.Good);
             r.G("All users (most recent sign-in first)");
             // Enabled accounts come first, then newest sign-in; accounts that never signed in sort
             // last.
@@ -371,7 +371,7 @@ namespace MelriVan
                 if (u.SignedInNow) parts.Add("signed in now");
                 if (u.Disabled) parts.Add("disabled");
                 // Only enabled accounts unused for over 90 days are flagged.
-                int sev = u.Disabled ? 0 : (u.LastSignIn.HasValue && (DateTime.Now - u.LastSignIn.Value).TotalDays > 90 ? 2 : 0);
+                int sev = u.Disabled ? Status.None : (u.LastSignIn.HasValue && (DateTime.Now - u.LastSignIn.Value).TotalDays > 90 ? Status.Warn : Status.None);
                 r.Add(u.Name, string.Join("  -  ", parts.ToArray()), sev,
                     u.Name + "\nType: " + u.Kind + "\nAdministrator: " + u.Admin +
                     "\nLast signed in: " + (u.LastSignIn.HasValue ? When(u.LastSignIn) : "never") +
@@ -383,7 +383,7 @@ namespace MelriVan
 
             r.G("Administrators group members");
             foreach (string m in Collect.AdminMembers())
-                r.Add("Member", m, 0, "An account or group listed in this PC's local Administrators group - everyone in it has full control of the PC.");
+                r.Add("Member", m, Status.None, "An account or group listed in this PC's local Administrators group - everyone in it has full control of the PC.");
 
             AddRows(r);
             return r;
@@ -406,42 +406,42 @@ namespace MelriVan
                 bool disabled = (u.Flags & UF_ACCOUNTDISABLE) != 0;
                 r.G("Local account: " + u.Name + (disabled ? "  (disabled)" : ""));
                 r.Add("Full name", u.FullName);
-                r.Add("Account type", u.Priv == 2 ? "Administrator" : (u.Priv == 1 ? "Standard user" : "Guest"), 0,
+                r.Add("Account type", u.Priv == 2 ? "Administrator" : (u.Priv == 1 ? "Standard user" : "Guest"), Status.None,
                     "Administrator accounts can install software and change any setting. Day-to-day use of a standard account is safer.");
                 r.Add("Status", disabled ? "Disabled" : ((u.Flags & UF_LOCKOUT) != 0 ? "LOCKED OUT (too many wrong passwords)" : "Enabled"),
-                    disabled ? 0 : ((u.Flags & UF_LOCKOUT) != 0 ? 3 : 1));
+                    disabled ? Status.None : ((u.Flags & UF_LOCKOUT) != 0 ? Status.Bad : Status.Good));
 
                 var p = profiles.FirstOrDefault(delegate(Profile x) {
                     return x.Account != null && x.Account.Equals(machine + "\\" + u.Name, StringComparison.OrdinalIgnoreCase);
                 });
                 DateTime cd;
                 if (created.TryGetValue(u.Name, out cd))
-                    r.Add("Created", When(cd), 0, "When this account was created, from the 'user account created' entry (event 4720) in the Windows Security log.");
+                    r.Add("Created", When(cd), Status.None, "When this account was created, from the 'user account created' entry (event 4720) in the Windows Security log.");
                 else
-                    r.Add("Created", "Not recorded" + (Native.IsAdmin ? " (the Security log no longer has the creation event)" : " - run as Administrator to check the Security log"), 0,
+                    r.Add("Created", "Not recorded" + (Native.IsAdmin ? " (the Security log no longer has the creation event)" : " - run as Administrator to check the Security log"), Status.None,
                         "Windows doesn't keep a creation date for local accounts. MelriVan looks for the 'user account created' event (4720) in the Security log, but older events get overwritten as the log fills up. See 'First signed in' for when the account was first used.");
                 if (p != null)
-                    r.Add("First signed in", When(p.FirstSignIn), 0, "When this account's profile folder (" + p.Path + ") was created - the first time someone signed in with it on this PC.");
+                    r.Add("First signed in", When(p.FirstSignIn), Status.None, "When this account's profile folder (" + p.Path + ") was created - the first time someone signed in with it on this PC.");
 
                 var last = u.LastLogon;
                 if (p != null && p.LastSignIn.HasValue && (!last.HasValue || p.LastSignIn > last)) last = p.LastSignIn;
-                int sev = 0; if (!disabled && last.HasValue && (DateTime.Now - last.Value).TotalDays > 90) sev = 2;
+                int sev = Status.None; if (!disabled && last.HasValue && (DateTime.Now - last.Value).TotalDays > 90) sev = Status.Warn;
                 // An account that is enabled but never signed in is not flagged.
-                r.Add("Last signed in", last.HasValue ? When(last) : "Never", disabled || last.HasValue ? sev : 0,
+                r.Add("Last signed in", last.HasValue ? When(last) : "Never", disabled || last.HasValue ? sev : Status.None,
                     "The last time this account signed in on this PC. Enabled accounts nobody has used in 90+ days are worth reviewing - unused accounts are a common way in for attackers.");
                 if (p != null && p.LastSignOut.HasValue) r.Add("Last signed out", When(p.LastSignOut));
-                if (p != null && p.Loaded) r.Add("Signed in right now", "Yes", 1);
+                if (p != null && p.Loaded) r.Add("Signed in right now", "Yes", Status.Good);
                 if (u.Logons > 0) r.Add("Number of sign-ins", u.Logons.ToString("N0"));
 
                 bool noExpire = (u.Flags & UF_DONT_EXPIRE_PASSWD) != 0;
-                int pwSev = 0; if (!disabled && u.PwChanged.HasValue && (DateTime.Now - u.PwChanged.Value).TotalDays > 365) pwSev = 2;
+                int pwSev = Status.None; if (!disabled && u.PwChanged.HasValue && (DateTime.Now - u.PwChanged.Value).TotalDays > 365) pwSev = Status.Warn;
                 r.Add("Password last changed", When(u.PwChanged), pwSev, "When this account's password was last set or changed. Over a year old on an active account is worth changing.");
                 r.Add("Password expires", noExpire ? "Never" : "Follows the PC's password policy");
                 if ((u.Flags & UF_PASSWD_NOTREQD) != 0 && !disabled)
-                    r.Add("Password required", "No - this account may have a blank password", 3);
+                    r.Add("Password required", "No - this account may have a blank password", Status.Bad);
                 if (u.Expires.HasValue)
-                    r.Add("Account expires", When(u.Expires), u.Expires < DateTime.Now ? 3 : 0);
-                if (u.BadPw > 0) r.Add("Wrong password attempts", u.BadPw.ToString(), u.BadPw >= 5 ? 2 : 0,
+                    r.Add("Account expires", When(u.Expires), u.Expires < DateTime.Now ? Status.Bad : Status.None);
+                if (u.BadPw > 0) r.Add("Wrong password attempts", u.BadPw.ToString(), u.BadPw >= 5 ? Status.Warn : Status.None,
                     "Failed sign-in attempts since the last successful sign-in. A high number can mean someone is guessing the password.");
                 r.Add("Description", u.Comment);
             }
@@ -458,7 +458,7 @@ namespace MelriVan
                     if (p.Loaded) parts.Add("signed in now");
                     if (p.LastSignIn.HasValue) parts.Add("last signed in " + p.LastSignIn.Value.ToString("yyyy-MM-dd") + " (" + Ago(p.LastSignIn.Value) + ")");
                     if (p.FirstSignIn.HasValue) parts.Add("first signed in " + p.FirstSignIn.Value.ToString("yyyy-MM-dd"));
-                    r.Add(p.Account, parts.Count > 0 ? string.Join(", ", parts.ToArray()) : "profile present", p.Loaded ? 1 : 0,
+                    r.Add(p.Account, parts.Count > 0 ? string.Join(", ", parts.ToArray()) : "profile present", p.Loaded ? Status.Good : Status.None,
                         p.Account + "\nProfile folder: " + p.Path + "\nSID: " + p.Sid +
                         (p.FirstSignIn.HasValue ? "\nFirst signed in: " + When(p.FirstSignIn) : "") +
                         (p.LastSignIn.HasValue ? "\nLast signed in: " + When(p.LastSignIn) : "") +

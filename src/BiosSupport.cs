@@ -135,7 +135,7 @@ namespace MelriVan {
             // for an update check, so only a plain informational row
             if (IsVirtual(sysMaker, sysModel)) {
                 return onlyIfOld ? null :
-                    new InfoRow(group, "BIOS age", "Virtual machine - the BIOS comes from the virtualization software, not a manufacturer") { Status = 0 };
+                    new InfoRow(group, "BIOS age", "Virtual machine - the BIOS comes from the virtualization software, not a manufacturer") { Status = Status.None };
             }
 
             string serial = Fmt.Clean(Wmi.S(bios, "SerialNumber"));
@@ -151,7 +151,7 @@ namespace MelriVan {
             // Status 2 marks an old BIOS, 1 a recent one, and the virtual machine row uses 0.
             // "BIOS update check" is the label only for old rows on the online tab.
             var row = new InfoRow(group, old && onlyIfOld ? "BIOS update check" : "BIOS age", msg) {
-                Status = old ? 2 : 1, Link = site.Url,
+                Status = old ? Status.Warn : Status.Good, Link = site.Url,
                 Tip = Explain(site, model, Settings.Serial(serial), released.Value)
             };
             return row;

@@ -30,14 +30,14 @@ namespace MelriVan
             /// Status codes are 1 pass, 2 unknown and 3 fail; 0 is used on the page for neutral
             /// note rows.
             /// </summary>
-            public int Fails { get { return Checks.Count(c => c.Status == 3); } }
-            public int Unknown { get { return Checks.Count(c => c.Status == 2); } }
+            public int Fails { get { return Checks.Count(c => c.Status == Status.Bad); } }
+            public int Unknown { get { return Checks.Count(c => c.Status == Status.Warn); } }
             public string Verdict
             {
                 get
                 {
-                    if (Fails > 0) return "Does NOT meet Windows 11 requirements (" + Fails + " problem" + (Fails == 1 ? "" : "s") + ": " + string.Join(", ", Checks.Where(c => c.Status == 3).Select(c => c.Name).ToArray()) + ")";
-                    if (Unknown > 0) return "Probably compatible - " + Unknown + " item" + (Unknown == 1 ? "" : "s") + " couldn't be confirmed (" + string.Join(", ", Checks.Where(c => c.Status == 2).Select(c => c.Name).ToArray()) + ")";
+                    if (Fails > 0) return "Does NOT meet Windows 11 requirements (" + Fails + " problem" + (Fails == 1 ? "" : "s") + ": " + string.Join(", ", Checks.Where(c => c.Status == Status.Bad).Select(c => c.Name).ToArray()) + ")";
+                    if (Unknown > 0) return "Probably compatible - " + Unknown + " item" + (Unknown == 1 ? "" : "s") + " couldn't be confirmed (" + string.Join(", ", Checks.Where(c => c.Status == Status.Warn).Select(c => c.Name).ToArray()) + ")";
                     return "Meets all Windows 11 requirements";
                 }
             }
@@ -45,7 +45,7 @@ namespace MelriVan
             /// Any failure outweighs unknowns, so the overall result is only a pass when every
             /// check passed.
             /// </summary>
-            public int VerdictStatus { get { return Fails > 0 ? 3 : (Unknown > 0 ? 2 : 1); } }
+            public int VerdictStatus { get { return Fails > 0 ? Status.Bad : (Unknown > 0 ? Status.Warn : Status.Good); } }
         }
 
         public static Report Run()
@@ -66,7 +66,7 @@ namespace MelriVan
             // Passes if either the processor reports 64-bit addressing or the running OS is
             // 64-bit, since either one implies a 64-bit processor.
             bool probablyX64 = (Wmi.L(cpu, "AddressWidth") == 64 || Environment.Is64BitOperatingSystem);
-            r.Checks.Add(new Check { Name = "Cores, speed and 64-bit", Status = cores >= 2 && mhz >= 1000 && probablyX64 ? 1 : 3, Result = cores + " cores, " + (mhz / 1000.0).ToString("0.0#") + " GHz, " + (probablyX64 ? "64-bit" : "32-bit only"), Tip = "Windows 11 needs a 64-bit processor with at least 2 cores at 1 GHz or faster." });
+            r.Checks.Add(new Check { Name = "Cores, speed and 64-bit", Status = cores >= 2 && mhz >= 1000 && probablyX64 ? Status.Good : Status.Bad, Result = cores + " cores, " + (mhz / 1000.0).ToString("0.0#") + " GHz, " + (probablyX64 ? "64-bit" : "32-bit only"), Tip = "Windows 11 needs a 64-bit processor with at least 2 cores at 1 GHz or faster." });
 
             var feat = Native.CpuFeatures();
             // When none of these feature names are reported, the feature list is treated as
@@ -75,7 +75,7 @@ namespace MelriVan
             // Architecture 9 and 0 are the x64 and x86 values; other architectures get no SSE4.2
             // item at all.
             if (Wmi.L(cpu, "Architecture") == 9L || Wmi.L(cpu, "Architecture") == 0L)
-                r.Checks.Add(new Check { Name = "SSE4.2 / POPCNT instructions", Status = !hasSse ? 2 : (feat.Contains("SSE4.2") ? 1 : 3), Result = !hasSse ? "Can't check on this Windows version" : (feat.Contains("SSE4.2") ? "Present" : "Missing"), Tip = "Windows 11 version 24H2 and later won't even start on processors without these instructions (roughly anything from before 2009)." });
+                r.Checks.Add(new Check { Name = "SSE4.2 / POPCNT instructions", Status = !hasSse ? Status.Warn : (feat.Contains("SSE4.2") ? Status.Good : Status.Bad), Result = !hasSse ? "Can't check on this Windows version" : (feat.Contains("SSE4.2") ? "Present" : "Missing"), Tip = "Windows 11 version 24H2 and later won't even start on processors without these instructions (roughly anything from before 2009)." });
 
             ulong memKb = Native.InstalledMemoryKb();
             // Falls back to the total physical memory the OS sees when the installed amount reads
@@ -84,36 +84,36 @@ namespace MelriVan
             double memGb = memKb / 1024.0 / 1024.0;
             // The 3.7 GB threshold leaves room for firmware- or graphics-reserved memory, so a 4
             // GB machine that reports slightly less still passes.
-            r.Checks.Add(new Check { Name = "Memory (RAM)", Status = memGb >= 3.7 ? 1 : 3, Result = memGb.ToString("0.#") + " GB" + (memGb >= 3.7 ? "" : " - needs 4 GB"), Tip = "Windows 11 needs at least 4 GB of memory. 8 GB or more is recommended for business use." });
+            r.Checks.Add(new Check { Name = "Memory (RAM)", Status = memGb >= 3.7 ? Status.Good : Status.Bad, Result = memGb.ToString("0.#") + " GB" + (memGb >= 3.7 ? "" : " - needs 4 GB"), Tip = "Windows 11 needs at least 4 GB of memory. 8 GB or more is recommended for business use." });
 
             long sysDisk = Collect.SystemDiskSize();
             // 62e9 bytes rather than 64 GiB allows for drives sold as "64 GB" in decimal units
             // that report a bit less. A size of 0 or below means it couldn't be measured.
-            r.Checks.Add(new Check { Name = "Storage", Status = sysDisk <= 0 ? 2 : (sysDisk >= 62000000000L ? 1 : 3), Result = sysDisk <= 0 ? "Couldn't measure the Windows drive" : ((sysDisk / 1e9).ToString("0") + " GB" + (sysDisk >= 62000000000L ? "" : " - needs 64 GB")), Tip = "Windows 11 needs a drive of at least 64 GB. Upgrading also needs roughly 20-30 GB of free space." });
+            r.Checks.Add(new Check { Name = "Storage", Status = sysDisk <= 0 ? Status.Warn : (sysDisk >= 62000000000L ? Status.Good : Status.Bad), Result = sysDisk <= 0 ? "Couldn't measure the Windows drive" : ((sysDisk / 1e9).ToString("0") + " GB" + (sysDisk >= 62000000000L ? "" : " - needs 64 GB")), Tip = "Windows 11 needs a drive of at least 64 GB. Upgrading also needs roughly 20-30 GB of free space." });
 
             string firmware = Native.FirmwareType();
-            r.Checks.Add(new Check { Name = "UEFI firmware", Status = firmware == "UEFI" ? 1 : (firmware == null ? 2 : 3), Result = firmware ?? "Unknown", Tip = "Windows 11 needs UEFI firmware. A PC running in Legacy BIOS (CSM) mode can usually be switched: convert the disk with 'mbr2gpt /convert /allowFullOS', then set the BIOS to UEFI mode." });
+            r.Checks.Add(new Check { Name = "UEFI firmware", Status = firmware == "UEFI" ? Status.Good : (firmware == null ? Status.Warn : Status.Bad), Result = firmware ?? "Unknown", Tip = "Windows 11 needs UEFI firmware. A PC running in Legacy BIOS (CSM) mode can usually be switched: convert the disk with 'mbr2gpt /convert /allowFullOS', then set the BIOS to UEFI mode." });
 
             string sb = Collect.SecureBoot();
             // Secure Boot that is capable but switched off still passes; only "Unknown" is yellow,
             // and any other value fails.
-            r.Checks.Add(new Check { Name = "Secure Boot", Status = sb == "On" || sb == "Off" ? 1 : (sb == "Unknown" ? 2 : 3), Result = sb == "On" ? "Capable and on" : (sb == "Off" ? "Capable (currently off - turn it on in the BIOS)" : sb), Tip = "Windows 11 needs a PC that supports Secure Boot. It doesn't strictly have to be turned on, but it should be." });
+            r.Checks.Add(new Check { Name = "Secure Boot", Status = sb == "On" || sb == "Off" ? Status.Good : (sb == "Unknown" ? Status.Warn : Status.Bad), Result = sb == "On" ? "Capable and on" : (sb == "Off" ? "Capable (currently off - turn it on in the BIOS)" : sb), Tip = "Windows 11 needs a PC that supports Secure Boot. It doesn't strictly have to be turned on, but it should be." });
 
             string tpm = Collect.Tpm();
             // A missing TPM only counts as a failure when running elevated, because without admin
             // rights it can't be detected.
             if (tpm == null)
-                r.Checks.Add(new Check { Name = "TPM 2.0", Status = Native.IsAdmin ? 3 : 2, Result = Native.IsAdmin ? "Not found - check the BIOS for Intel PTT / AMD fTPM and turn it on" : "Run MelriVan as Administrator to check", Tip = "Windows 11 needs a TPM 2.0 security chip. Most PCs from 2016 on have one built into the processor (Intel PTT or AMD fTPM) that's just switched off in the BIOS." });
+                r.Checks.Add(new Check { Name = "TPM 2.0", Status = Native.IsAdmin ? Status.Bad : Status.Warn, Result = Native.IsAdmin ? "Not found - check the BIOS for Intel PTT / AMD fTPM and turn it on" : "Run MelriVan as Administrator to check", Tip = "Windows 11 needs a TPM 2.0 security chip. Most PCs from 2016 on have one built into the processor (Intel PTT or AMD fTPM) that's just switched off in the BIOS." });
             else
-                r.Checks.Add(new Check { Name = "TPM 2.0", Status = tpm.StartsWith("2.0") && !tpm.Contains("disabled") ? 1 : 3, Result = "Version " + tpm, Tip = "Windows 11 needs TPM version 2.0. A 1.2 TPM isn't enough; some PCs can be switched from 1.2 to 2.0 with a firmware update from the maker." });
+                r.Checks.Add(new Check { Name = "TPM 2.0", Status = tpm.StartsWith("2.0") && !tpm.Contains("disabled") ? Status.Good : Status.Bad, Result = "Version " + tpm, Tip = "Windows 11 needs TPM version 2.0. A 1.2 TPM isn't enough; some PCs can be switched from 1.2 to 2.0 with a firmware update from the maker." });
 
             var video = Wmi.Query("SELECT Name, CurrentHorizontalResolution, CurrentVerticalResolution, DriverVersion FROM Win32_VideoController");
             int wddm = WddmVersion();
-            r.Checks.Add(new Check { Name = "Graphics (DirectX 12 / WDDM 2)", Status = wddm >= 20 ? 1 : (wddm == 0 ? 2 : 3), Result = wddm == 0 ? "Couldn't determine the driver model" : ("WDDM " + (wddm / 10) + "." + (wddm % 10) + (wddm >= 20 ? "" : " - needs WDDM 2.0")), Tip = "Windows 11 needs graphics that support DirectX 12 with a WDDM 2.0 driver. Practically every graphics chip from 2015 on qualifies; very old ones may need a driver update or don't qualify." });
+            r.Checks.Add(new Check { Name = "Graphics (DirectX 12 / WDDM 2)", Status = wddm >= 20 ? Status.Good : (wddm == 0 ? Status.Warn : Status.Bad), Result = wddm == 0 ? "Couldn't determine the driver model" : ("WDDM " + (wddm / 10) + "." + (wddm % 10) + (wddm >= 20 ? "" : " - needs WDDM 2.0")), Tip = "Windows 11 needs graphics that support DirectX 12 with a WDDM 2.0 driver. Practically every graphics chip from 2015 on qualifies; very old ones may need a driver update or don't qualify." });
             // Uses the tallest resolution across all adapters; with no adapters the value is 0,
             // which reports as unknown.
             long vres = video.Select(v => Wmi.L(v, "CurrentVerticalResolution")).DefaultIfEmpty(0).Max();
-            r.Checks.Add(new Check { Name = "Display", Status = vres >= 720 ? 1 : (vres == 0 ? 2 : 3), Result = vres == 0 ? "Unknown" : (vres + " pixels high" + (vres >= 720 ? "" : " - needs 720p")), Tip = "Windows 11 needs an HD (720p) display larger than 9 inches." });
+            r.Checks.Add(new Check { Name = "Display", Status = vres >= 720 ? Status.Good : (vres == 0 ? Status.Warn : Status.Bad), Result = vres == 0 ? "Unknown" : (vres + " pixels high" + (vres >= 720 ? "" : " - needs 720p")), Tip = "Windows 11 needs an HD (720p) display larger than 9 inches." });
 
             return r;
         }
@@ -163,40 +163,40 @@ namespace MelriVan
                 // that way is reported as supported.
                 bool old = low.Contains("835") || low.Contains("845");
                 why = old ? "Qualcomm Snapdragon 835/845 - not supported" : "Qualcomm Snapdragon (ARM) - supported generation";
-                return old ? 3 : 1;
+                return old ? Status.Bad : Status.Good;
             }
             if (maker.IndexOf("Intel", StringComparison.OrdinalIgnoreCase) >= 0 || desc.StartsWith("Intel"))
             {
-                if (low.Contains("core(tm) ultra") || low.Contains("core ultra")) { why = "Intel Core Ultra - supported"; return 1; }
+                if (low.Contains("core(tm) ultra") || low.Contains("core ultra")) { why = "Intel Core Ultra - supported"; return Status.Good; }
                 if (family == 6 && model >= 0)
                 {
                     int[] gen8 = { 0x66, 0x7D, 0x7E, 0x6A, 0x6C, 0xA5, 0xA6, 0x8C, 0x8D, 0xA7, 0x97, 0x9A, 0xB7, 0xBA, 0xBF, 0xAA, 0xAC, 0xC5, 0xC6, 0xBD, 0x7A, 0x96, 0x9C, 0x8A, 0x8F, 0xCF, 0xAD, 0xAE, 0xB5, 0xBE, 0xCC };
-                    if (gen8.Contains(model)) { why = "Intel, 8th generation or newer - on the supported list"; return 1; }
+                    if (gen8.Contains(model)) { why = "Intel, 8th generation or newer - on the supported list"; return Status.Good; }
                     // Model 0x9E covers both 7th and 8th/9th generation desktop parts, so only the
                     // stepping separates them: 10 and above passes.
                     if (model == 0x9E)
                     {
-                        if (stepping >= 10) { why = "Intel 8th/9th generation (Coffee Lake) - supported"; return 1; }
-                        why = "Intel 7th generation (Kaby Lake) - NOT on Microsoft's list"; return 3;
+                        if (stepping >= 10) { why = "Intel 8th/9th generation (Coffee Lake) - supported"; return Status.Good; }
+                        why = "Intel 7th generation (Kaby Lake) - NOT on Microsoft's list"; return Status.Bad;
                     }
                     // Model 0x8E is shared by mobile 7th and 8th generation; below stepping 10 the
                     // brand string is the only way left to recognize 8th generation parts.
                     if (model == 0x8E)
                     {
-                        if (stepping >= 10) { why = "Intel 8th generation or newer (mobile) - supported"; return 1; }
-                        if (Regex.IsMatch(low, @"i[357]-8\d{3}|m3-8|8\d{3}y")) { why = "Intel 8th generation (Amber Lake) - supported"; return 1; }
-                        why = "Intel 7th generation (Kaby Lake) - NOT on Microsoft's list"; return 3;
+                        if (stepping >= 10) { why = "Intel 8th generation or newer (mobile) - supported"; return Status.Good; }
+                        if (Regex.IsMatch(low, @"i[357]-8\d{3}|m3-8|8\d{3}y")) { why = "Intel 8th generation (Amber Lake) - supported"; return Status.Good; }
+                        why = "Intel 7th generation (Kaby Lake) - NOT on Microsoft's list"; return Status.Bad;
                     }
                     // Model 0x55 is shared by two Xeon generations; stepping 5 and above passes,
                     // lower fails. This must run before the oldGen list, which also holds 0x55 and
                     // would fail every stepping.
                     if (model == 0x55)
                     {
-                        if (stepping >= 5) { why = "Intel Xeon Cascade Lake or newer - supported"; return 1; }
-                        why = "Intel Xeon Skylake-SP - NOT on Microsoft's list"; return 3;
+                        if (stepping >= 5) { why = "Intel Xeon Cascade Lake or newer - supported"; return Status.Good; }
+                        why = "Intel Xeon Skylake-SP - NOT on Microsoft's list"; return Status.Bad;
                     }
                     int[] oldGen = { 0x4E, 0x5E, 0x55, 0x5C, 0x5F, 0x4C, 0x5A, 0x57, 0x85, 0x3C, 0x3F, 0x45, 0x46, 0x3D, 0x47, 0x4F, 0x56, 0x3A, 0x3E, 0x2A, 0x2D, 0x25, 0x2C, 0x1E, 0x1A, 0x2E, 0x2F, 0x17, 0x1D, 0x0F, 0x37, 0x4D, 0x35, 0x36, 0x1C, 0x26, 0x27 };
-                    if (oldGen.Contains(model)) { why = "Intel, older than 8th generation - NOT on Microsoft's list"; return 3; }
+                    if (oldGen.Contains(model)) { why = "Intel, older than 8th generation - NOT on Microsoft's list"; return Status.Bad; }
                 }
                 // Modern brand strings: e.g. i7-1355U / i5-12400 / Core 7 150U
                 var gm = Regex.Match(low, @"i[3579]-(\d{4,5})");
@@ -208,38 +208,38 @@ namespace MelriVan
                     // single digit: "1355" gives 13, "12400" gives 12, "8250" gives 8.
                     int gen = num.Length == 5 || num[0] == '1' ? int.Parse(num.Substring(0, 2)) : int.Parse(num.Substring(0, 1));
                     why = "Intel Core " + gen + "th generation - " + (gen >= 8 ? "supported" : "NOT on Microsoft's list");
-                    return gen >= 8 ? 1 : 3;
+                    return gen >= 8 ? Status.Good : Status.Bad;
                 }
                 // The trailing space or three digits keep this from matching the older "i5-" style
                 // names already handled above.
-                if (Regex.IsMatch(low, @"core\(tm\) [3579] |core [3579] \d{3}")) { why = "Intel Core 3/5/7 (2023 and later) - supported"; return 1; }
-                if (low.Contains("core(tm)2") || low.Contains("pentium(r) d") || low.Contains("atom")) { why = "Older Intel processor - NOT on Microsoft's list"; return 3; }
+                if (Regex.IsMatch(low, @"core\(tm\) [3579] |core [3579] \d{3}")) { why = "Intel Core 3/5/7 (2023 and later) - supported"; return Status.Good; }
+                if (low.Contains("core(tm)2") || low.Contains("pentium(r) d") || low.Contains("atom")) { why = "Older Intel processor - NOT on Microsoft's list"; return Status.Bad; }
                 why = "Intel processor - couldn't confirm the generation (" + desc + ")";
-                return 2;
+                return Status.Warn;
             }
             if (maker.IndexOf("AMD", StringComparison.OrdinalIgnoreCase) >= 0 || desc.StartsWith("AMD"))
             {
                 // CPU family 25 and above is Zen 3 or newer; family 23 needs the model to tell Zen
                 // 1 apart.
-                if (family >= 25) { why = "AMD Zen 3 or newer (Ryzen 5000 and later) - supported"; return 1; }
+                if (family >= 25) { why = "AMD Zen 3 or newer (Ryzen 5000 and later) - supported"; return Status.Good; }
                 if (family == 23) // Zen (family 17h)
                 {
-                    if (model == 0x01 || model == 0x11) { why = "AMD Zen 1 (Ryzen 1000 or Ryzen 2000 G/U APU) - NOT on Microsoft's list"; return 3; }
-                    why = "AMD Zen+ / Zen 2 (Ryzen 2000-4000) - supported"; return 1;
+                    if (model == 0x01 || model == 0x11) { why = "AMD Zen 1 (Ryzen 1000 or Ryzen 2000 G/U APU) - NOT on Microsoft's list"; return Status.Bad; }
+                    why = "AMD Zen+ / Zen 2 (Ryzen 2000-4000) - supported"; return Status.Good;
                 }
                 // Family stays -1 when the description has no family text, so this range only
                 // fails parts whose family was actually read; those fall through to the brand-name
                 // match below.
-                if (family >= 0 && family < 23) { why = "AMD processor older than Ryzen (e.g. FX, A-series) - NOT on Microsoft's list"; return 3; }
+                if (family >= 0 && family < 23) { why = "AMD processor older than Ryzen (e.g. FX, A-series) - NOT on Microsoft's list"; return Status.Bad; }
                 var r = Regex.Match(low, @"ryzen\s+\d\s+(?:pro\s+)?(\d)(\d)\d\d");
                 // The first digit after the tier is the series, e.g. "ryzen 5 pro 3400g" gives 3,
                 // which passes.
-                if (r.Success) { int gen = int.Parse(r.Groups[1].Value); why = "AMD Ryzen " + gen + "000 series - " + (gen >= 2 ? "supported" : "NOT on Microsoft's list"); return gen >= 2 ? 1 : 3; }
+                if (r.Success) { int gen = int.Parse(r.Groups[1].Value); why = "AMD Ryzen " + gen + "000 series - " + (gen >= 2 ? "supported" : "NOT on Microsoft's list"); return gen >= 2 ? Status.Good : Status.Bad; }
                 why = "AMD processor - couldn't confirm the generation (" + desc + ")";
-                return 2;
+                return Status.Warn;
             }
             why = "Unrecognized processor (" + name + ")";
-            return 2;
+            return Status.Warn;
         }
 
         public static RowList Page()
@@ -253,8 +253,8 @@ namespace MelriVan
             l.G("Requirements");
             foreach (var c in r.Checks) l.Add(c.Name, c.Result, c.Status, c.Tip);
             l.G("Notes");
-            l.Add("Windows 10 support", "Ended October 14, 2025 - Windows 10 PCs no longer get security updates unless enrolled in Extended Security Updates (ESU)", r.AlreadyWin11 ? 0 : 2, "Microsoft stopped free security updates for Windows 10 on October 14, 2025. Businesses can buy Extended Security Updates for up to 3 more years; otherwise these PCs should be upgraded or replaced.");
-            l.Add("Microsoft's own checker", "PC Health Check app (search 'PC Health Check' on microsoft.com)", 0, "Microsoft's free PC Health Check app gives the official answer, including the exact processor list. MelriVan checks the processor by generation, which matches Microsoft's list for almost all models.");
+            l.Add("Windows 10 support", "Ended October 14, 2025 - Windows 10 PCs no longer get security updates unless enrolled in Extended Security Updates (ESU)", r.AlreadyWin11 ? Status.None : Status.Warn, "Microsoft stopped free security updates for Windows 10 on October 14, 2025. Businesses can buy Extended Security Updates for up to 3 more years; otherwise these PCs should be upgraded or replaced.");
+            l.Add("Microsoft's own checker", "PC Health Check app (search 'PC Health Check' on microsoft.com)", Status.None, "Microsoft's free PC Health Check app gives the official answer, including the exact processor list. MelriVan checks the processor by generation, which matches Microsoft's list for almost all models.");
             return l;
         }
     }

@@ -40,9 +40,9 @@ namespace MelriVan
 
         public void G(string group) { CurrentGroup = group; }
 
-        public InfoRow Add(string name, object value) { return Add(name, value, 0, null); }
+        public InfoRow Add(string name, object value) { return Add(name, value, Status.None, null); }
         public InfoRow Add(string name, object value, int status) { return Add(name, value, status, null); }
-        public InfoRow Add(string name, object value, int status = 0, string tip = null)
+        public InfoRow Add(string name, object value, int status = Status.None, string tip = null)
         {
             // Current culture, because these values are shown to the user.
             string v = value == null ? null : Convert.ToString(value, System.Globalization.CultureInfo.CurrentCulture);

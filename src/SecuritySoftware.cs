@@ -321,10 +321,10 @@ namespace MelriVan {
             var state = list.Where(p => p.Category == "Antivirus" && p.FromCenter && p.Active)
                             .Select(p => p.Name).ToList();
             if (state.Count > 0) {
-                r.Add("Main antivirus", string.Join(", ", state.ToArray()), 1,
+                r.Add("Main antivirus", string.Join(", ", state.ToArray()), Status.Good,
                     "The antivirus Windows Security Center says is actively protecting this PC. When a 3rd-party antivirus is installed, Microsoft Defender steps aside automatically.");
             } else if (!list.Any(p => p.Active && (p.Category.Contains("Antivirus") || p.Category.StartsWith("EDR")))) {
-                r.Add("Main antivirus", "No active antivirus found", 3,
+                r.Add("Main antivirus", "No active antivirus found", Status.Bad,
                     "MelriVan couldn't find any antivirus or EDR that is turned on. This PC may be unprotected.");
             }
 
@@ -343,8 +343,8 @@ namespace MelriVan {
                 int sev;
                 // An active product with outdated definitions is a problem; a Center product that
                 // is off is a problem; an installed service that is not running is a warning.
-                if (p.Active) sev = (p.UpToDate == false) ? 3 : 1;
-                else sev = (p.IsDefender && otherAV) ? 0 : (p.FromCenter ? 3 : 2);
+                if (p.Active) sev = (p.UpToDate == false) ? Status.Bad : Status.Good;
+                else sev = (p.IsDefender && otherAV) ? Status.None : (p.FromCenter ? Status.Bad : Status.Warn);
 
                 var tip = new List<string>();
                 tip.Add(p.Name + " - " + p.Category);

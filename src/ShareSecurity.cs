@@ -182,7 +182,7 @@ namespace MelriVan {
                 // has a Special flag instead. The name test also catches IPC$, ADMIN$, print$ and
                 // single-letter drive shares such as C$ when neither flag is set.
                 if (special || (name.EndsWith("$") && (name == "IPC$" || name == "ADMIN$" || name == "print$" || Regex.IsMatch(name, @"^[A-Z]\$$")))) {
-                    shareRows.Add(name, (path ?? string.Empty) + "   (built-in administrative share - only administrators can use it)", 0,
+                    shareRows.Add(name, (path ?? string.Empty) + "   (built-in administrative share - only administrators can use it)", Status.None,
                         "Windows creates C$, ADMIN$ and IPC$ automatically so administrators and management tools (RMM, backup, deployment) can reach the PC. They require administrator credentials and are normal.");
                     continue;
                 }
@@ -190,7 +190,7 @@ namespace MelriVan {
                 // print$ is named here too because it may not carry ShareType 1. The special-share
                 // test above skips it before this point only when its flag is set.
                 if (Wmi.L(sh, hasSmb ? "ShareType" : "Type") == 1 || name.Equals("print$", StringComparison.OrdinalIgnoreCase)) {
-                    shareRows.Add(name, "Printer share", 0); continue;
+                    shareRows.Add(name, "Printer share", Status.None); continue;
                 }
                 userShares++;
                 shareRows.G(@"Share: \\" + Environment.MachineName + @"\" + name);
@@ -199,11 +199,11 @@ namespace MelriVan {
                 long shareConns = Wmi.L(sh, "CurrentUsers");
                 // The connection count exists only on MSFT_SmbShare, so it is shown only in that
                 // mode.
-                if (hasSmb) shareRows.Add("Connected right now", shareConns == 0 ? "Nobody" : (shareConns + (shareConns == 1 ? " connection" : " connections")), 0);
+                if (hasSmb) shareRows.Add("Connected right now", shareConns == 0 ? "Nobody" : (shareConns + (shareConns == 1 ? " connection" : " connections")), Status.None);
 
                 var aces = hasSmb ? ParseSddl(Wmi.S(sh, "SecurityDescriptor")) : new List<Ace>();
                 if (aces.Count > 0) shareRows.Add("Share permissions", Who(aces, a => a.Allow),
-                    0, "Who can reach this folder over the network, and how much they can do. The folder's own file permissions can restrict this further.");
+                    Status.None, "Who can reach this folder over the network, and how much they can do. The folder's own file permissions can restrict this further.");
 
                 // Without MSFT_SmbShare there is no share descriptor, so broad becomes -1
                 // ("unknown") and none of the share-permission findings below can fire. With it, a
@@ -213,19 +213,19 @@ namespace MelriVan {
                 string whoWide; int fileLevel = NtfsBroadWrite(path, out whoWide);
                 if (fileLevel >= 0)
                     shareRows.Add("Folder permissions", fileLevel == 0 ? "Only specific users/groups can change files" : (whoWide + " can " + (fileLevel >= 3 ? "fully control" : "change") + " files"),
-                        fileLevel > 0 ? 2 : 1, "The folder's NTFS file permissions. Network users get whichever is MORE restrictive: these or the share permissions.");
+                        fileLevel > 0 ? Status.Warn : Status.Good, "The folder's NTFS file permissions. Network users get whichever is MORE restrictive: these or the share permissions.");
 
                 string unc = @"\\" + Environment.MachineName + @"\" + name;
                 // The serious finding needs broad write on both layers, because network access
                 // gets the more restrictive of share and NTFS rights. If the NTFS side couldn't be
                 // read (-1), only the weaker "review" finding is raised.
                 if (broad >= 2 && fileLevel >= 2) {
-                    findings.Add(new Finding { Severity = 3,
+                    findings.Add(new Finding { Severity = Status.Bad,
                         Title = unc + " - anyone on the network can change or delete files",
                         Detail = "Both the share permissions (" + Who(aces, a => a.Allow && IsBroad(a.Who)) + ") and the folder permissions (" + whoWide + ") allow broad write access. Any infected PC on the network - ransomware in particular - can encrypt or delete everything in " + path + ".",
                         Fix = "Remove Everyone/Users from the share's 'Change' and 'Full Control' permissions (right-click the folder > Properties > Sharing > Advanced Sharing > Permissions) and grant write access only to the people or group who need it." });
                 } else if (broad >= 2 && fileLevel < 0) {
-                    findings.Add(new Finding { Severity = 2, Title = unc + " - share allows broad write access",
+                    findings.Add(new Finding { Severity = Status.Warn, Title = unc + " - share allows broad write access",
                         Detail = "The share permissions give " + Who(aces, a => a.Allow && IsBroad(a.Who)) + ". MelriVan couldn't read the folder's own permissions to see whether they block it.",
                         Fix = "Grant write access only to the specific people or group who need it." + (Native.IsAdmin ? string.Empty : " Run MelriVan as Administrator to check the folder permissions too.") });
                 } else if (broad >= 1) {
@@ -233,31 +233,31 @@ namespace MelriVan {
                     // these names. "Users" or "Authenticated Users" at read level raise no
                     // finding.
                     if (aces.Any(a => a.Allow && (a.Who == "Everyone" || a.Who == "Anonymous" || a.Who == "Guests")))
-                        findings.Add(new Finding { Severity = 2, Title = unc + " - readable by Everyone",
+                        findings.Add(new Finding { Severity = Status.Warn, Title = unc + " - readable by Everyone",
                             Detail = "Anyone who can reach this PC on the network can read the files in " + path + ".",
                             Fix = "If the files aren't meant for everyone, replace Everyone with the specific users or group in the share permissions." });
                 }
 
                 string why;
                 if (SensitivePath(path, out why))
-                    findings.Add(new Finding { Severity = 3, Title = unc + " shares " + why,
+                    findings.Add(new Finding { Severity = Status.Bad, Title = unc + " shares " + why,
                         Detail = "Sharing " + why + " exposes far more than intended - system files, other users' documents, saved browser data.",
                         Fix = "Stop sharing it and share only the specific folder that's needed." });
 
                 if (hasSmb) {
-                    var enc5 = Wmi.B(sh, "EncryptData"); if (enc5 == true) shareRows.Add("Encryption", "On (SMB 3 encryption required)", 1);
+                    var enc5 = Wmi.B(sh, "EncryptData"); if (enc5 == true) shareRows.Add("Encryption", "On (SMB 3 encryption required)", Status.Good);
                 }
             }
             // The group header is repeated so the "no shares" row sits under a heading even when
             // every share was built-in.
-            if (userShares == 0) { shareRows.G("Shared folders on this PC"); shareRows.Add("Your shares", "This PC isn't sharing any folders (apart from the built-in admin shares)", 1); }
+            if (userShares == 0) { shareRows.G("Shared folders on this PC"); shareRows.Add("Your shares", "This PC isn't sharing any folders (apart from the built-in admin shares)", Status.Good); }
 
             // Connections and sessions right now
             var sessions = Wmi.Query(ns, "SELECT ClientComputerName, ClientUserName, NumOpens, Dialect, SecondsExists FROM MSFT_SmbSession");
             if (sessions.Count > 0) {
                 shareRows.G("Connected to this PC right now (" + sessions.Count + ")");
                 foreach (var ss in sessions)
-                    shareRows.Add(Wmi.S(ss, "ClientUserName") ?? "?", "from " + Wmi.S(ss, "ClientComputerName") + "  -  SMB " + Wmi.S(ss, "Dialect") + "  -  " + Wmi.L(ss, "NumOpens") + " open files  -  connected " + Accounts.Ago(DateTime.Now.AddSeconds(-Wmi.L(ss, "SecondsExists"))).Replace(" ago", string.Empty), 0,
+                    shareRows.Add(Wmi.S(ss, "ClientUserName") ?? "?", "from " + Wmi.S(ss, "ClientComputerName") + "  -  SMB " + Wmi.S(ss, "Dialect") + "  -  " + Wmi.L(ss, "NumOpens") + " open files  -  connected " + Accounts.Ago(DateTime.Now.AddSeconds(-Wmi.L(ss, "SecondsExists"))).Replace(" ago", string.Empty), Status.None,
                         "A user or computer currently connected to this PC's shares. Unknown users or computers here are worth investigating.");
             }
 
@@ -272,25 +272,25 @@ namespace MelriVan {
             extra.G("File sharing settings");
             if (srv != null) {
                 bool smb1 = Wmi.B(srv, "EnableSMB1Protocol") == true;
-                extra.Add("SMBv1 server (old protocol)", smb1 ? "ENABLED" : "Disabled", smb1 ? 3 : 1, "SMB version 1 is the 1980s-era file sharing protocol that the WannaCry and NotPetya worms spread through.");
-                if (smb1) findings.Add(new Finding { Severity = 3, Title = "SMBv1 is enabled",
+                extra.Add("SMBv1 server (old protocol)", smb1 ? "ENABLED" : "Disabled", smb1 ? Status.Bad : Status.Good, "SMB version 1 is the 1980s-era file sharing protocol that the WannaCry and NotPetya worms spread through.");
+                if (smb1) findings.Add(new Finding { Severity = Status.Bad, Title = "SMBv1 is enabled",
                     Detail = "This PC accepts connections using SMB version 1 - the insecure protocol used by the WannaCry and NotPetya ransomware worms.",
                     Fix = "Turn it off: Control Panel > Programs > Turn Windows features on or off > untick 'SMB 1.0/CIFS File Sharing Support', or run 'Set-SmbServerConfiguration -EnableSMB1Protocol $false' in an admin PowerShell. Only old copiers/NAS devices need it - replace or update those." });
 
                 bool sigReq = Wmi.B(srv, "RequireSecuritySignature") == true;
                 // With no user shares, unsigned incoming connections are shown as neutral (0) and
                 // raise no finding, because there is nothing to relay to.
-                extra.Add("Signing required (incoming)", sigReq ? "Yes" : "No", sigReq ? 1 : (userShares > 0 ? 2 : 0), "SMB signing stops attackers on the network from tampering with or relaying file-sharing connections. Windows 11 24H2 requires it by default.");
-                if (!sigReq && userShares > 0) findings.Add(new Finding { Severity = 2, Title = "SMB signing isn't required for this PC's shares",
+                extra.Add("Signing required (incoming)", sigReq ? "Yes" : "No", sigReq ? Status.Good : (userShares > 0 ? Status.Warn : Status.None), "SMB signing stops attackers on the network from tampering with or relaying file-sharing connections. Windows 11 24H2 requires it by default.");
+                if (!sigReq && userShares > 0) findings.Add(new Finding { Severity = Status.Warn, Title = "SMB signing isn't required for this PC's shares",
                     Detail = "Connections to this PC's shared folders can be intercepted and relayed by an attacker on the same network (an 'NTLM relay' attack).",
                     Fix = "Require signing: run 'Set-SmbServerConfiguration -RequireSecuritySignature $true' in an admin PowerShell (or set it by Group Policy). Very old devices that connect to this PC may stop working." });
 
-                extra.Add("Encryption required", Wmi.B(srv, "EncryptData") == true ? "Yes (all shares)" : "No (per share)", 0, "Whether all file sharing to this PC is encrypted with SMB 3.");
+                extra.Add("Encryption required", Wmi.B(srv, "EncryptData") == true ? "Yes (all shares)" : "No (per share)", Status.None, "Whether all file sharing to this PC is encrypted with SMB 3.");
             }
             if (cli != null) {
                 bool insecure = Wmi.B(cli, "EnableInsecureGuestLogons") == true;
-                extra.Add("Insecure guest logons (outgoing)", insecure ? "ALLOWED" : "Blocked", insecure ? 2 : 1, "Whether this PC will connect to NAS boxes and shares that allow guest access without a password. Blocked is safer - such connections can be spoofed.");
-                if (insecure) findings.Add(new Finding { Severity = 2, Title = "Insecure guest logons are allowed",
+                extra.Add("Insecure guest logons (outgoing)", insecure ? "ALLOWED" : "Blocked", insecure ? Status.Warn : Status.Good, "Whether this PC will connect to NAS boxes and shares that allow guest access without a password. Blocked is safer - such connections can be spoofed.");
+                if (insecure) findings.Add(new Finding { Severity = Status.Warn, Title = "Insecure guest logons are allowed",
                     Detail = "This PC will connect to shares that don't ask for a password. An attacker can pretend to be such a share and serve malicious files.",
                     Fix = "Give the NAS or server a proper user account and password, then block guest logons: 'Set-SmbClientConfiguration -EnableInsecureGuestLogons $false'." });
             }
@@ -307,8 +307,8 @@ namespace MelriVan {
             // one. RestrictNullSessAccess set to 0 is another. everyoneincludesanonymous set to 1
             // is the third. A missing value doesn't count.
             bool nullOpen = (nullList.Length > 0) || (restrict != null && Convert.ToInt32(restrict) == 0) || (everyoneAnon != null && Convert.ToInt32(everyoneAnon) == 1);
-            extra.Add("Anonymous access", nullOpen ? "ALLOWED" + (nullList.Length > 0 ? " (shares: " + string.Join(", ", nullList) + ")" : string.Empty) : "Blocked", nullOpen ? 3 : 1, "Whether people can reach shares without any username or password at all.");
-            if (nullOpen) findings.Add(new Finding { Severity = 3, Title = "Anonymous (no password) access is allowed",
+            extra.Add("Anonymous access", nullOpen ? "ALLOWED" + (nullList.Length > 0 ? " (shares: " + string.Join(", ", nullList) + ")" : string.Empty) : "Blocked", nullOpen ? Status.Bad : Status.Good, "Whether people can reach shares without any username or password at all.");
+            if (nullOpen) findings.Add(new Finding { Severity = Status.Bad, Title = "Anonymous (no password) access is allowed",
                 Detail = "Registry settings let people reach this PC's shares without signing in" + (nullList.Length > 0 ? " (NullSessionShares: " + string.Join(", ", nullList) + ")" : string.Empty) + ".",
                 Fix = "Set RestrictNullSessAccess = 1 and clear NullSessionShares under HKLM\\SYSTEM\\CurrentControlSet\\Services\\LanmanServer\\Parameters, and set everyoneincludesanonymous = 0 under ...\\Control\\Lsa (or use the matching Group Policy security options)." });
 
@@ -322,8 +322,8 @@ namespace MelriVan {
             // Only rules in the File and Printer Sharing group are queried. If none come back, no
             // firewall row is shown at all rather than "Closed".
             if (fw.Count > 0) {
-                extra.Add("Firewall: File and Printer Sharing", openPublic ? "OPEN on public networks" : (openAny ? "Open on private/domain networks only" : "Closed"), openPublic ? 3 : 0, "Whether Windows Firewall lets other computers reach this PC's shares. Open on public networks (hotel, coffee-shop Wi-Fi) means strangers on that Wi-Fi can try to connect.");
-                if (openPublic) findings.Add(new Finding { Severity = 3, Title = "File sharing is open to public networks",
+                extra.Add("Firewall: File and Printer Sharing", openPublic ? "OPEN on public networks" : (openAny ? "Open on private/domain networks only" : "Closed"), openPublic ? Status.Bad : Status.None, "Whether Windows Firewall lets other computers reach this PC's shares. Open on public networks (hotel, coffee-shop Wi-Fi) means strangers on that Wi-Fi can try to connect.");
+                if (openPublic) findings.Add(new Finding { Severity = Status.Bad, Title = "File sharing is open to public networks",
                     Detail = "The Windows Firewall allows File and Printer Sharing on the Public profile - on hotel or coffee-shop Wi-Fi, anyone nearby can try to reach this PC's shares.",
                     Fix = "Windows Security > Firewall & network protection > Allow an app through firewall > untick 'File and Printer Sharing' under Public." });
             }
@@ -333,7 +333,7 @@ namespace MelriVan {
             var credTargets = SavedCredentialTargets();
             var mapped = Wmi.Query("SELECT Name, ProviderName FROM Win32_MappedLogicalDisk");
             extra.G("Mapped network drives" + (mapped.Count > 0 ? " (" + mapped.Count + ")" : string.Empty));
-            if (mapped.Count == 0) extra.Add("Mapped drives", "None", 0);
+            if (mapped.Count == 0) extra.Add("Mapped drives", "None", Status.None);
             foreach (var m in mapped) {
                 string letter = Wmi.S(m, "Name");
                 string unc = Wmi.S(m, "ProviderName") ?? string.Empty;
@@ -348,13 +348,13 @@ namespace MelriVan {
                 // server.
                 var conn = conns.FirstOrDefault(x => string.Equals(Wmi.S(x, "ServerName"), server, StringComparison.OrdinalIgnoreCase) && string.Equals(Wmi.S(x, "ShareName"), shareName, StringComparison.OrdinalIgnoreCase)) ?? conns.FirstOrDefault(x => string.Equals(Wmi.S(x, "ServerName"), server, StringComparison.OrdinalIgnoreCase));
                 var detail = new List<string> { unc };
-                int sev = 0;
+                int sev = Status.None;
                 if (conn != null) {
                     string dialect = Wmi.S(conn, "Dialect") ?? string.Empty;
                     detail.Add("SMB " + dialect);
                     bool enc = Wmi.B(conn, "Encrypted") == true; bool sign = Wmi.B(conn, "Signed") == true;
                     if (enc) detail.Add("encrypted"); else if (sign) detail.Add("signed"); else detail.Add("not signed or encrypted");
-                    if (dialect.StartsWith("1")) { sev = 3; findings.Add(new Finding { Severity = 3, Title = letter + " uses SMBv1 to reach " + server,
+                    if (dialect.StartsWith("1")) { sev = Status.Bad; findings.Add(new Finding { Severity = Status.Bad, Title = letter + " uses SMBv1 to reach " + server,
                         Detail = "The mapped drive " + letter + " (" + unc + ") is connected with the obsolete, insecure SMB version 1 protocol.",
                         Fix = "Update or replace the device at " + server + " (often an old NAS or copier) so it supports SMB 2 or 3, then turn SMBv1 off." }); }
                 } else detail.Add("not connected right now");
@@ -366,19 +366,19 @@ namespace MelriVan {
                     "Anyone using this Windows account - or malware running as it - can use it. Make sure it's an account with only the access it needs." : string.Empty) + "\n\nRansomware encrypts every mapped drive it can write to, so map only what's needed and keep backups of the server.");
             }
             // Severity 0 is a note. It is listed but not counted in the serious/review totals.
-            if (mapped.Count > 0) findings.Add(new Finding { Severity = 0, Title = mapped.Count + " mapped drive" + (mapped.Count == 1 ? string.Empty : "s") + " - reachable by ransomware",
+            if (mapped.Count > 0) findings.Add(new Finding { Severity = Status.None, Title = mapped.Count + " mapped drive" + (mapped.Count == 1 ? string.Empty : "s") + " - reachable by ransomware",
                 Detail = "Anything this user can change on a mapped drive, ransomware running as this user can encrypt too.",
                 Fix = "Map only the drives each person needs, give read-only access where possible, and make sure the server has offline/versioned backups." });
 
             list.G("Security check");
             // Only severities 3 and 2 count towards the result line.
-            int serious = findings.Count(x => x.Severity == 3), caution = findings.Count(x => x.Severity == 2);
+            int serious = findings.Count(x => x.Severity == Status.Bad), caution = findings.Count(x => x.Severity == Status.Warn);
             list.Add("Result", serious + caution == 0 ? "No file-sharing security problems found" : ((serious > 0 ? serious + " serious" : string.Empty) + ((serious > 0 && caution > 0) ? ", " : string.Empty) + (caution > 0 ? caution + " to review" : string.Empty)),
-                serious > 0 ? 3 : (caution > 0 ? 2 : 1), "Checks this PC's shared folders, file-sharing settings, firewall and mapped drives for common security problems." + (Native.IsAdmin ? string.Empty : "\n\nRun MelriVan as Administrator for a complete check (folder permissions and some settings need it)."));
+                serious > 0 ? Status.Bad : (caution > 0 ? Status.Warn : Status.Good), "Checks this PC's shared folders, file-sharing settings, firewall and mapped drives for common security problems." + (Native.IsAdmin ? string.Empty : "\n\nRun MelriVan as Administrator for a complete check (folder permissions and some settings need it)."));
             // LINQ OrderByDescending is stable, so findings of equal severity keep the order in
             // which they were found.
             foreach (var f in findings.OrderByDescending(x => x.Severity))
-                list.Add(f.Title, f.Severity == 0 ? "Note" : (f.Severity == 3 ? "Serious" : "Review"), f.Severity,
+                list.Add(f.Title, f.Severity == Status.None ? "Note" : (f.Severity == Status.Bad ? "Serious" : "Review"), f.Severity,
                     "What's wrong: " + f.Detail + "\n\nHow to fix: " + f.Fix);
             list.AddRange(extra);
             return list;
@@ -412,7 +412,7 @@ namespace MelriVan {
             // ("tamper-proof") stay. Example: "3.02" gives "supports encryption." Every text
             // SmbVersionText returns for the four values above must contain " - ".
             r.Add("Highest version this Windows supports", "SMB " + maxVersion + "  -  " + SmbVersionText(maxVersion).Split(new[] { " - " }, 2, StringSplitOptions.None)[1].Trim(),
-                0, "SMB (Server Message Block) is the protocol Windows uses for shared folders, mapped drives and network printers. Newer versions are faster and much more secure:\n  - SMB 1.0: obsolete, insecure - spread the WannaCry and NotPetya worms\n  - SMB 2.0 / 2.1: Windows Vista / 7 era, no encryption\n  - SMB 3.0 / 3.02: Windows 8 / 8.1, adds encryption\n  - SMB 3.1.1: Windows 10 / 11 - current and most secure\nTwo computers always use the highest version they BOTH support.");
+                Status.None, "SMB (Server Message Block) is the protocol Windows uses for shared folders, mapped drives and network printers. Newer versions are faster and much more secure:\n  - SMB 1.0: obsolete, insecure - spread the WannaCry and NotPetya worms\n  - SMB 2.0 / 2.1: Windows Vista / 7 era, no encryption\n  - SMB 3.0 / 3.02: Windows 8 / 8.1, adds encryption\n  - SMB 3.1.1: Windows 10 / 11 - current and most secure\nTwo computers always use the highest version they BOTH support.");
 
             // Which versions this PC lets other computers connect with.
             if (srv != null) {
@@ -423,7 +423,7 @@ namespace MelriVan {
                 // A null EnableSMB2Protocol (property not readable) is shown as on, not off.
                 if (v2 == true || v2 == null) serverVersions.Add("SMB 2.x and 3.x");
                 r.Add("Versions turned on (this PC's shares)", serverVersions.Count == 0 ? "None - file sharing to this PC is off" : string.Join(" + ", serverVersions.ToArray()),
-                    v1 ? 3 : (v2 == false && v2 != null ? 2 : 1),
+                    v1 ? Status.Bad : (v2 == false && v2 != null ? Status.Warn : Status.Good),
                     "SMB (Server Message Block) is the protocol Windows uses for shared folders, mapped drives and network printers. Newer versions are faster and much more secure:\n  - SMB 1.0: obsolete, insecure - spread the WannaCry and NotPetya worms\n  - SMB 2.0 / 2.1: Windows Vista / 7 era, no encryption\n  - SMB 3.0 / 3.02: Windows 8 / 8.1, adds encryption\n  - SMB 3.1.1: Windows 10 / 11 - current and most secure\nTwo computers always use the highest version they BOTH support.\n\nThis line shows which versions OTHER computers may use to connect to this PC. SMB 2 and 3 are one switch in Windows; SMB 1 is a separate, optional feature that should be off." + ((v2 == false && v2 != null) ? "\n\nSMB 2/3 is turned OFF - this PC can't share files with modern computers. That is unusual and usually a mistake." : string.Empty));
             }
 
@@ -434,20 +434,20 @@ namespace MelriVan {
             // reported as removed.
             bool clientSmb1 = mrx != null && Convert.ToInt32(mrx) != 4;   // 4 = disabled
             r.Add("SMB 1.0 for connecting out", clientSmb1 ? "Installed - this PC can still connect to old SMB 1 devices" : "Removed",
-                clientSmb1 ? 2 : 1, "Whether this PC can connect to old devices (NAS boxes, copiers, Windows XP) that only speak SMB 1. If something still needs it, plan to update or replace that device.");
+                clientSmb1 ? Status.Warn : Status.Good, "Whether this PC can connect to old devices (NAS boxes, copiers, Windows XP) that only speak SMB 1. If something still needs it, plan to update or replace that device.");
 
             // What's actually being used right now.
             var serverDialects = sessions.Select(x => Wmi.S(x, "Dialect")).Where(x => !string.IsNullOrEmpty(x)).Distinct().ToList();
             if (serverDialects.Count > 0)
                 r.Add("In use by incoming connections", string.Join(", ", serverDialects.Select(x => "SMB " + x).ToArray()),
-                    serverDialects.Any(x => x.StartsWith("1")) ? 3 : 0,
+                    serverDialects.Any(x => x.StartsWith("1")) ? Status.Bad : Status.None,
                     "The versions actually being used right now by computers connected to this PC.\n\n" + string.Join("\n", serverDialects.Select(SmbVersionText).ToArray()));
 
             var conns = Wmi.Query(@"root\Microsoft\Windows\SMB", "SELECT ServerName, Dialect FROM MSFT_SmbConnection");
             var clientDialects = conns.Select(x => Wmi.S(x, "Dialect")).Where(x => !string.IsNullOrEmpty(x)).Distinct().ToList();
             if (clientDialects.Count > 0)
                 r.Add("In use by this PC's connections", string.Join(", ", conns.Select(x => Wmi.S(x, "ServerName") + ": SMB " + Wmi.S(x, "Dialect")).Distinct().ToArray()),
-                    clientDialects.Any(x => x.StartsWith("1")) ? 3 : (clientDialects.Any(x => x.StartsWith("2")) ? 2 : 0),
+                    clientDialects.Any(x => x.StartsWith("1")) ? Status.Bad : (clientDialects.Any(x => x.StartsWith("2")) ? Status.Warn : Status.None),
                     "The version used for each server or NAS this PC is connected to right now (mapped drives, shared folders, printers).\n\n" + string.Join("\n", clientDialects.Select(SmbVersionText).ToArray()) +
                     (clientDialects.Any(x => x.StartsWith("2")) ? "\n\nAn SMB 2.x connection means that server or NAS is old or misconfigured - its traffic can't be encrypted." : string.Empty));
         }

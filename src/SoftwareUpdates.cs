@@ -61,11 +61,11 @@ namespace MelriVan
                      nApp < 0 ? Status.Warn : nApp == 0 ? Status.Ok : Status.Warn,
                      "Programs and Microsoft Store apps with a newer version available, found with winget (Windows Package Manager).\nOut-of-date browsers, PDF readers, Java, Zoom and the like are a common way in for attackers.");
             // AddLink may return null, so the tip is set only when a row came back.
-            var rStore = rows.AddLink("Microsoft Store", "Open Downloads & updates", 0, "@run:ms-windows-store://downloadsandupdates");
+            var rStore = rows.AddLink("Microsoft Store", "Open Downloads & updates", Status.None, "@run:ms-windows-store://downloadsandupdates");
             if (rStore != null) rStore.Tip = "Opens the Microsoft Store's Downloads & updates page, where 'Get updates' installs every Store app update.";
-            var rWU = rows.AddLink("Windows Update", "Open Windows Update settings", 0, "@run:ms-settings:windowsupdate");
+            var rWU = rows.AddLink("Windows Update", "Open Windows Update settings", Status.None, "@run:ms-settings:windowsupdate");
             if (rWU != null) rWU.Tip = "Opens Settings > Windows Update to install the waiting updates.";
-            rows.AddLink("Installed updates", "History of installed Windows updates", 0, "updates");
+            rows.AddLink("Installed updates", "History of installed Windows updates", Status.None, "updates");
 
             rows.G("Windows Update - waiting to install");
             if (wu == null) rows.Add("Status", "Couldn't ask Windows Update" + (wuErr != null ? ": " + wuErr : "."), Status.Warn, "The Windows Update service may be disabled, or the search took too long. Open Windows Update settings to check by hand.");
