@@ -245,7 +245,7 @@ namespace MelriVan {
                         Fix = "Stop sharing it and share only the specific folder that's needed." });
 
                 if (hasSmb) {
-                    var enc5 = Wmi.B(sh, "EncryptData"); if (enc5 == true) shareRows.Add("Encryption", "On (SMB 3 encryption required)", Status.Good);
+                    var encrypt = Wmi.B(sh, "EncryptData"); if (encrypt == true) shareRows.Add("Encryption", "On (SMB 3 encryption required)", Status.Good);
                 }
             }
             // The group header is repeated so the "no shares" row sits under a heading even when
