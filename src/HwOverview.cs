@@ -110,8 +110,8 @@ namespace MelriVan {
       // On hybrid chips, P-cores are the cores in the highest efficiency class and all remaining
       // cores count as E-cores. For example, classes {0: 8, 1: 6} with 14 cores give 6 P and 8 E.
       if (topo.CoresByEfficiencyClass.Count > 1) {
-        int gK = topo.CoresByEfficiencyClass.Keys.Max();
-        PCores = topo.CoresByEfficiencyClass[gK]; ECores = Cores - PCores;
+        int hi = topo.CoresByEfficiencyClass.Keys.Max();
+        PCores = topo.CoresByEfficiencyClass[hi]; ECores = Cores - PCores;
       }
       Caches.AddRange(topo.Caches);
 
