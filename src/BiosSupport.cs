@@ -89,12 +89,12 @@ namespace MelriVan {
                 }
             }
             // unknown maker - send them to a search for it
-            string themaker = !string.IsNullOrEmpty(boardMaker) && !string.IsNullOrEmpty(boardModel) ? boardMaker : systemMaker;
+            string maker = !string.IsNullOrEmpty(boardMaker) && !string.IsNullOrEmpty(boardModel) ? boardMaker : systemMaker;
             string model = !string.IsNullOrEmpty(boardMaker) && !string.IsNullOrEmpty(boardModel) ? boardModel : systemModel;
             // Trim drops the stray leading space when maker or model is empty. The query is
             // escaped before it goes into the URL.
-            string q = ((themaker ?? "") + " " + (model ?? "") + " BIOS update download").Trim();
-            return new Site { Maker = string.IsNullOrEmpty(themaker) ? "the manufacturer" : themaker,
+            string q = ((maker ?? "") + " " + (model ?? "") + " BIOS update download").Trim();
+            return new Site { Maker = string.IsNullOrEmpty(maker) ? "the manufacturer" : maker,
                               Url = "https://www.google.com/search?q=" + Uri.EscapeDataString(q) };
         }
 
