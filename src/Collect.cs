@@ -2056,8 +2056,8 @@ namespace MelriVan
                                     // Duplicates are found by name plus version, ignoring case.
                                     // The first scan to see a program decides its Scope, so the
                                     // scan order matters.
-                                    string key2 = a.Name + "|" + a.Version;
-                                    if (!apps.ContainsKey(key2)) apps[key2] = a;
+                                    string nameVersion = a.Name + "|" + a.Version;
+                                    if (!apps.ContainsKey(nameVersion)) apps[nameVersion] = a;
                                 }
                             }
                             catch { }
