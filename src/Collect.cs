@@ -2603,13 +2603,13 @@ namespace MelriVan
                 rows.G("Changes");
                 try
                 {
-                    var snaps0 = Snapshot.ListFor(Environment.MachineName, Wmi.S(Wmi.First("SELECT SerialNumber FROM Win32_BIOS"), "SerialNumber"), null);
+                    var snaps = Snapshot.ListFor(Environment.MachineName, Wmi.S(Wmi.First("SELECT SerialNumber FROM Win32_BIOS"), "SerialNumber"), null);
                     // Snapshots taken within 5 seconds before this session started are skipped, so
                     // the one this run saves isn't counted as the last visit.
-                    var prev0 = snaps0.FirstOrDefault(s => s.Taken < Snapshot.SessionStart.AddSeconds(-5));
-                    rows.AddLink("Last visit", prev0 == null ? "First visit - nothing to compare yet" : prev0.Taken.ToString("yyyy-MM-dd HH:mm") + "  (" + Accounts.Ago(prev0.Taken) + ")  -  click to see what changed",
+                    var prev = snaps.FirstOrDefault(s => s.Taken < Snapshot.SessionStart.AddSeconds(-5));
+                    rows.AddLink("Last visit", prev == null ? "First visit - nothing to compare yet" : prev.Taken.ToString("yyyy-MM-dd HH:mm") + "  (" + Accounts.Ago(prev.Taken) + ")  -  click to see what changed",
                         Status.None, "changes").Tip = "MelriVan saves a snapshot of this PC every time it runs. The Changes Since Last Visit page shows new programs, administrators, startup items, services, drivers, hardware and security settings since then.";
-                    rows.Add("Snapshots saved", snaps0.Count.ToString());
+                    rows.Add("Snapshots saved", snaps.Count.ToString());
                 }
                 catch { }
                 rows.LinkGroup("Changes", "changes");
