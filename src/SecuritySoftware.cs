@@ -318,10 +318,10 @@ namespace MelriVan {
                                          && p.Active && !p.IsDefender)
                         || list.Any(p => p.IsDefender && p.Active);
 
-            var state = list.Where(p => p.Category == "Antivirus" && p.FromCenter && p.Active)
+            var mainAv = list.Where(p => p.Category == "Antivirus" && p.FromCenter && p.Active)
                             .Select(p => p.Name).ToList();
-            if (state.Count > 0) {
-                r.Add("Main antivirus", string.Join(", ", state.ToArray()), Status.Good,
+            if (mainAv.Count > 0) {
+                r.Add("Main antivirus", string.Join(", ", mainAv.ToArray()), Status.Good,
                     "The antivirus Windows Security Center says is actively protecting this PC. When a 3rd-party antivirus is installed, Microsoft Defender steps aside automatically.");
             } else if (!list.Any(p => p.Active && (p.Category.Contains("Antivirus") || p.Category.StartsWith("EDR")))) {
                 r.Add("Main antivirus", "No active antivirus found", Status.Bad,
