@@ -54,7 +54,7 @@ public static class ThermalHistory
     static void Read()
     {
         // timediff at 30 days, same shape as Alerts.ReadImpl's own xpath.
-        long ms = 30L * 24 * 3600 * 1000;
+        long ms = Days * 24L * 3600 * 1000;
         string xpath = "*[System[((Provider[@Name='Microsoft-Windows-Kernel-Power']"
                      + " and (EventID=86 or EventID=88))"
                      + " or (Provider[@Name='Microsoft-Windows-Kernel-Processor-Power'] and EventID=37))"
