@@ -243,7 +243,7 @@ namespace MelriVan
             {
                 f.Samples = f.Samples.OrderByDescending(s => s.When).ToList();
                 // A few mistyped passwords are normal; dozens mean someone is guessing.
-                if (f.Rule.Category == "Failed sign-ins" && f.Rule.Severity < 3 && f.Count >= 20) f.Status = 3;
+                if (f.Rule.Category == "Failed sign-ins" && f.Rule.Severity < Status.Bad && f.Count >= 20) f.Status = Status.Bad;
                 res.Found.Add(f);
             }
         }
@@ -286,7 +286,7 @@ namespace MelriVan
                         if (when > f.Last) f.Last = when;
                         byte lvl = 0;
                         try { lvl = e.Level ?? (byte)0; } catch { }
-                        if (lvl == 1) f.Status = 3;       // one critical record makes the whole finding serious
+                        if (lvl == 1) f.Status = Status.Bad;       // one critical record makes the whole finding serious
 
                         if (f.Samples.Count < MaxSamples || newest)
                         {
@@ -355,7 +355,7 @@ namespace MelriVan
             r.G("Event log scan");
             var lb = r.AddLink("Looked back", res.Days + " day" + (res.Days == 1 ? "" : "s") + "  (since " + DateTime.Now.AddDays(-res.Days).ToString("yyyy-MM-dd") + ")", Status.None, "@settings");
             if (lb != null) lb.Tip = "How far back the logs are read. Change it in Settings (click here).";
-            int bad = res.Found.Count(f => f.Status >= 3), warn = res.Found.Count(f => f.Status == 2);
+            int bad = res.Found.Count(f => f.Status >= Status.Bad), warn = res.Found.Count(f => f.Status == Status.Warn);
             string found = res.Found.Count == 0 ? "None of the problems MelriVan looks for " + period
                 : (bad > 0 ? bad + " serious" : "") + (bad > 0 && warn > 0 ? ", " : "") + (warn > 0 ? warn + " worth a look" : "")
                   + "  -  double-click one to see the events";
@@ -471,8 +471,8 @@ namespace MelriVan
                 row.Tip = res.Error;
                 return row;
             }
-            var bad = res.Found.Where(f => f.Status >= 3).OrderByDescending(f => f.Last).ToList();
-            var warn = res.Found.Where(f => f.Status == 2).OrderByDescending(f => f.Last).ToList();
+            var bad = res.Found.Where(f => f.Status >= Status.Bad).OrderByDescending(f => f.Last).ToList();
+            var warn = res.Found.Where(f => f.Status == Status.Warn).OrderByDescending(f => f.Last).ToList();
             if (bad.Count + warn.Count == 0)
             {
                 row.Value = "No blue screens, crashes, disk errors or other problems " + period;
@@ -524,7 +524,7 @@ namespace MelriVan
             var l = new List<EvRule>();
 
             // --- Blue screens
-            var bsod = Describe(R("Blue screens", S, "Microsoft-Windows-WER-SystemErrorReporting", new[] { 1001 }, 3,
+            var bsod = Describe(R("Blue screens", S, "Microsoft-Windows-WER-SystemErrorReporting", new[] { 1001 }, Status.Bad,
                 "Blue screen (Windows crashed)",
                 "Windows hit a problem it couldn't recover from, showed a blue (or black) error screen and restarted. "
                 + "The stop code says roughly what went wrong; drivers, faulty memory, overheating and failing drives are the usual causes.",
@@ -533,109 +533,109 @@ namespace MelriVan
                 StopCodeDetail);
             l.Add(bsod);
             l.Add(Alias(bsod, "BugCheck"));
-            l.Add(R("Blue screens", S, "volmgr", new[] { 46, 161 }, 2,
+            l.Add(R("Blue screens", S, "volmgr", new[] { 46, 161 }, Status.Warn,
                 "Crash dump couldn't be saved",
                 "When Windows crashed it could not write the crash dump file, so there is no record of what caused the crash. "
                 + "Usually the paging file is too small or turned off, or the drive is short of space.",
                 "Let Windows manage the paging file size (System > Advanced system settings > Performance > Advanced) and free up space on drive C:."));
 
             // --- Sudden shutdowns
-            l.Add(Describe(R("Sudden shutdowns", S, "Microsoft-Windows-Kernel-Power", new[] { 41 }, 3,
+            l.Add(Describe(R("Sudden shutdowns", S, "Microsoft-Windows-Kernel-Power", new[] { 41 }, Status.Bad,
                 "Restarted without shutting down properly",
                 "The PC restarted or lost power without shutting down first: a crash, a freeze that needed the power button, a power cut, "
                 + "an unplugged cable or an empty battery.",
                 "If it wasn't a power cut or someone holding the power button: check for blue screens at the same time, overheating (clean the fans), "
                 + "a loose power cable, and on desktops the power supply. Repeated freezes point to drivers, memory or the drive."),
                 KernelPowerDetail));
-            l.Add(R("Sudden shutdowns", S, "EventLog", new[] { 6008 }, 2,
+            l.Add(R("Sudden shutdowns", S, "EventLog", new[] { 6008 }, Status.Warn,
                 "Previous shutdown was unexpected",
                 "Windows noticed at start-up that the last shutdown didn't happen normally - it was switched off, lost power, froze or crashed.",
                 "Ask whether the PC was switched off at the wall or the power button held. If not, look for blue screens and overheating around the same time."));
 
             // --- Hardware errors
-            l.Add(Describe(R("Hardware errors", S, "Microsoft-Windows-WHEA-Logger", new[] { 18, 20, 46 }, 3,
+            l.Add(Describe(R("Hardware errors", S, "Microsoft-Windows-WHEA-Logger", new[] { 18, 20, 46 }, Status.Bad,
                 "Serious hardware error",
                 "The processor, memory or another part reported an error it couldn't correct, which normally crashes the PC (often blue screen WHEA_UNCORRECTABLE_ERROR).",
                 "Undo any overclocking or XMP/EXPO memory profile, update the BIOS, check temperatures, run the Memory Test. If it keeps happening the reported part "
                 + "(see the message) needs replacing."),
                 WheaDetail));
-            l.Add(Describe(R("Hardware errors", S, "Microsoft-Windows-WHEA-Logger", new[] { 17, 19, 47 }, 2,
+            l.Add(Describe(R("Hardware errors", S, "Microsoft-Windows-WHEA-Logger", new[] { 17, 19, 47 }, Status.Warn,
                 "Hardware error corrected automatically",
                 "A part of the PC (processor, memory or a PCI Express device such as a graphics card or NVMe drive) reported an error that was corrected. "
                 + "Nothing was lost, but frequent ones are an early warning.",
                 "A few are harmless. Many: update the BIOS and chipset drivers, undo overclocking, reseat the reported card or drive, and check temperatures."),
                 WheaDetail));
-            l.Add(R("Hardware errors", S, "Microsoft-Windows-MemoryDiagnostics-Results", new[] { 1102 }, 3,
+            l.Add(R("Hardware errors", S, "Microsoft-Windows-MemoryDiagnostics-Results", new[] { 1102 }, Status.Bad,
                 "Memory test found faults",
                 "Windows Memory Diagnostic tested the memory (RAM) at start-up and found errors. Faulty memory causes crashes, freezes and corrupted files.",
                 "Test one memory stick at a time to find the bad one and replace it; also try reseating the sticks and turning off XMP/EXPO in the BIOS."));
 
             // --- Disk errors
             Func<IList<string>, string> disk = DiskOf;
-            l.Add(Split(R("Disk errors", S, "disk", new[] { 7 }, 3,
+            l.Add(Split(R("Disk errors", S, "disk", new[] { 7 }, Status.Bad,
                 "Bad block on a drive",
                 "Part of the drive could not be read. Data stored there may be damaged, and bad blocks often mean the drive is starting to fail.",
                 "Back up now. Check the drive's health on the Storage page, then run chkdsk /r on it. Replace the drive if the count keeps growing."), disk));
-            l.Add(Split(R("Disk errors", S, "disk", new[] { 11 }, 3,
+            l.Add(Split(R("Disk errors", S, "disk", new[] { 11 }, Status.Bad,
                 "Drive controller error",
                 "Windows couldn't talk to a drive properly. Common with a failing drive, a loose or bad cable, or a flaky USB drive or card reader.",
                 "Back up. Reseat or replace the drive's cable (or try another USB port), update the storage driver, and check the drive's health on the Storage page."), disk));
-            l.Add(Split(R("Disk errors", S, "disk", new[] { 51 }, 2,
+            l.Add(Split(R("Disk errors", S, "disk", new[] { 51 }, Status.Warn,
                 "Error while paging to a drive",
                 "An error happened while Windows swapped memory to or from a drive. It can freeze programs and is often an early sign of a failing drive or cable.",
                 "Check the drive's health on the Storage page and its cable; back up if errors continue."), disk));
-            l.Add(Split(R("Disk errors", S, "disk", new[] { 52 }, 3,
+            l.Add(Split(R("Disk errors", S, "disk", new[] { 52 }, Status.Bad,
                 "Drive predicts its own failure",
                 "The drive's own health monitoring (SMART) says it is likely to fail soon.",
                 "Back up everything now and replace the drive."), disk));
-            l.Add(Split(R("Disk errors", S, "disk", new[] { 153, 154 }, 2,
+            l.Add(Split(R("Disk errors", S, "disk", new[] { 153, 154 }, Status.Warn,
                 "Drive had to retry reading or writing",
                 "Reads or writes to the drive had to be retried (153) or failed because of a hardware error (154). Occasional retries happen; many mean the drive, "
                 + "its cable or its controller is struggling.",
                 "Check the drive's health on the Storage page, update the storage/chipset driver and the drive's firmware, and check the cable."), disk));
             foreach (var ctl in new[] { "storahci", "stornvme" })
-                l.Add(R("Disk errors", S, ctl, new[] { 129 }, 2,
+                l.Add(R("Disk errors", S, ctl, new[] { 129 }, Status.Warn,
                     "Drive stopped responding and was reset",
                     "A drive stopped answering and Windows had to reset it, which makes the PC hang for a while. Often power saving, old firmware or a failing drive.",
                     "Update the drive's firmware and the storage driver, check its health on the Storage page, and check the cable on desktops."));
             Func<IList<string>, string> volume = VolumeOf;
-            l.Add(Split(R("Disk errors", S, "Microsoft-Windows-Ntfs", new[] { 55 }, 3,
+            l.Add(Split(R("Disk errors", S, "Microsoft-Windows-Ntfs", new[] { 55 }, Status.Bad,
                 "File system damaged",
                 "Windows found damage in the file system of a drive. Files or folders may be unreadable or lost.",
                 "Back up, then run chkdsk /f on the drive (for C: it runs at the next restart). Check the drive's health; repeated damage means a failing drive or cable."), volume));
-            l.Add(Split(R("Disk errors", S, "Microsoft-Windows-Ntfs", new[] { 50, 140 }, 2,
+            l.Add(Split(R("Disk errors", S, "Microsoft-Windows-Ntfs", new[] { 50, 140 }, Status.Warn,
                 "Data couldn't be written to a drive",
                 "Windows couldn't finish writing data to a drive. Usually a USB drive removed without 'Eject', a drive that disconnected, or a failing drive.",
                 "Always eject USB drives before unplugging. Check the drive's health and cable, and run chkdsk on it."), volume));
 
             // --- Driver crashes
-            l.Add(Describe(R("Driver crashes", S, "Display", new[] { 4101 }, 2,
+            l.Add(Describe(R("Driver crashes", S, "Display", new[] { 4101 }, Status.Warn,
                 "Graphics driver stopped responding",
                 "The graphics driver stopped responding and Windows restarted it - the screen goes black or flickers for a moment.",
                 "Update the graphics driver from NVIDIA, AMD or Intel (or the PC maker), check the graphics card isn't overheating, and undo any overclock."),
                 (p, m) => p.Count > 0 && p[0].Length > 0 ? "driver " + p[0] + GpuMaker(p[0]) : null));
-            l.Add(Describe(R("Driver crashes", S, "Service Control Manager", new[] { 7026 }, 2,
+            l.Add(Describe(R("Driver crashes", S, "Service Control Manager", new[] { 7026 }, Status.Warn,
                 "Driver failed to load at start-up",
                 "One or more drivers that should start with Windows didn't load. Often left over from uninstalled software or old hardware, and then harmless.",
                 "See which driver (the message names it). If it belongs to something you use, reinstall or update it; if it's from removed software, it can be ignored."),
                 (p, m) => p.Count > 0 && p[0].Length > 0 ? "driver " + p[0] : null));
-            l.Add(R("Driver crashes", S, "Microsoft-Windows-Kernel-PnP", new[] { 219 }, 2,
+            l.Add(R("Driver crashes", S, "Microsoft-Windows-Kernel-PnP", new[] { 219 }, Status.Warn,
                 "Driver failed to load for a device",
                 "Windows couldn't load the driver for a device, so that device may not work. Often a plugged-in gadget or a leftover of old hardware.",
                 "Look at the Device Problems page and update or reinstall the driver of the device named in the message."));
-            l.Add(R("Driver crashes", S, "Microsoft-Windows-DriverFrameworks-UserMode", new[] { 10110, 10111 }, 2,
+            l.Add(R("Driver crashes", S, "Microsoft-Windows-DriverFrameworks-UserMode", new[] { 10110, 10111 }, Status.Warn,
                 "Device driver crashed",
                 "A device driver (typically for a USB device, phone, printer or sensor) crashed and was stopped.",
                 "Update the driver for the device named in the message, and try another USB port or cable."));
 
             // --- Failed updates
-            l.Add(Describe(Split(R("Failed updates", S, "Microsoft-Windows-WindowsUpdateClient", new[] { 20 }, 2,
+            l.Add(Describe(Split(R("Failed updates", S, "Microsoft-Windows-WindowsUpdateClient", new[] { 20 }, Status.Warn,
                 "Windows update failed to install",
                 "Windows Update tried to install an update and it failed. Windows usually tries again; an update that keeps failing leaves the PC unprotected.",
                 "Restart and run Windows Update again. If it keeps failing: run the Windows Update troubleshooter, free up space on C:, and search the error code. "
                 + "sfc /scannow and DISM /Online /Cleanup-Image /RestoreHealth repair the parts updates rely on."), UpdateOf),
                 UpdateDetail));
-            l.Add(Split(R("Failed updates", A, "MsiInstaller", new[] { 11708 }, 2,
+            l.Add(Split(R("Failed updates", A, "MsiInstaller", new[] { 11708 }, Status.Warn,
                 "Program install or update failed",
                 "Installing, updating or repairing a program with Windows Installer failed.",
                 "Run the installer again as Administrator, reboot first if an install was pending, and check the program's own support page for the error."),
@@ -643,59 +643,59 @@ namespace MelriVan
 
             // --- Program crashes
             Func<IList<string>, string> app = AppOf;
-            l.Add(Describe(Split(R("Program crashes", A, "Application Error", new[] { 1000 }, 2,
+            l.Add(Describe(Split(R("Program crashes", A, "Application Error", new[] { 1000 }, Status.Warn,
                 "Program crashed",
                 "A program stopped working and was closed by Windows.",
                 "Update or reinstall the program. If it names a module such as a plug-in or a graphics DLL, update that. "
                 + "Crashes in many programs at once point to memory, drivers or security software."), app),
                 (p, m) => p.Count > 3 && p[3].Length > 0 ? "in " + p[3] + (p.Count > 4 && p[4].Length > 0 ? ", version " + p[4] : "") : null));
-            l.Add(Describe(Split(R("Program crashes", A, "Application Hang", new[] { 1002 }, 2,
+            l.Add(Describe(Split(R("Program crashes", A, "Application Hang", new[] { 1002 }, Status.Warn,
                 "Program stopped responding",
                 "A program froze ('Not responding') and was closed.",
                 "Update the program. Freezes often come from a slow or failing drive, a network drive that isn't reachable, or add-ins; check the drive's health."), app),
                 (p, m) => p.Count > 1 && p[1].Length > 0 ? "version " + p[1] : null));
-            l.Add(Split(R("Program crashes", A, ".NET Runtime", new[] { 1026 }, 2,
+            l.Add(Split(R("Program crashes", A, ".NET Runtime", new[] { 1026 }, Status.Warn,
                 "Program crashed (.NET)",
                 "A program written with Microsoft .NET crashed with an error it didn't handle.",
                 "Update or reinstall the program; also install the latest .NET updates through Windows Update."), app));
-            l.Add(Split(R("Program crashes", S, "Service Control Manager", new[] { 7031, 7034 }, 2,
+            l.Add(Split(R("Program crashes", S, "Service Control Manager", new[] { 7031, 7034 }, Status.Warn,
                 "Windows service crashed",
                 "A background service stopped unexpectedly. Windows may have restarted it.",
                 "If it keeps happening, update or reinstall the program the service belongs to (the Services page shows it)."),
                 p => At(p, 0)));
-            l.Add(R("Program crashes", S, "Microsoft-Windows-Resource-Exhaustion-Detector", new[] { 2004 }, 2,
+            l.Add(R("Program crashes", S, "Microsoft-Windows-Resource-Exhaustion-Detector", new[] { 2004 }, Status.Warn,
                 "Windows ran low on memory",
                 "Memory ran so low that Windows warned about it and may have closed programs. The message names the programs using the most.",
                 "Close what isn't needed, check the named program for a memory leak (update it), and consider more RAM if it happens in normal use."));
 
             // --- Malware detections (Microsoft Defender)
             Func<IList<string>, string> threat = p => At(p, 7);
-            l.Add(Describe(Split(R("Malware detections", Defender, "Microsoft-Windows-Windows Defender", new[] { 1116 }, 3,
+            l.Add(Describe(Split(R("Malware detections", Defender, "Microsoft-Windows-Windows Defender", new[] { 1116 }, Status.Bad,
                 "Malware found",
                 "Microsoft Defender found malware or a potentially unwanted program on this PC.",
                 "Open Windows Security > Virus & threat protection > Protection history to see what happened to it, then run a full scan. "
                 + "Change passwords used on this PC if it was a password stealer or remote-access tool."), threat), ThreatDetail));
-            l.Add(Describe(Split(R("Malware detections", Defender, "Microsoft-Windows-Windows Defender", new[] { 1117 }, 2,
+            l.Add(Describe(Split(R("Malware detections", Defender, "Microsoft-Windows-Windows Defender", new[] { 1117 }, Status.Warn,
                 "Malware removed or quarantined",
                 "Microsoft Defender dealt with a threat - it was removed, quarantined or blocked.",
                 "Usually nothing more is needed. Run a full scan to be sure, and find out where it came from (a download, an email attachment, a USB stick)."), threat), ThreatDetail));
-            l.Add(Describe(Split(R("Malware detections", Defender, "Microsoft-Windows-Windows Defender", new[] { 1118, 1119 }, 3,
+            l.Add(Describe(Split(R("Malware detections", Defender, "Microsoft-Windows-Windows Defender", new[] { 1118, 1119 }, Status.Bad,
                 "Malware found but couldn't be removed",
                 "Microsoft Defender tried to remove a threat and failed, so it may still be active.",
                 "Run a Microsoft Defender Offline scan (Windows Security > Virus & threat protection > Scan options). If that fails too, get professional help."), threat), ThreatDetail));
-            l.Add(R("Malware detections", Defender, "Microsoft-Windows-Windows Defender", new[] { 5001 }, 2,
+            l.Add(R("Malware detections", Defender, "Microsoft-Windows-Windows Defender", new[] { 5001 }, Status.Warn,
                 "Real-time protection was turned off",
                 "Microsoft Defender's real-time protection was switched off, so new malware isn't stopped as it arrives. Normal when another antivirus takes over.",
                 "If no other antivirus is installed, turn it back on in Windows Security and find out who or what turned it off."));
 
             // --- Failed sign-ins (Security log, needs Administrator)
-            l.Add(Describe(Split(R("Failed sign-ins", "Security", "Microsoft-Windows-Security-Auditing", new[] { 4625 }, 2,
+            l.Add(Describe(Split(R("Failed sign-ins", "Security", "Microsoft-Windows-Security-Auditing", new[] { 4625 }, Status.Warn,
                 "Failed sign-in",
                 "Someone tried to sign in to this PC and failed - a mistyped password, an old saved password, or someone guessing.",
                 "A few are normal. Many, at night or from other computers (network or Remote Desktop sign-ins) mean someone is trying passwords: "
                 + "use strong passwords, turn off Remote Desktop if unused, and make sure the account locks out after failed attempts."), p => At(p, 5)),
                 SignInDetail));
-            l.Add(Split(R("Failed sign-ins", "Security", "Microsoft-Windows-Security-Auditing", new[] { 4740 }, 3,
+            l.Add(Split(R("Failed sign-ins", "Security", "Microsoft-Windows-Security-Auditing", new[] { 4740 }, Status.Bad,
                 "Account locked out",
                 "An account was locked because of too many wrong passwords.",
                 "Check whether the user simply forgot the password or an old saved password (phone, mapped drive, service) keeps trying; otherwise someone is guessing."),

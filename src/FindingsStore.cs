@@ -139,7 +139,7 @@ public static class Alerts {
                         // severity 3 or above, so plain errors with no rule are skipped.
                         if (level == 1 && lvlNum != 1)
                         {
-                            if (matched == null || matched.Severity < 3) continue;
+                            if (matched == null || matched.Severity < Status.Bad) continue;
                         }
 
                         // Per-item rules split by one event-data value, so that different
@@ -170,7 +170,7 @@ public static class Alerts {
                                             + "Use 'Diagnose with AI' or 'Search the web' to find out what it means.",
                                     Advice = "Check whether it keeps happening, and whether it lines up with a problem the user noticed (a crash, freeze or restart)."
                                 },
-                                Status = lvlNum == 1 ? 3 : (matched != null ? Math.Max(2, matched.Severity) : 2)
+                                Status = lvlNum == 1 ? Status.Bad : (matched != null ? Math.Max(Status.Warn, matched.Severity) : Status.Warn)
                             };
                             byKey[gk] = f;
 
@@ -186,7 +186,7 @@ public static class Alerts {
                         if (t > f.Last)  f.Last  = t;
                         // One critical record raises the whole group to status 3, whatever the
                         // records before it were.
-                        if (lvlNum == 1) f.Status = 3;
+                        if (lvlNum == 1) f.Status = Status.Bad;
                     }
                 }
             }
@@ -218,14 +218,14 @@ public static class Alerts {
         return new List<EvFinding>
         {
             mk("System", "Microsoft-Windows-Kernel-Power", 41, "Critical",
-               "The system has rebooted without cleanly shutting down first. This error could be caused if the system stopped responding, crashed, or lost power unexpectedly.", 3, 3, 2.2),
+               "The system has rebooted without cleanly shutting down first. This error could be caused if the system stopped responding, crashed, or lost power unexpectedly.", 3, Status.Bad, 2.2),
             mk("System", "Microsoft-Windows-WER-SystemErrorReporting", 1001, "Error",
-               "The computer has rebooted from a bugcheck. The bugcheck was: 0x0000009f (0x0000000000000003, 0xffffc10d1e6b8060, 0xfffff8017a27f750, 0xffffc10d2a2d3010).", 1, 3, 2.3),
-            mk("System", "disk", 7, "Error", "The device, \\Device\\Harddisk0\\DR0, has a bad block.", 14, 3, 20),
+               "The computer has rebooted from a bugcheck. The bugcheck was: 0x0000009f (0x0000000000000003, 0xffffc10d1e6b8060, 0xfffff8017a27f750, 0xffffc10d2a2d3010).", 1, Status.Bad, 2.3),
+            mk("System", "disk", 7, "Error", "The device, \\Device\\Harddisk0\\DR0, has a bad block.", 14, Status.Bad, 20),
             mk("Application", "Application Error", 1000, "Error",
-               "Faulting application name: CDKDrive.exe, version: 7.4.0.12, faulting module name: ntdll.dll", 6, 2, 30),
+               "Faulting application name: CDKDrive.exe, version: 7.4.0.12, faulting module name: ntdll.dll", 6, Status.Warn, 30),
             mk("System", "Microsoft-Windows-WHEA-Logger", 18, "Error",
-               "A fatal hardware error has occurred. Component: Processor Core. Error Source: Machine Check Exception.", 1, 3, 50),
+               "A fatal hardware error has occurred. Component: Processor Core. Error Source: Machine Check Exception.", 1, Status.Bad, 50),
         };
     }
 
@@ -337,7 +337,7 @@ public static class Alerts {
     public static readonly EvRule LiveHeatRule = new EvRule
     {
         Log = "Live", Provider = "MelriVan live sensors", Ids = new[] { 0 },
-        Category = "Hardware errors", Severity = 3,
+        Category = "Hardware errors", Severity = Status.Bad,
         Title = "Overheating right now",
         Explain = "MelriVan's live sensors show this PC is too hot at this moment, or the "
                 + "processor is being slowed down to cool off (thermal throttling).",

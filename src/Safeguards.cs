@@ -32,9 +32,9 @@ public static class Safeguards {
     public class Result {
         public readonly List<Check> Checks = new List<Check>();
         public DateTime When = DateTime.Now;
-        public int Pass { get { return Checks.Count(c => c.Status == 1); } }
-        public int Warn { get { return Checks.Count(c => c.Status == 2); } }
-        public int Fail { get { return Checks.Count(c => c.Status == 3); } }
+        public int Pass { get { return Checks.Count(c => c.Status == Status.Good); } }
+        public int Warn { get { return Checks.Count(c => c.Status == Status.Warn); } }
+        public int Fail { get { return Checks.Count(c => c.Status == Status.Bad); } }
         public int Score {
             get {
                 int d = Pass + Warn + Fail;
@@ -60,7 +60,7 @@ public static class Safeguards {
         /// The colour for the summary follows the worst result present. Manual items never affect
         /// it.
         /// </summary>
-        public int VerdictStatus { get { return Fail > 0 ? 3 : Warn > 0 ? 2 : 1; } }
+        public int VerdictStatus { get { return Fail > 0 ? Status.Bad : Warn > 0 ? Status.Warn : Status.Good; } }
     }
 
     public const string AreaEncrypt = "Encryption of customer information - 314.4(c)(3)";
@@ -91,11 +91,11 @@ public static class Safeguards {
         Try(() => Logging(r, admin));
 
         // Things a PC cannot tell you - shown as checklist items so nothing is forgotten.
-        Add(r, AreaMfa, "Multi-factor authentication", 0, "Check by hand",
+        Add(r, AreaMfa, "Multi-factor authentication", Status.None, "Check by hand",
             "The rule requires MFA for anyone accessing customer information - email, the DMS, CRM, credit and lender portals, and remote access (VPN, RDP, remote-support tools). These sign-ins happen in online services, so a PC scan can't confirm MFA is turned on.",
             "Confirm MFA is enforced in Microsoft 365 / Google Workspace, the DMS and CRM, credit bureau and lender portals, and every remote-access tool.");
         // Always a pass, because the report itself is the inventory record for this PC.
-        Add(r, AreaInv, "System inventory", 1, "Recorded by this MelriVan report (" + Environment.MachineName + ")",
+        Add(r, AreaInv, "System inventory", Status.Good, "Recorded by this MelriVan report (" + Environment.MachineName + ")",
             "The rule requires knowing what systems and devices hold customer information. This report records this PC's hardware, software, users and security settings.",
             "Keep a MelriVan report for every PC (the /report and /fleet command-line options do this automatically).");
         return r;
@@ -115,7 +115,7 @@ public static class Safeguards {
         // compares equal to the volume letters below.
         string sysd = (Environment.GetEnvironmentVariable("SystemDrive") ?? "C:").TrimEnd('\\');
         if (!admin) {
-            Add(r, ar, "BitLocker on " + sysd, 0, "Run MelriVan as Administrator to check",
+            Add(r, ar, "BitLocker on " + sysd, Status.None, "Run MelriVan as Administrator to check",
                 "Credit applications, driver's licenses and deal jackets are stored or cached on dealership PCs. If a PC or its drive is lost, stolen or recycled, encryption keeps that customer information unreadable. The rule requires encryption of customer information at rest.",
                 "Right-click MelriVan.exe and choose 'Run as administrator'.");
             return;
@@ -127,14 +127,14 @@ public static class Safeguards {
         // No BitLocker volume for the system drive is scored as a fail, not as manual, because
         // BitLocker isn't available on this edition.
         if (sys == null)
-            Add(r, ar, "BitLocker on " + sysd, 3, "Not available on this PC",
+            Add(r, ar, "BitLocker on " + sysd, Status.Bad, "Not available on this PC",
                 "Credit applications, driver's licenses and deal jackets are stored or cached on dealership PCs. If a PC or its drive is lost, stolen or recycled, encryption keeps that customer information unreadable. The rule requires encryption of customer information at rest.\n\nBitLocker needs Windows Pro, Enterprise or Education (Windows Home only has 'Device encryption' on some PCs).",
                 "Upgrade to Windows Pro, then turn on BitLocker (Control Panel > BitLocker Drive Encryption) and save the recovery key.");
         else {
             // A pass needs both Protection 1 and Conversion 1. Conversion 2 alone gives a warning,
             // and every other combination fails.
             var c = Add(r, ar, "BitLocker on " + sysd,
-            sys.Protection == 1 && sys.Conversion == 1 ? 1 : sys.Conversion == 2 ? 2 : 3,
+            sys.Protection == 1 && sys.Conversion == 1 ? Status.Good : sys.Conversion == 2 ? Status.Warn : Status.Bad,
             sys.Text,
             "Credit applications, driver's licenses and deal jackets are stored or cached on dealership PCs. If a PC or its drive is lost, stolen or recycled, encryption keeps that customer information unreadable. The rule requires encryption of customer information at rest.",
             "Control Panel > BitLocker Drive Encryption > Turn on BitLocker. Save the recovery key somewhere safe (Microsoft 365 / Active Directory / your RMM), not on the PC itself.");
@@ -142,7 +142,7 @@ public static class Safeguards {
             // The recovery-key check only applies when protection is on. HasRecoveryPassword is
             // compared to true, so an unknown value becomes a warning, not a pass.
             if (sys.Protection == 1) Add(r, ar, "BitLocker recovery key",
-                sys.HasRecoveryPassword == true ? 1 : 2,
+                sys.HasRecoveryPassword == true ? Status.Good : Status.Warn,
                 sys.HasRecoveryPassword == true ? "Recovery password exists" : "No recovery password found",
                 "If the motherboard or TPM fails, a BitLocker drive can only be unlocked with its 48-digit recovery password. Without one, the data is gone for good.",
                 "Run 'manage-bde -protectors -add " + sysd + " -RecoveryPassword' as administrator and store the key in your documentation or RMM.");
@@ -156,7 +156,7 @@ public static class Safeguards {
         // The check is added only when another fixed (internal) drive exists. Removable and
         // network drives are never judged here.
         if (others.Any(v => fixedDrives.Contains(v.Letter.TrimEnd('\\'))))
-            Add(r, ar, "Other internal drives", bad.Count == 0 ? 1 : 3, bad.Count == 0 ? "All encrypted" : "Not encrypted: " + string.Join(", ", bad.ToArray()),
+            Add(r, ar, "Other internal drives", bad.Count == 0 ? Status.Good : Status.Bad, bad.Count == 0 ? "All encrypted" : "Not encrypted: " + string.Join(", ", bad.ToArray()),
                 "Second hard drives often hold scans and exported reports. They need encryption too.",
                 "Turn on BitLocker for each drive listed, with 'auto-unlock' so users don't notice.");
     }
@@ -172,7 +172,7 @@ public static class Safeguards {
         // MelriVan is matched either as DOMAIN\name or as a bare name.
         var mine = users.FirstOrDefault(u => u.SignedInNow) ?? users.FirstOrDefault(u => u.Name.EndsWith("\\" + Environment.UserName, StringComparison.OrdinalIgnoreCase) || u.Name.Equals(Environment.UserName, StringComparison.OrdinalIgnoreCase));
         if (mine != null)
-            Add(r, ar, "Daily account has admin rights", mine.IsAdmin ? 2 : 1,
+            Add(r, ar, "Daily account has admin rights", mine.IsAdmin ? Status.Warn : Status.Good,
                 mine.IsAdmin ? mine.Name + " is an administrator" : mine.Name + " is a standard user",
                 "Least privilege: people should only have the access their job needs. Malware that runs as an administrator can disable antivirus, install itself everywhere and reach every file.",
                 "Make the everyday account a standard user, and use a separate admin account (or your RMM) for installs.").Link = "users";
@@ -180,14 +180,14 @@ public static class Safeguards {
         // Disabled administrators are not counted. Two or fewer enabled admins pass, which leaves
         // room for one person plus an IT account.
         var admins = users.Where(u => u.IsAdmin && !u.Disabled).ToList();
-        Add(r, ar, "Administrator accounts", admins.Count <= 2 ? 1 : 2,
+        Add(r, ar, "Administrator accounts", admins.Count <= 2 ? Status.Good : Status.Warn,
             admins.Count == 0 ? "None found" : admins.Count + " enabled: " + string.Join(", ", admins.Select(u => u.Name).Take(8).ToArray()),
             "Every administrator account is a key to the whole PC. Fewer admins = less risk; each one should belong to a known, current person or your IT company.",
             "Remove admin rights from anyone who doesn't need them (Users & Sign-ins page shows who has them).").Link = "users";
 
         // Accounts that have never signed in (no LastSignIn) are not counted as unused.
         var stale = users.Where(u => !u.Disabled && u.LastSignIn.HasValue && (DateTime.Now - u.LastSignIn.Value).TotalDays > 90).ToList();
-        Add(r, ar, "Unused accounts (90+ days)", stale.Count == 0 ? 1 : 2,
+        Add(r, ar, "Unused accounts (90+ days)", stale.Count == 0 ? Status.Good : Status.Warn,
             stale.Count == 0 ? "None" : stale.Count + ": " + string.Join(", ", stale.Select(u => u.Name + " (" + Accounts.Ago(u.LastSignIn.Value) + ")").Take(6).ToArray()),
             "Accounts of former employees and old vendors are a classic way in. The rule requires limiting access to authorized users only.",
             "Disable or delete accounts that are no longer needed.").Link = "users";
@@ -197,19 +197,19 @@ public static class Safeguards {
         // The built-in Administrator and Guest accounts are found by the well-known relative IDs
         // 500 and 501 at the end of the SID, not by name, so renamed accounts are still found.
         var builtin = local.FirstOrDefault(u => (Wmi.S(u, "SID") ?? "").EndsWith("-500"));
-        if (builtin != null) Add(r, ar, "Built-in Administrator account", Wmi.B(builtin, "Disabled") == true ? 1 : 2,
+        if (builtin != null) Add(r, ar, "Built-in Administrator account", Wmi.B(builtin, "Disabled") == true ? Status.Good : Status.Warn,
             Wmi.B(builtin, "Disabled") == true ? "Disabled" : "Enabled (" + Wmi.S(builtin, "Name") + ")",
             "The built-in Administrator account is the first one attackers try - its name is predictable and it is never locked out.",
             "Disable it (lusrmgr.msc) and use named admin accounts, or manage it with Windows LAPS.");
         var guest = local.FirstOrDefault(u => (Wmi.S(u, "SID") ?? "").EndsWith("-501"));
-        if (guest != null) Add(r, ar, "Guest account", Wmi.B(guest, "Disabled") == true ? 1 : 3,
+        if (guest != null) Add(r, ar, "Guest account", Wmi.B(guest, "Disabled") == true ? Status.Good : Status.Bad,
             Wmi.B(guest, "Disabled") == true ? "Disabled" : "ENABLED",
             "The Guest account lets anyone use the PC (and sometimes its shared folders) without a password.",
             "Disable it: net user guest /active:no");
         // PasswordRequired is compared to false, so an unread value isn't listed. Disabled
         // accounts are skipped.
         var nopw = local.Where(u => Wmi.B(u, "Disabled") != true && Wmi.B(u, "PasswordRequired") == false).Select(u => Wmi.S(u, "Name")).ToList();
-        Add(r, ar, "Accounts allowed to have no password", nopw.Count == 0 ? 1 : 3,
+        Add(r, ar, "Accounts allowed to have no password", nopw.Count == 0 ? Status.Good : Status.Bad,
             nopw.Count == 0 ? "None" : string.Join(", ", nopw.ToArray()),
             "These enabled accounts are flagged 'password not required', so they may have a blank password.",
             "Give each one a strong password and clear the flag: net user NAME /passwordreq:yes");
@@ -223,13 +223,13 @@ public static class Safeguards {
             // Twelve or more characters pass, 8 to 11 warn, and anything shorter fails. For
             // example, a length of 10 gives a warning, and 0 fails and is shown as "blank
             // passwords allowed".
-            Add(r, ar, "Minimum password length", minLen >= 12 ? 1 : minLen >= 8 ? 2 : 3,
+            Add(r, ar, "Minimum password length", minLen >= 12 ? Status.Good : minLen >= 8 ? Status.Warn : Status.Bad,
                 minLen == 0 ? "None - blank passwords allowed" : minLen + " characters",
                 "Short passwords are guessed or cracked quickly. Current guidance (NIST, cyber-insurance questionnaires) is 12+ characters." + scope,
                 "Set it in Local Security Policy (secpol.msc) > Account Policies > Password Policy, or by Group Policy / Intune. Example: net accounts /minpwlen:12");
             // A threshold of 1 to 10 passes. Zero (never lock out) and anything above 10 both
             // fail.
-            Add(r, ar, "Account lockout after failed passwords", lockout > 0 && lockout <= 10 ? 1 : 3,
+            Add(r, ar, "Account lockout after failed passwords", lockout > 0 && lockout <= 10 ? Status.Good : Status.Bad,
                 lockout == 0 ? "Never locks out" : "After " + lockout + " wrong passwords",
                 "Without a lockout, someone can try passwords forever until one works." + scope,
                 "secpol.msc > Account Policies > Account Lockout Policy, threshold 5-10. Example: net accounts /lockoutthreshold:10");
@@ -242,7 +242,7 @@ public static class Safeguards {
         // Up to 900 seconds (15 minutes) passes, and a longer lock only warns. No lock fails when
         // a user was found, and is manual when nobody is signed in. The minutes shown use integer
         // division, so 90 seconds is shown as "1 minute".
-        Add(r, ar, "Screen locks when unattended", lockSecs > 0 && lockSecs <= 900 ? 1 : lockSecs > 0 ? 2 : (lockChecked ? 3 : 0),
+        Add(r, ar, "Screen locks when unattended", lockSecs > 0 && lockSecs <= 900 ? Status.Good : lockSecs > 0 ? Status.Warn : (lockChecked ? Status.Bad : Status.None),
             lockSecs > 0 ? "After " + (lockSecs / 60) + " minute" + ((lockSecs / 60) == 1 ? "" : "s") + " (" + lockHow + ")"
             : (lockChecked ? "No automatic lock found" + (lockUser != null ? " for " + lockUser : "") : "Nobody signed in - can't check the user's screen saver"),
             "Sales desks and F&I offices are left unattended all day. An unlocked PC gives anyone walking by access to the DMS and customer files.\n\nChecked: the machine-wide inactivity limit, then the screen saver of the person signed in at the PC" + (lockUser != null ? " (" + lockUser + ")." : "."),
@@ -253,7 +253,7 @@ public static class Safeguards {
         // A missing EnableLUA value is treated as UAC on. Only an explicit value other than 1
         // fails.
         bool uacOn = uac == null || Convert.ToInt32(uac) == 1;
-        Add(r, ar, "User Account Control (UAC)", uacOn ? 1 : 3, uacOn ? "On" : "OFF",
+        Add(r, ar, "User Account Control (UAC)", uacOn ? Status.Good : Status.Bad, uacOn ? "On" : "OFF",
             "UAC makes programs ask before using administrator rights. With it off, every program - including malware - runs with full control.",
             "Turn it back on: Control Panel > User Accounts > Change User Account Control settings (restart needed).");
 
@@ -266,25 +266,25 @@ public static class Safeguards {
             // NLA counts only when the value is exactly 1. Even with NLA, an allowed Remote
             // Desktop is at best a warning.
             bool nla = rdpnla != null && Convert.ToInt32(rdpnla) == 1;
-            Add(r, ar, "Remote Desktop", nla ? 2 : 3, nla ? "Allowed (with Network Level Authentication)" : "Allowed WITHOUT Network Level Authentication",
+            Add(r, ar, "Remote Desktop", nla ? Status.Warn : Status.Bad, nla ? "Allowed (with Network Level Authentication)" : "Allowed WITHOUT Network Level Authentication",
                 "Remote Desktop is the #1 way ransomware gangs get into small businesses. It must never be reachable from the internet, and should require NLA and MFA.",
                 "Turn it off if not needed (Settings > System > Remote Desktop). Otherwise require NLA, allow it only through a VPN or RD Gateway with MFA, and limit who may use it.");
-        } else Add(r, ar, "Remote Desktop", 1, "Not allowed", "Remote Desktop is a common way in for ransomware; it's off on this PC.", "");
+        } else Add(r, ar, "Remote Desktop", Status.Good, "Not allowed", "Remote Desktop is a common way in for ransomware; it's off on this PC.", "");
 
         // Remote-access software installed (TeamViewer, AnyDesk, etc.).
         var tools = RemoteTools();
         // One remote tool passes, since most IT providers use one. Two or more warn.
-        Add(r, ar, "Remote-access software installed", tools.Count <= 1 ? 1 : 2, tools.Count == 0 ? "None found" : string.Join(", ", tools.ToArray()),
+        Add(r, ar, "Remote-access software installed", tools.Count <= 1 ? Status.Good : Status.Warn, tools.Count == 0 ? "None found" : string.Join(", ", tools.ToArray()),
             "Every remote-control tool is a door into the PC. Attackers love leftover TeamViewer/AnyDesk installs and fake 'support' sessions. The rule requires knowing and controlling who can access systems - each tool should be approved, protected by MFA, and in use.",
             "Uninstall any remote tool your IT company doesn't use and manage.");
 
         // File sharing (straight from the share findings).
         try {
             var fs = ShareSecurity.FindingsOnly();
-            int hi = fs.Count(x => x.Severity == 3), med = fs.Count(x => x.Severity == 2);
+            int hi = fs.Count(x => x.Severity == Status.Bad), med = fs.Count(x => x.Severity == Status.Warn);
             // The result lists the three most severe findings first, plus a count of the rest. For
             // example, five findings show three titles and "(+2 more)".
-            Add(r, ar, "File sharing permissions", hi > 0 ? 3 : med > 0 ? 2 : 1,
+            Add(r, ar, "File sharing permissions", hi > 0 ? Status.Bad : med > 0 ? Status.Warn : Status.Good,
                 hi + med == 0 ? "No problems found" : string.Join("; ", fs.OrderByDescending(x => x.Severity).Select(x => x.Title).Take(3).ToArray()) + (hi + med > 3 ? " (+" + (hi + med - 3) + " more)" : ""),
                 "Shared folders open to 'Everyone', guest access and anonymous access let anyone on the network - including the guest Wi-Fi or an infected PC - read customer files.",
                 "See the Shares & Mapped Drives page for each problem and its fix.");
@@ -516,7 +516,7 @@ public static class Safeguards {
         string osNote; var eol = WindowsEndOfSupport(caption, build, out osNote);
         // Past the end date fails, fewer than 120 days left warns, and an unknown date warns. For
         // example, 100 days left gives status 2.
-        int osStatus = eol == null ? 2 : eol.Value < DateTime.Today ? 3 : (eol.Value - DateTime.Today).TotalDays < 120 ? 2 : 1;
+        int osStatus = eol == null ? Status.Warn : eol.Value < DateTime.Today ? Status.Bad : (eol.Value - DateTime.Today).TotalDays < 120 ? Status.Warn : Status.Good;
         Add(r, ar, "Windows version supported", osStatus,
             caption.Replace("Microsoft ", "") + " (build " + build + ")" + (eol == null ? " - support end date unknown" : eol.Value < DateTime.Today ? " - support ENDED " + eol.Value.ToString("MMM d, yyyy") : " - supported until " + eol.Value.ToString("MMM d, yyyy")),
             "Once Microsoft stops supporting a Windows version, newly found security holes are never fixed. Running unsupported systems is hard to defend in a Safeguards audit or a cyber-insurance claim." + (osNote.Length > 0 ? "\n\n" + osNote : "") + "\n\nDates from Microsoft's published lifecycle (Home/Pro vs Enterprise/Education schedules).",
@@ -527,7 +527,7 @@ public static class Safeguards {
             double days = (DateTime.Now - upd).TotalDays;
             // Up to 35 days passes, which covers one monthly cycle plus slack. Up to 60 days warns
             // and anything older fails. For example, 42 days gives a warning.
-            Add(r, ar, "Windows updates installed recently", days <= 35 ? 1 : days <= 60 ? 2 : 3,
+            Add(r, ar, "Windows updates installed recently", days <= 35 ? Status.Good : days <= 60 ? Status.Warn : Status.Bad,
                 "Last update " + upd.ToString("yyyy-MM-dd") + " (" + (int)days + " days ago)",
                 "Microsoft releases security fixes every month (Patch Tuesday). A PC that hasn't installed one in over a month is missing known fixes.",
                 "Run Windows Update, or check your RMM patch policy for this PC. The Updates Available page shows what's waiting.").Link = "swupdates";
@@ -540,7 +540,7 @@ public static class Safeguards {
         // Any active product with out-of-date definitions lowers a pass to a warning, even if it
         // isn't one of the av entries.
         var stale = sec.FirstOrDefault(x => x.Active && x.UpToDate == false);
-        Add(r, ar, "Antivirus / EDR running", av.Count == 0 ? 3 : stale != null ? 2 : 1,
+        Add(r, ar, "Antivirus / EDR running", av.Count == 0 ? Status.Bad : stale != null ? Status.Warn : Status.Good,
             av.Count == 0 ? "No active antivirus found" : string.Join(", ", av.Select(x => x.Name).Distinct().ToArray()) + (stale != null ? " - " + stale.Name + " definitions OUT OF DATE" : ""),
             "Malware protection is a baseline expectation of the rule and of every cyber-insurance policy. EDR (SentinelOne, Huntress, CrowdStrike, Defender for Business...) also provides the monitoring the rule asks for.",
             "Install or re-enable your antivirus/EDR and make sure it updates.").Link = "security";
@@ -551,7 +551,7 @@ public static class Safeguards {
         // A turned-off Windows Firewall profile is only a warning when a non-Defender firewall is
         // active. Otherwise it fails.
         bool otherFw = sec.Any(x => x.Active && x.Category == "Firewall" && !x.IsDefender);
-        Add(r, ar, "Firewall on", offProfiles.Count == 0 ? 1 : otherFw ? 2 : 3,
+        Add(r, ar, "Firewall on", offProfiles.Count == 0 ? Status.Good : otherFw ? Status.Warn : Status.Bad,
             offProfiles.Count == 0 ? "On for all network types" : "Windows Firewall OFF for: " + string.Join(", ", offProfiles.ToArray()) + (otherFw ? " (another firewall is active)" : ""),
             "The firewall blocks other devices on the network from reaching services on this PC - it's what stops an infected PC from spreading to this one.",
             "Turn Windows Firewall back on (wf.msc or Windows Security > Firewall) for every network type.").Link = "security";
@@ -566,21 +566,21 @@ public static class Safeguards {
         // The server side counts only if the driver is installed. There, a missing SMB1 value
         // counts as enabled, and only an explicit 0 counts as off.
         bool srvOn = serverInstalled && (smb1srv == null || Convert.ToInt32(smb1srv) != 0);
-        Add(r, ar, "SMB1 (old file sharing) disabled", (cliOn || srvOn) ? 3 : 1,
+        Add(r, ar, "SMB1 (old file sharing) disabled", (cliOn || srvOn) ? Status.Bad : Status.Good,
             (cliOn || srvOn) ? "SMB1 is ENABLED" + (srvOn ? " (server)" : "") + (cliOn ? " (client)" : "") : "Disabled",
             "SMB1 is the 30-year-old file-sharing protocol used by the WannaCry and NotPetya ransomware worms. Microsoft removed it from new Windows installs.",
             "Turn off 'SMB 1.0/CIFS File Sharing Support' in Windows Features. If an old copier/scanner needs it, update its firmware or switch it to scan-to-email.").Link = "shares";
 
         // Unsupported software still installed.
         var eolApps = EndOfLifeSoftware();
-        Add(r, ar, "Unsupported software", eolApps.Count == 0 ? 1 : 3,
+        Add(r, ar, "Unsupported software", eolApps.Count == 0 ? Status.Good : Status.Bad,
             eolApps.Count == 0 ? "None found" : string.Join(", ", eolApps.Take(6).ToArray()) + (eolApps.Count > 6 ? " (+" + (eolApps.Count - 6) + " more)" : ""),
             "Programs that no longer get security fixes (old Office versions, Flash, Silverlight, old Java...) are easy targets - especially Office, which opens email attachments.",
             "Uninstall them or upgrade to a supported version (e.g. Microsoft 365 Apps).").Link = "software";
 
         var sb = Collect.SecureBoot();
         var tpm = Collect.Tpm();
-        Add(r, ar, "Secure Boot and TPM", sb == "On" && tpm != null ? 1 : 2, "Secure Boot " + (sb ?? "unknown") + ", TPM " + (tpm ?? "not found"),
+        Add(r, ar, "Secure Boot and TPM", sb == "On" && tpm != null ? Status.Good : Status.Warn, "Secure Boot " + (sb ?? "unknown") + ", TPM " + (tpm ?? "not found"),
             "Secure Boot stops malware loading before Windows starts; the TPM protects BitLocker keys and Windows Hello sign-ins.",
             "Turn on Secure Boot and the TPM (fTPM / PTT) in the BIOS/UEFI setup.").Link = "win11";
     }
@@ -681,7 +681,7 @@ public static class Safeguards {
         // added instead.
         var s = admin ? AuditSettings(subs) : null;
         if (s == null) {
-            Add(r, ar, "Sign-in and account auditing", 0, admin ? "Couldn't read the audit policy" : "Run MelriVan as Administrator to check",
+            Add(r, ar, "Sign-in and account auditing", Status.None, admin ? "Couldn't read the audit policy" : "Run MelriVan as Administrator to check",
                 "The rule requires monitoring and logging who accesses customer information, and detecting unauthorized access. Windows only records failed and successful sign-ins and account changes if auditing is turned on - without it there's no trail after an incident.",
                 "Turn on Success and Failure auditing for Logon, Credential Validation and User Account Management (secpol.msc > Advanced Audit Policy Configuration, or Group Policy). Example: auditpol /set /subcategory:\"Logon\" /success:enable /failure:enable");
         } else {
@@ -690,7 +690,7 @@ public static class Safeguards {
                 if (s[i] != 3) bad.Add(subNames[i] + ": " + (s[i] == 0 ? "off" : s[i] == 1 ? "success only" : "failure only"));
             // All three settings off fails. A partial setup warns, and only success plus failure
             // auditing on all three passes.
-            Add(r, ar, "Sign-in and account auditing", bad.Count == 0 ? 1 : (s.All(x => x == 0) ? 3 : 2),
+            Add(r, ar, "Sign-in and account auditing", bad.Count == 0 ? Status.Good : (s.All(x => x == 0) ? Status.Bad : Status.Warn),
                 bad.Count == 0 ? "Success and failure audited" : string.Join("; ", bad.ToArray()),
                 "The rule requires monitoring and logging who accesses customer information, and detecting unauthorized access. Windows only records failed and successful sign-ins and account changes if auditing is turned on - without it there's no trail after an incident.",
                 "Turn on Success and Failure auditing for Logon, Credential Validation and User Account Management (secpol.msc > Advanced Audit Policy Configuration, or Group Policy). Example: auditpol /set /subcategory:\"Logon\" /success:enable /failure:enable");
@@ -704,7 +704,7 @@ public static class Safeguards {
         // policy value wins because it overrides the service setting.
         long mb = sz != null ? Convert.ToInt64(sz) / 1024 : szSvc == null ? 20 : Convert.ToInt64(szSvc) / 1048576;
         // 128 MB or more passes. Anything smaller is only a warning, never a fail.
-        Add(r, ar, "Security log size", mb >= 128 ? 1 : 2, mb + " MB",
+        Add(r, ar, "Security log size", mb >= 128 ? Status.Good : Status.Warn, mb + " MB",
             "The Security event log keeps the sign-in trail. The Windows default (20 MB) often holds only a few days on a busy PC, so evidence is overwritten before anyone looks.",
             "Raise it to 196 MB or more: wevtutil sl Security /ms:209715200 (or by Group Policy). Better still, forward logs to your EDR/SIEM.").Link = "events";
     }
@@ -734,8 +734,8 @@ public static class Safeguards {
         rows.Add("Checks", res.Verdict, res.VerdictStatus);
         // This link restarts MelriVan elevated. Its note is shown on the screen only, while the
         // report carries its own equivalent line.
-        if (!Native.IsAdmin) rows.AddLink("Note", "Not running as Administrator - some checks can't be done. Click to restart as Administrator.", 2, "@admin", null);
-        rows.AddLink("Printable report", "Save a client-ready Safeguards report for this PC...", 0, "@sgreport", null).Tip = "Saves a one-page HTML report (opens in the browser; print or 'Save as PDF') with every check, the result and how to fix it, headed with the company name set in Settings > Reports. Keep it as evidence for the dealership's Safeguards file.";
+        if (!Native.IsAdmin) rows.AddLink("Note", "Not running as Administrator - some checks can't be done. Click to restart as Administrator.", Status.Warn, "@admin", null);
+        rows.AddLink("Printable report", "Save a client-ready Safeguards report for this PC...", Status.None, "@sgreport", null).Tip = "Saves a one-page HTML report (opens in the browser; print or 'Save as PDF') with every check, the result and how to fix it, headed with the company name set in Settings > Reports. Keep it as evidence for the dealership's Safeguards file.";
 
         // GroupBy keeps the order in which areas first appear, so sections follow the order of the
         // calls in Run, with the MFA and inventory items last.
@@ -753,13 +753,13 @@ public static class Safeguards {
         rows.G("Not checkable from a PC - the dealership's paperwork");
         // Manual paperwork items are shown with status 0 and are never part of Result, so they
         // never change the score.
-        foreach (var m in Manual) rows.Add(m[0], "Check by hand", 0, m[1]);
+        foreach (var m in Manual) rows.Add(m[0], "Check by hand", Status.None, m[1]);
         rows.G("About this check");
         rows.Add("What this is", "A technical checklist of the Safeguards Rule items that can be seen on this PC. It is not legal advice or a full compliance assessment.");
         return rows;
     }
 
-    static string Mark(int s) { return s == 1 ? "PASS  -  " : s == 2 ? "ATTENTION  -  " : s == 3 ? "FAIL  -  " : ""; }
+    static string Mark(int s) { return s == Status.Good ? "PASS  -  " : s == Status.Warn ? "ATTENTION  -  " : s == Status.Bad ? "FAIL  -  " : ""; }
 
     // ---------------- printable report ----------------
 
@@ -804,11 +804,11 @@ public static class Safeguards {
             sb.Append("<table><tr><th colspan=\"3\">").Append(E(grp.Key)).Append("</th></tr>");
             foreach (var c in grp) {
                 // Status 0 prints as MANUAL here, while on screen it has no mark at all.
-                string lab = c.Status == 1 ? "PASS" : c.Status == 2 ? "ATTENTION" : c.Status == 3 ? "FAIL" : "MANUAL";
+                string lab = c.Status == Status.Good ? "PASS" : c.Status == Status.Warn ? "ATTENTION" : c.Status == Status.Bad ? "FAIL" : "MANUAL";
                 sb.Append("<tr><td class=\"st s").Append(c.Status).Append("\">").Append(lab).Append("</td><td class=\"n\">").Append(E(c.Name)).Append("</td><td>").Append(E(c.Result));
                 // Fix text is printed only for checks that didn't pass, and only when there is
                 // one, which keeps passed rows short.
-                if (c.Status != 1 && !string.IsNullOrEmpty(c.Fix)) sb.Append("<div class=\"fix\"><b>Fix:</b> ").Append(E(c.Fix)).Append("</div>");
+                if (c.Status != Status.Good && !string.IsNullOrEmpty(c.Fix)) sb.Append("<div class=\"fix\"><b>Fix:</b> ").Append(E(c.Fix)).Append("</div>");
                 sb.Append("</td></tr>");
             }
             sb.Append("</table>");

@@ -437,7 +437,7 @@ namespace MelriVan
         /// <summary>3 = worth attention (likely a problem to investigate), 2 = worth a look, 0 = routine.</summary>
         private static int Severity(Change c)
         {
-            if (c.Category == "Administrators" && c.Kind == "Added") return 3;
+            if (c.Category == "Administrators" && c.Kind == "Added") return Status.Bad;
             // A security product that has been switched off (or a firewall profile turned off) is attention.
             if ((c.Category == "Security" || c.Category == "Encryption") && c.New != null && c.Kind != "Removed")
             {
@@ -446,16 +446,16 @@ namespace MelriVan
                 // Desktop value, "enabled" is SMB1, and "installed, not running" is a security
                 // product that has stopped. Any "off…" or "suspended…" value is also treated as
                 // serious.
-                if (v == "off" || v == "allowed" || v == "enabled" || v == "installed, not running" || v.StartsWith("off") || v.StartsWith("suspended")) return 3;
+                if (v == "off" || v == "allowed" || v == "enabled" || v == "installed, not running" || v.StartsWith("off") || v.StartsWith("suspended")) return Status.Bad;
             }
-            if ((c.Category == "Security" || c.Category == "Encryption") && c.Kind == "Removed") return 3;
-            if (c.Category == "Computer" && (c.Item == "Serial number" || c.Item.StartsWith("Memory") || c.Item == "Processor")) return 2;
+            if ((c.Category == "Security" || c.Category == "Encryption") && c.Kind == "Removed") return Status.Bad;
+            if (c.Category == "Computer" && (c.Item == "Serial number" || c.Item.StartsWith("Memory") || c.Item == "Processor")) return Status.Warn;
             // A drive change is routine only when the drive was already known and is still
             // Healthy. Additions and removals always rate 2.
-            if (c.Category == "Drives") return c.New != null && c.New.Contains("health Healthy") && c.Kind == "Changed" ? 0 : 2;
-            if (c.Category == "Network") return 2;
-            if (Sensitive.Contains(c.Category) && c.Kind == "Added") return 2;
-            return 0;
+            if (c.Category == "Drives") return c.New != null && c.New.Contains("health Healthy") && c.Kind == "Changed" ? Status.None : Status.Warn;
+            if (c.Category == "Network") return Status.Warn;
+            if (Sensitive.Contains(c.Category) && c.Kind == "Added") return Status.Warn;
+            return Status.None;
         }
 
         /// <summary>When this session started; snapshots saved since then are not offered for comparison.</summary>
@@ -483,7 +483,7 @@ namespace MelriVan
             list.G("Comparison");
             if (earlier == null)
             {
-                list.Add("Status", "No earlier snapshot of this PC yet", 0,
+                list.Add("Status", "No earlier snapshot of this PC yet", Status.None,
                     "MelriVan saves a snapshot of this PC each time it starts. Next time you run MelriVan here, this page lists everything that changed in between.\n" +
                     "Snapshots are saved in: " + Snapshot.Folder + "\n" +
                     "Run MelriVan from a USB stick and the stick remembers every PC it visits.");
@@ -491,11 +491,11 @@ namespace MelriVan
                 return list;
             }
             var changes = Diff(earlier, now);
-            int bad = changes.Count(c => Severity(c) == 3), warn = changes.Count(c => Severity(c) == 2);
-            list.Add("Compared with", earlier.Taken.ToString("dddd, MMMM d, yyyy h:mm tt") + "  (" + Accounts.Ago(earlier.Taken) + ")" + (CompareWith != null ? "  - chosen snapshot" : "  - last visit"), 0,
+            int bad = changes.Count(c => Severity(c) == Status.Bad), warn = changes.Count(c => Severity(c) == Status.Warn);
+            list.Add("Compared with", earlier.Taken.ToString("dddd, MMMM d, yyyy h:mm tt") + "  (" + Accounts.Ago(earlier.Taken) + ")" + (CompareWith != null ? "  - chosen snapshot" : "  - last visit"), Status.None,
                 "The PC as it is right now is compared with the snapshot saved on this date. Pick another date from 'Earlier snapshots' at the bottom of the page.");
-            list.Add("Changes found", changes.Count == 0 ? "Nothing has changed" : changes.Count + " change" + (changes.Count == 1 ? "" : "s") + (bad > 0 ? ", " + bad + " serious" : "") + (warn > 0 ? ", " + warn + " worth a look" : ""), bad > 0 ? 3 : warn > 0 ? 2 : 1);
-            if (CompareWith != null) list.AddLink("Go back", "Compare with the last visit instead", 0, "@snap:");
+            list.Add("Changes found", changes.Count == 0 ? "Nothing has changed" : changes.Count + " change" + (changes.Count == 1 ? "" : "s") + (bad > 0 ? ", " + bad + " serious" : "") + (warn > 0 ? ", " + warn + " worth a look" : ""), bad > 0 ? Status.Bad : warn > 0 ? Status.Warn : Status.Good);
+            if (CompareWith != null) list.AddLink("Go back", "Compare with the last visit instead", Status.None, "@snap:");
             string[] order = { "Security", "Encryption", "Administrators", "Users", "Startup", "Scheduled tasks", "Services", "Network", "Shares", "Computer", "Drives", "Programs", "Printers", "Drivers", "Updates" };
             // Categories outside the order list sort last, at position 99.
             foreach (string cat in changes.Select(c => c.Category).Distinct().OrderBy(c => { int i = Array.IndexOf(order, c); return i < 0 ? 99 : i; }))
@@ -515,7 +515,7 @@ namespace MelriVan
             }
             list.G("Earlier snapshots of this PC");
             foreach (Snapshot s in all.Where(s => s.Taken < SessionStart.AddSeconds(-5)).Take(25))
-                list.AddLink(s.Taken.ToString("yyyy-MM-dd HH:mm"), "Compare with this one  (" + Accounts.Ago(s.Taken) + ", MelriVan " + s.Version + ")", 0, "@snap:" + s.File);
+                list.AddLink(s.Taken.ToString("yyyy-MM-dd HH:mm"), "Compare with this one  (" + Accounts.Ago(s.Taken) + ", MelriVan " + s.Version + ")", Status.None, "@snap:" + s.File);
             list.Add("Snapshots folder", Snapshot.Folder);
             return list;
         }

@@ -478,7 +478,7 @@ Exit codes: 0 done, 1 something failed, 2 Safeguards checks failed.
                 {
                     Win11.Report w = Win11.Run();
                     v["Windows 11 ready"] = w.AlreadyWin11 ? "Already Windows 11"
-                        : (w.Fails > 0 ? "No - " + string.Join("; ", w.Checks.Where(c => c.Status == 3).Select(c => c.Name))
+                        : (w.Fails > 0 ? "No - " + string.Join("; ", w.Checks.Where(c => c.Status == Status.Bad).Select(c => c.Name))
                         : (w.Unknown > 0 ? "Probably" : "Yes"));
                 });
                 Try(() =>
@@ -533,7 +533,7 @@ Exit codes: 0 done, 1 something failed, 2 Safeguards checks failed.
                 {
                     v["Safeguards score"] = sg.Score + "% (" + sg.Grade + ")";
                     v["Safeguards failed"] = sg.Fail.ToString();
-                    v["Safeguards failures"] = string.Join("; ", sg.Checks.Where(c => c.Status == 3).Select(c => c.Name));
+                    v["Safeguards failures"] = string.Join("; ", sg.Checks.Where(c => c.Status == Status.Bad).Select(c => c.Name));
                 }
                 Try(() =>
                 {

@@ -44,7 +44,7 @@ namespace MelriVan {
                     if (r.Group != grp) { grp = r.Group; sb.Append("<tr class=\"g\"><td colspan=\"2\">").Append(E(grp)).Append("</td></tr>"); }
                     // A status above 0 maps to the .s1/.s2/.s3 colour classes. Status 0 gets no
                     // class.
-                    sb.Append("<tr><td class=\"n\">").Append(E(r.Name)).Append("</td><td").Append(r.Status > 0 ? " class=\"s" + r.Status + "\"" : "").Append(">")
+                    sb.Append("<tr><td class=\"n\">").Append(E(r.Name)).Append("</td><td").Append(r.Status > Status.None ? " class=\"s" + r.Status + "\"" : "").Append(">")
                       .Append((r.Link ?? "").StartsWith("http") ? "<a href=\"" + E(r.Link) + "\">" + E(r.Value) + "</a>"
                              : (pageKeys.Contains(r.Link ?? "") && r.Link != kv.Key.Key) ? "<a href=\"#" + r.Link + "\">" + E(r.Value) + "</a>" : E(r.Value))
                       .Append("</td></tr>");
@@ -90,7 +90,7 @@ namespace MelriVan {
                     if (r.Group != grp) { grp = r.Group; sb.AppendLine(); sb.AppendLine("[" + grp + "]"); }
                     // Only statuses 2 and 3 are flagged in plain text. Status 1, good, needs no
                     // marker.
-                    string warn = r.Status == 2 ? "  <-- warning" : r.Status == 3 ? "  <-- PROBLEM" : "";
+                    string warn = r.Status == Status.Warn ? "  <-- warning" : r.Status == Status.Bad ? "  <-- PROBLEM" : "";
                     sb.AppendLine("  " + (r.Name + ": ").PadRight(w) + r.Value + warn);
                 }
             }
