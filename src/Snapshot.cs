@@ -56,7 +56,7 @@ namespace MelriVan
 
         public static Snapshot Take()
         {
-            var s = new Snapshot { Machine = Environment.MachineName, Taken = DateTime.Now, Version = "1.9.7",
+            var s = new Snapshot { Machine = Environment.MachineName, Taken = DateTime.Now, Version = Program.Version,
                 Admin = Native.IsAdmin, User = Environment.UserDomainName + "\\" + Environment.UserName };
             bool? oldOverride = Settings.SerialOverride;
             // The old value is restored in the finally block, even when a step throws, so the UI's

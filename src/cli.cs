@@ -103,7 +103,7 @@ namespace MelriVan
             // The log sits in the data folder, so each run adds to one history across scheduled
             // runs.
             logFile = Path.Combine(Settings.DataFolder, "cli.log");
-            Say("MelriVan 1.9.7 command line: " + string.Join(" ", args));
+            Say("MelriVan " + Program.Version + " command line: " + string.Join(" ", args));
 
             // Help wins over every other switch, and no job runs.
             if (Has(args, "help") || Has(args, "?"))
@@ -430,7 +430,7 @@ Exit codes: 0 done, 1 something failed, 2 Safeguards checks failed.
                 v["Date"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture);
                 v["Site"] = site;
                 v["Computer"] = Environment.MachineName;
-                v["MelriVan version"] = "1.9.7";
+                v["MelriVan version"] = Program.Version;
 
                 // Each Try is separate, so one failing query leaves only its own columns empty.
                 Try(() =>
