@@ -470,8 +470,8 @@ Exit codes: 0 done, 1 something failed, 2 Safeguards checks failed.
                     int build; int.TryParse(Wmi.S(os, "BuildNumber"), out build);
                     v["Windows"] = caption.Replace("Microsoft ", "");
                     v["Build"] = build.ToString();
-                    string verName;
-                    DateTime? ended = Safeguards.WindowsEndOfSupport(caption, build, out verName);
+                    string note;
+                    DateTime? ended = Safeguards.WindowsEndOfSupport(caption, build, out note);
                     v["Windows supported until"] = ended == null ? "unknown" : ended.Value.ToString("yyyy-MM-dd") + (ended.Value < DateTime.Today ? " (ENDED)" : "");
                 });
                 Try(() =>
