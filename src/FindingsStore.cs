@@ -174,8 +174,7 @@ public static class Alerts {
                             };
                             byKey[gk] = f;
 
-                            var s = EventScan.SampleOf(e, log);
-                            f.Samples.Add(s);
+                            f.Samples.Add(EventScan.SampleOf(e, log));
                         }
                         else if (f.Samples.Count < 8) f.Samples.Add(EventScan.SampleOf(e, log));
 

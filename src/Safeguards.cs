@@ -400,7 +400,7 @@ public static class Safeguards {
         bool server = caption.IndexOf("Server", StringComparison.OrdinalIgnoreCase) >= 0;
         bool ltsc = caption.IndexOf("LTSC", StringComparison.OrdinalIgnoreCase) >= 0 || caption.IndexOf("LTSB", StringComparison.OrdinalIgnoreCase) >= 0; // LTSB = 2016-era name
         bool enterprise = caption.IndexOf("Enterprise", StringComparison.OrdinalIgnoreCase) >= 0 || caption.IndexOf("Education", StringComparison.OrdinalIgnoreCase) >= 0;
-        Func<int, int, int, DateTime?> d = (y, m, day) => (DateTime?)new DateTime(y, m, day);
+        Func<int, int, int, DateTime?> d = (y, m, day) => new DateTime(y, m, day);
 
         if (server) {
             if (build >= 26100) return d(2034, 10, 10);   // Server 2025
