@@ -212,7 +212,7 @@ namespace MelriVan
             view.Visible = true;
             if (p.Kind == PageKind.Sensors) sensors.Activate();
             ribbon.RefreshState();
-            if (p.Build == null) { overlay.Visible = false; Shown_(p); return; }
+            if (p.Build == null) { overlay.Visible = false; OnPageShown(p); return; }
 
             RowList rows;
             bool cached;
@@ -296,10 +296,10 @@ namespace MelriVan
                 info.SetRows(rows);
                 if (!string.IsNullOrEmpty(find)) info.Find(find);
             }
-            Shown_(p);
+            OnPageShown(p);
         }
 
-        void Shown_(PageDef p)
+        void OnPageShown(PageDef p)
         {
             ribbon.RefreshState();
             var h = PageShown;
