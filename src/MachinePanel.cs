@@ -59,14 +59,14 @@ namespace MelriVan
             // + 2 = 180 pixels.
             Height = Padding.Vertical + title.Height + rows.Count * Dpi.S(18) + Dpi.S(2);
             System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged += OnNetChanged;
-            System.Net.NetworkInformation.NetworkChange.NetworkAvailabilityChanged += OnNetChanged2;
+            System.Net.NetworkInformation.NetworkChange.NetworkAvailabilityChanged += OnNetAvailabilityChanged;
             publicTimer.Tick += delegate { RefreshPublic(); };
             publicTimer.Start();
             ApplySettings();
         }
 
         void OnNetChanged(object s, EventArgs e) { Later(); }
-        void OnNetChanged2(object s, NetworkAvailabilityEventArgs e) { Later(); }
+        void OnNetAvailabilityChanged(object s, NetworkAvailabilityEventArgs e) { Later(); }
         /// <summary>
         /// Debounce. Every network event pushes the one-shot timer back to 2 seconds, so a burst of
         /// address changes while an adapter comes up collapses into a single refresh.
@@ -91,7 +91,7 @@ namespace MelriVan
         {
             // NetworkChange events are static. Without unsubscribing, they keep this panel
             // reachable and would keep firing into a disposed control.
-            if (disposing) { System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged -= OnNetChanged; System.Net.NetworkInformation.NetworkChange.NetworkAvailabilityChanged -= OnNetChanged2; publicTimer.Dispose(); tip.Dispose(); if (later != null) later.Dispose(); }
+            if (disposing) { System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged -= OnNetChanged; System.Net.NetworkInformation.NetworkChange.NetworkAvailabilityChanged -= OnNetAvailabilityChanged; publicTimer.Dispose(); tip.Dispose(); if (later != null) later.Dispose(); }
             base.Dispose(disposing);
         }
 
