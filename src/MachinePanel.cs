@@ -8,7 +8,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Threading;
 using System.Windows.Forms;
-using iox = System.IO;
+using System.IO;
 
 namespace MelriVan
 {
@@ -296,7 +296,7 @@ namespace MelriVan
             {
                 var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
                 req.Timeout = 8000; req.ReadWriteTimeout = 8000; req.UserAgent = "MelriVan/1.9.7";
-                using (var resp = req.GetResponse()) using (var sr = new iox.StreamReader(resp.GetResponseStream()))
+                using (var resp = req.GetResponse()) using (var sr = new StreamReader(resp.GetResponseStream()))
                 {
                     string s = sr.ReadToEnd();
                     // An address-only reply is short, so bodies over 200 characters are treated as
