@@ -346,15 +346,15 @@ namespace MelriVan
                 : items.Count + " recent " + (items.Count == 1 ? "notification" : "notifications") + "  -  " + levels + " in the last " + days + " day" + (days == 1 ? "" : "s");
             // worst is 0 while loading, 2 on an error, and 1 when nothing was found; otherwise it
             // is the highest status among the items.
-            int worst = loading ? 0 : error != null ? 2 : items.Count == 0 ? 1 : items.Max(f => f.Status);
+            int worst = loading ? Status.None : error != null ? Status.Warn : items.Count == 0 ? Status.Good : items.Max(f => f.Status);
             var lbl = new Label
             {
-                Text = (worst == 1 ? "✔  " : worst >= 2 ? "⚠  " : "") + text,
+                Text = (worst == Status.Good ? "✔  " : worst >= Status.Warn ? "⚠  " : "") + text,
                 Dock = DockStyle.Fill,
                 AutoEllipsis = true,
                 UseMnemonic = false,
                 TextAlign = System.Drawing.ContentAlignment.MiddleLeft,
-                ForeColor = worst == 0 ? th.Muted : th.StatusColor(worst),
+                ForeColor = worst == Status.None ? th.Muted : th.StatusColor(worst),
                 Font = new System.Drawing.Font("Segoe UI Semibold", Settings.Current.FontSize + 0.5f),
             };
             tip.SetToolTip(lbl, "Notifications come from the Windows event logs (System and Application).\n"
@@ -433,7 +433,7 @@ namespace MelriVan
             var th = Theme.Current;
             var sample = f.Samples.FirstOrDefault();
             // A status of 3 or more gets the bad colour; anything lower gets the warning colour.
-            System.Drawing.Color bar = f.Status >= 3 ? th.Bad : th.Warn;
+            System.Drawing.Color bar = f.Status >= Status.Bad ? th.Bad : th.Warn;
             var item = new AlertCard { Height = Dpi.S(54), Dock = DockStyle.Top, BackColor = th.Panel, Bar = bar, Padding = new Padding(Dpi.S(14), Dpi.S(5), Dpi.S(8), Dpi.S(4)) };
             // a gap above each card, so the list reads as separate notifications rather than one block
             var cardHost = new Panel { Height = item.Height + Dpi.S(4), Dock = DockStyle.Top, BackColor = th.Back };
@@ -442,7 +442,7 @@ namespace MelriVan
             cardHost.Controls.Add(gap);
 
             string level = sample != null && !string.IsNullOrEmpty(sample.Level) ? sample.Level.ToUpperInvariant()
-                : f.Status >= 3 ? "CRITICAL" : "ERROR";
+                : f.Status >= Status.Bad ? "CRITICAL" : "ERROR";
             // Synthetic rules have no meaningful title of their own, so the first line of the
             // message is shown when there is one.
             string title = f.Rule.Synthetic

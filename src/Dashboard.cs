@@ -230,7 +230,7 @@ namespace MelriVan
         {
             // Highest row status, with 1 counted as 0, so rows of status 1 never raise the card's
             // status. A card with no rows is 0.
-            get { return Rows.Count == 0 ? 0 : Rows.Max(r => r.Status == 1 ? 0 : r.Status); }
+            get { return Rows.Count == 0 ? MelriVan.Status.None : Rows.Max(r => r.Status == MelriVan.Status.Good ? MelriVan.Status.None : r.Status); }
         }
     }
 

@@ -55,7 +55,7 @@ namespace MelriVan {
         public static Theme Current { get { return Settings.Current.DarkTheme ? Dark : Light; } }
 
         public Color StatusColor(int status) {
-            switch (status) { case 1: return Good; case 2: return Warn; case 3: return Bad; default: return Fore; }
+            switch (status) { case Status.Good: return Good; case Status.Warn: return Warn; case Status.Bad: return Bad; default: return Fore; }
         }
 
         // ---- Theming plumbing: native scrollbars, title bar, ToolStrips/menus. ----
