@@ -295,7 +295,7 @@ namespace MelriVan
             try
             {
                 var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
-                req.Timeout = 8000; req.ReadWriteTimeout = 8000; req.UserAgent = "MelriVan/1.9.7";
+                req.Timeout = 8000; req.ReadWriteTimeout = 8000; req.UserAgent = "MelriVan/" + Program.Version;
                 using (var resp = req.GetResponse()) using (var sr = new StreamReader(resp.GetResponseStream()))
                 {
                     string s = sr.ReadToEnd();

@@ -159,7 +159,7 @@ namespace MelriVan
             var updRow = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0) };
             var checkNow = new Button { Text = "Check now", AutoSize = true };
             var updInfo = new Label { AutoSize = true, Padding = new Padding(Dpi.S(6), Dpi.S(7), 0, 0),
-                Text = "You have version 1.9.7" +
+                Text = "You have version " + Program.Version +
                        (Settings.Current.LastUpdateCheck > DateTime.MinValue ? ", last checked " + Accounts.Ago(Settings.Current.LastUpdateCheck) : "") };
             updRow.Controls.Add(checkNow);
             updRow.Controls.Add(updInfo);

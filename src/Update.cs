@@ -38,7 +38,7 @@ namespace MelriVan {
         static WebClient Client() {
             Tls();
             return new WebClient {
-                Headers = { [HttpRequestHeader.UserAgent] = "MelriVan/1.9.7 (Belvelor LLC)" },
+                Headers = { [HttpRequestHeader.UserAgent] = "MelriVan/" + AppVersion + " (Belvelor LLC)" },
                 Encoding = System.Text.Encoding.UTF8
             };
         }
@@ -204,7 +204,7 @@ namespace MelriVan {
             }
         }
 
-        const string AppVersion = "1.9.7";
+        const string AppVersion = Program.Version;
 
         /// <summary>
         /// Keeps the per-user uninstall entry's DisplayVersion current. Only patches HKCU when the registered
