@@ -168,7 +168,7 @@ namespace MelriVan
             var url = new TextBox { Width = Dpi.S(320), Text = Settings.Current.UpdateUrl };
             // An empty stored address shows the default; the handler below stores the default back
             // as empty, so only a custom address is persisted.
-            if (url.Text.Length == 0) url.Text = "https://raw.githubusercontent.com/Belvelor/melrivan/main/latest.json";
+            if (url.Text.Length == 0) url.Text = Updater.DefaultUrl;
             Row("Update address", url,
                 "Where MelriVan looks for new versions. Normally leave this alone.\n\n" +
                 "Normally the latest.json file in the public Belvelor/melrivan GitHub repository. It can also be a GitHub repository's latest release\n" +
@@ -176,7 +176,7 @@ namespace MelriVan
                 "{ \"version\": \"1.2.0\", \"url\": \"https://.../MelriVan.exe\", \"sha256\": \"...\", \"notes\": \"...\" }.\n" +
                 "Clear the box to go back to the default. Saved as you type.");
             url.TextChanged += (s, e) => Change(() =>
-                Settings.Current.UpdateUrl = url.Text.Trim() == "https://raw.githubusercontent.com/Belvelor/melrivan/main/latest.json" ? string.Empty : url.Text.Trim());
+                Settings.Current.UpdateUrl = url.Text.Trim() == Updater.DefaultUrl ? string.Empty : url.Text.Trim());
 
             Header("Sensors");
             interval = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = Dpi.S(140) };
