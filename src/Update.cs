@@ -30,7 +30,7 @@ namespace MelriVan {
         public static Version Current { get { return Assembly.GetExecutingAssembly().GetName().Version; } }
 
         static void Tls() {
-            try { ServicePointManager.SecurityProtocol |= (SecurityProtocolType)(3072 | 12288) /* Tls12+Tls13 */; }
+            try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
             catch {
                 try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; } catch { }
             }
