@@ -48,13 +48,13 @@ namespace MelriVan
                 if (cpu != null) parts.Add(Fmt.Clean(Wmi.S(cpu, "Name")));
                 // Capacity is summed over all memory modules. Two 8 GB sticks give one figure of
                 // 16 GB, not two entries.
-                long ram = System.Linq.Enumerable.Sum(Wmi.Query("SELECT Capacity FROM Win32_PhysicalMemory"), m => Wmi.L(m, "Capacity"));
+                long ram = Wmi.Query("SELECT Capacity FROM Win32_PhysicalMemory").Sum(m => Wmi.L(m, "Capacity"));
                 if (ram > 0) parts.Add(Fmt.Bytes(ram) + " RAM");
             }
             catch { }
             // Empty parts are dropped, so a missing manufacturer or CPU name leaves no stray ", ,
             // " in the joined text.
-            return pcFacts = string.Join(", ", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(parts, p => p.Length > 0)));
+            return pcFacts = string.Join(", ", parts.Where(p => p.Length > 0).ToArray());
         }
 
         /// The question sent to the assistant: what to explain, about which PC and Windows, and the event itself.
@@ -72,7 +72,7 @@ namespace MelriVan
             if (pc.Length > 0) b.Append("Computer: ").Append(pc).Append("\n");
             // The newest sample describes the event. The samples are ordered here by When,
             // whatever order they arrive in.
-            var latest = System.Linq.Enumerable.OrderByDescending(f.Samples, x => x.When).FirstOrDefault();
+            var latest = f.Samples.OrderByDescending(x => x.When).FirstOrDefault();
             // Id 0 marks a sample with no real event, such as live readings, so the Event line is
             // left out for it.
             if (latest != null && latest.Id > 0)
