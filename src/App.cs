@@ -506,11 +506,11 @@ namespace MelriVan
             item.Controls.Add(links);
 
             // Double-clicking either line opens the full event (all of its sightings); hovering shows the explanation.
-            string tip2 = (f.Rule.Synthetic ? "" : f.Rule.Title + "\n\n" + f.Rule.Explain + "\n\nWhat to do: " + f.Rule.Advice + "\n\n")
+            string tipText = (f.Rule.Synthetic ? "" : f.Rule.Title + "\n\n" + f.Rule.Explain + "\n\nWhat to do: " + f.Rule.Advice + "\n\n")
                 + (sample == null ? "" : sample.Log + " log, source " + sample.Source + ", event ID " + sample.Id + "\n")
                 + (sample == null || string.IsNullOrEmpty(sample.Message) ? "" : "\n" + InfoView.Wrap(Trim(sample.Message, 600), 100));
-            tip.SetToolTip(line1, tip2);
-            tip.SetToolTip(line2, tip2);
+            tip.SetToolTip(line1, tipText);
+            tip.SetToolTip(line2, tipText);
             line1.Cursor = line2.Cursor = Cursors.Hand;
             EventHandler details = delegate { using (var d = new EventDetailsForm(f)) d.ShowDialog(FindForm()); };
             line1.DoubleClick += details;
