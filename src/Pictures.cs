@@ -256,33 +256,33 @@ namespace MelriVan
         {
             if (kind == "nvme")
             {
-                Rectangle b5 = new Rectangle(r.X, r.Y + r.Height / 4, r.Width, r.Height / 2);
-                using (GraphicsPath shp = HwDraw.Round(b5, 3))
+                Rectangle body = new Rectangle(r.X, r.Y + r.Height / 4, r.Width, r.Height / 2);
+                using (GraphicsPath shp = HwDraw.Round(body, 3))
                 using (SolidBrush b = new SolidBrush(Color.FromArgb(28, 30, 34))) g.FillPath(b, shp);
                 using (SolidBrush gold = new SolidBrush(Gold))
-                    for (int y = b5.Y + 2; y < b5.Bottom - 2; y += 3)
-                        if (Math.Abs(y - (b5.Y + b5.Height * 3 / 10)) > 2) g.FillRectangle(gold, b5.X, y, Math.Max(3, b5.Width / 16), 2);
+                    for (int y = body.Y + 2; y < body.Bottom - 2; y += 3)
+                        if (Math.Abs(y - (body.Y + body.Height * 3 / 10)) > 2) g.FillRectangle(gold, body.X, y, Math.Max(3, body.Width / 16), 2);
                 using (SolidBrush ch = new SolidBrush(Color.FromArgb(70, 74, 82)))
                 {
-                    g.FillRectangle(ch, b5.X + b5.Width * 14 / 100, b5.Y + b5.Height / 5, b5.Width * 16 / 100, b5.Height * 3 / 5);
-                    g.FillRectangle(ch, b5.X + b5.Width * 36 / 100, b5.Y + b5.Height / 5, b5.Width * 22 / 100, b5.Height * 3 / 5);
-                    g.FillRectangle(ch, b5.X + b5.Width * 62 / 100, b5.Y + b5.Height / 5, b5.Width * 22 / 100, b5.Height * 3 / 5);
+                    g.FillRectangle(ch, body.X + body.Width * 14 / 100, body.Y + body.Height / 5, body.Width * 16 / 100, body.Height * 3 / 5);
+                    g.FillRectangle(ch, body.X + body.Width * 36 / 100, body.Y + body.Height / 5, body.Width * 22 / 100, body.Height * 3 / 5);
+                    g.FillRectangle(ch, body.X + body.Width * 62 / 100, body.Y + body.Height / 5, body.Width * 22 / 100, body.Height * 3 / 5);
                 }
                 // The screw notch is painted in the theme background colour, so it only looks cut
                 // out against that background.
                 using (SolidBrush notch = new SolidBrush(Theme.Current.Back))
-                    g.FillEllipse(notch, b5.Right - b5.Height / 3, b5.Y + b5.Height / 2 - b5.Height / 6, b5.Height / 3, b5.Height / 3);
+                    g.FillEllipse(notch, body.Right - body.Height / 3, body.Y + body.Height / 2 - body.Height / 6, body.Height / 3, body.Height / 3);
                 using (SolidBrush w = new SolidBrush(Color.FromArgb(225, 228, 232)))
-                using (Font f = new Font("Segoe UI", Math.Max(6f, b5.Height * 0.32f), FontStyle.Bold, GraphicsUnit.Pixel))
-                    g.DrawString("NVMe", f, w, b5.X + b5.Width * 38 / 100, b5.Y + b5.Height * 0.22f);
+                using (Font f = new Font("Segoe UI", Math.Max(6f, body.Height * 0.32f), FontStyle.Bold, GraphicsUnit.Pixel))
+                    g.DrawString("NVMe", f, w, body.X + body.Width * 38 / 100, body.Y + body.Height * 0.22f);
             }
             else if (kind == "usb")
             {
-                Rectangle b5 = new Rectangle(r.X + r.Width / 4, r.Y + r.Height / 4, r.Width * 3 / 4, r.Height / 2);
-                Rectangle plug = new Rectangle(r.X + r.Width / 12, b5.Y + b5.Height / 5, r.Width / 6, b5.Height * 3 / 5);
+                Rectangle body = new Rectangle(r.X + r.Width / 4, r.Y + r.Height / 4, r.Width * 3 / 4, r.Height / 2);
+                Rectangle plug = new Rectangle(r.X + r.Width / 12, body.Y + body.Height / 5, r.Width / 6, body.Height * 3 / 5);
                 using (LinearGradientBrush b = new LinearGradientBrush(plug, Color.FromArgb(220, 222, 226), Color.FromArgb(150, 154, 160), LinearGradientMode.Vertical))
                     g.FillRectangle(b, plug);
-                using (GraphicsPath shp = HwDraw.Round(b5, b5.Height / 3))
+                using (GraphicsPath shp = HwDraw.Round(body, body.Height / 3))
                 using (SolidBrush bd = new SolidBrush(Color.FromArgb(40, 90, 170))) g.FillPath(bd, shp);
             }
             else
