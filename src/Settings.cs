@@ -38,7 +38,7 @@ namespace MelriVan
         public bool RibbonCollapsed = false;   // ribbon state, persisted
         public bool ShowAlerts = true;
         public bool ShowCoreMeter = true;
-        public int AlertLevel = 1;             // 0 = all, 1 = warn+critical, 2 = critical only
+        public int AlertLevel = 1;             // 0 = critical only, 1 = critical + serious errors, 2 = every critical event and error
         public int AlertDays = 3;              // "recently failed" window
         public string DismissedAlerts = "";    // rule keys the user has closed
         public string AiProvider = "Claude";   // default assistant when Diagnose opens
