@@ -107,10 +107,10 @@ namespace MelriVan {
             if (!active || paused || IsDisposed || !IsHandleCreated) return;
             // Marshals to the UI thread; an exception from a handle destroyed during the call is
             // swallowed.
-            try { BeginInvoke((Action)Refresh_); } catch { }
+            try { BeginInvoke((Action)RefreshSensors); } catch { }
         }
 
-        private void Refresh_() {
+        private void RefreshSensors() {
             canvas.Items = SensorHub.Instance.Snapshot();
             notes.Text = SensorHub.Instance.Notes;
             tip.SetToolTip(notes, InfoView.Wrap(SensorHub.Instance.Notes, 90));
