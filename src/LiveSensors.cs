@@ -116,7 +116,7 @@ public class LoadingOverlay : Control
         // An End with no Begin before it does nothing.
         if (!Visible) return;
         if (!Anim.On || page == null || page.Width <= 0 || page.Height <= 0)
-            { Hide_(); return; }
+            { HideNow(); return; }
 
         try
         {
@@ -124,7 +124,7 @@ public class LoadingOverlay : Control
             page.DrawToBitmap(bmp, new Rectangle(0, 0, page.Width, page.Height));
             snapshot = bmp;
         }
-        catch { Hide_(); return; }
+        catch { HideNow(); return; }
 
         fading = true;
         fadeStart = DateTime.Now;
@@ -132,7 +132,7 @@ public class LoadingOverlay : Control
         Invalidate();
     }
 
-    void Hide_()
+    void HideNow()
     {
         timer.Stop();
         fading = false;
@@ -146,7 +146,7 @@ public class LoadingOverlay : Control
     {
         // When the fade time is over, the overlay hides itself and frees the snapshot.
         if (fading && (DateTime.Now - fadeStart).TotalMilliseconds >= FadeMs)
-            { Hide_(); return; }
+            { HideNow(); return; }
         // Animations turned off: one static frame is painted and the timer stops,
         // so an overlay left on screen doesn't keep ticking to re-draw nothing.
         if (!fading && !Anim.On)
@@ -217,7 +217,7 @@ public class LoadingOverlay : Control
         }
 
         // Indeterminate bar under the note: motion rather than an invented fraction.
-        int barW = Math.Min(Dpi.S(FadeMs), Width - Dpi.S(40));
+        int barW = Math.Min(Dpi.S(260), Width - Dpi.S(40));
         int barH = Dpi.S(4);
         var bar = new Rectangle((int)(cx - barW / 2), (int)(spin.Bottom + Dpi.S(92)), barW, barH);
         using (var trk = new SolidBrush(Color.FromArgb(40, t.Accent))) g.FillRectangle(trk, bar);
@@ -228,13 +228,13 @@ public class LoadingOverlay : Control
             // The segment starts one segment-width left of the bar and leaves at the right. The
             // intersection clips it to the bar, so the edges show part of it.
             int x = bar.Left + (int)((barW + seg) * p) - seg;
-            var seg_ = Rectangle.Intersect(bar, new Rectangle(x, bar.Top, seg, barH));
-            if (seg_.Width > 0)
+            var clipped = Rectangle.Intersect(bar, new Rectangle(x, bar.Top, seg, barH));
+            if (clipped.Width > 0)
                 using (var b = new LinearGradientBrush(new Rectangle(x - 1, bar.Top, seg + 2, barH),
                             Color.FromArgb(0, t.Accent), t.Accent, 0f))
                 {
                     b.SetBlendTriangularShape(0.5f);
-                    g.FillRectangle(b, seg_);
+                    g.FillRectangle(b, clipped);
                 }
         }
     }
