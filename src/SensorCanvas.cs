@@ -87,7 +87,7 @@ namespace MelriVan
                     g.DrawLine(gridPen, nameX, y + rowH - 1, W - nameX, y + rowH - 1);
                     g.DrawString("   " + s.Name, fontText, fgBrush, new Rectangle(nameX, y, valX - nameX, rowH), sfLeft);
                     int st = s.Status;
-                    using (var vb = new SolidBrush(st == 0 ? t.Fore : t.StatusColor(st)))
+                    using (var vb = new SolidBrush(st == Status.None ? t.Fore : t.StatusColor(st)))
                         g.DrawString(s.Format(s.Value), fontBold, vb, new Rectangle(valX, y, minX - valX, rowH), sfLeft);
                     g.DrawString(s.Format(s.Min), fontText, mutedBrush, new Rectangle(minX, y, maxX - minX, rowH), sfLeft);
                     g.DrawString(s.Format(s.Max), fontText, mutedBrush, new Rectangle(maxX, y, graphX - maxX, rowH), sfLeft);
@@ -146,7 +146,7 @@ namespace MelriVan
                 pts.Add(new PointF(x, y));
             }
             if (pts.Count < 2) return;
-            Color c = s.Status == 0 ? t.Graph1 : t.StatusColor(s.Status);
+            Color c = s.Status == Status.None ? t.Graph1 : t.StatusColor(s.Status);
             var area = new List<PointF>(pts);
             // Two points on the bottom edge close the line into a polygon for the translucent
             // fill.
@@ -229,20 +229,20 @@ namespace MelriVan
             {
                 // Status 0 is normal, 2 is warning and 3 is bad. Callers use the default colours
                 // for 0.
-                if (double.IsNaN(Value)) return 0;
+                if (double.IsNaN(Value)) return MelriVan.Status.None;
                 if (Kind == SKind.Temp)
                 {
-                    if (Value >= Settings.Current.TempBadC) return 3;
-                    if (Value >= Settings.Current.TempWarnC) return 2;
+                    if (Value >= Settings.Current.TempBadC) return MelriVan.Status.Bad;
+                    if (Value >= Settings.Current.TempWarnC) return MelriVan.Status.Warn;
                 }
                 // Memory is checked only for the percent sensor named "Memory used..." in the
                 // "Memory" group, at fixed thresholds of 85 and 95.
                 if (Kind == SKind.Percent && Group == "Memory" && Name.StartsWith("Memory used"))
                 {
-                    if (Value >= 95) return 3;
-                    if (Value >= 85) return 2;
+                    if (Value >= 95) return MelriVan.Status.Bad;
+                    if (Value >= 85) return MelriVan.Status.Warn;
                 }
-                return 0;
+                return MelriVan.Status.None;
             }
         }
     }
