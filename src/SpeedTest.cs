@@ -596,23 +596,23 @@ namespace MelriVan
             l.G("Diagnosis");
             // The Diagnose level maps 1 to OK, 2 to Attention and anything else to Problem, and is
             // passed through as the row state.
-            foreach (var d in r.Diagnose()) l.Add(d.Item1 == 1 ? "OK" : d.Item1 == 2 ? "Attention" : "Problem", d.Item2, d.Item1);
-            if (r.Error != null) l.Add("Error", r.Error, 3);
+            foreach (var d in r.Diagnose()) l.Add(d.Item1 == Status.Good ? "OK" : d.Item1 == Status.Warn ? "Attention" : "Problem", d.Item2, d.Item1);
+            if (r.Error != null) l.Add("Error", r.Error, Status.Bad);
 
             l.G("Results");
-            l.Add("Download", r.DownMbps < 0 ? "-" : r.DownMbps.ToString("0.0") + " Mbps", 0,
+            l.Add("Download", r.DownMbps < 0 ? "-" : r.DownMbps.ToString("0.0") + " Mbps", Status.None,
                   "Average speed downloading from the nearest Cloudflare server over " + DownStreams + " connections at once, after a short warm-up. This is what your internet provider sells as the 'speed'.");
-            l.Add("Upload", r.UpMbps < 0 ? "-" : r.UpMbps.ToString("0.0") + " Mbps", 0,
+            l.Add("Upload", r.UpMbps < 0 ? "-" : r.UpMbps.ToString("0.0") + " Mbps", Status.None,
                   "Average speed sending data to the server over " + UpStreams + " connections. Matters for video calls, cloud backup and sending files. Most cable plans upload much slower than they download.");
             if (r.IdlePingMs > 0)
-                l.Add("Latency (web, idle)", r.IdlePingMs.ToString("0") + " ms", 0,
+                l.Add("Latency (web, idle)", r.IdlePingMs.ToString("0") + " ms", Status.None,
                       "Time for a tiny web request to the test server and back when the line is quiet.");
             if (r.LoadedPingMs > 0)
                 l.Add("Latency (while busy)", r.LoadedPingMs.ToString("0") + " ms",
-                      r.IdlePingMs > 0 && r.LoadedPingMs - r.IdlePingMs > 100 ? 2 : 0,
+                      r.IdlePingMs > 0 && r.LoadedPingMs - r.IdlePingMs > 100 ? Status.Warn : Status.None,
                       "Same measurement taken while the download/upload was running. If this is much higher than idle, the router lets downloads crowd out everything else ('bufferbloat') and calls lag whenever someone downloads.");
             if (r.DnsMs >= 0)
-                l.Add("DNS lookup time", r.DnsMs.ToString("0") + " ms", r.DnsMs > 150 ? 2 : 0,
+                l.Add("DNS lookup time", r.DnsMs.ToString("0") + " ms", r.DnsMs > 150 ? Status.Warn : Status.None,
                       "How long it takes to turn a web site name into an address. Every new site you open waits for this. Under 50 ms is good.");
             l.Add("Data used", Fmt.Bytes(r.BytesDown) + " down, " + Fmt.Bytes(r.BytesUp) + " up");
 
@@ -623,7 +623,7 @@ namespace MelriVan
                     : string.Format("{0:0.#} ms average  (best {1:0.#}, worst {2:0.#}, jitter {3:0.#})", p.Avg, p.Min, p.Max, p.Jitter) +
                       (p.LossPct > 0 ? string.Format(", {0:0}% lost", p.LossPct) : "");
                 // A host that never replied is flagged 2 and loss of 2% or more is flagged 3.
-                int st = !p.Ok ? 2 : p.LossPct >= 2 ? 3 : 0;
+                int st = !p.Ok ? Status.Warn : p.LossPct >= 2 ? Status.Bad : Status.None;
                 l.Add(p.Name + "  " + p.Address, val, st,
                       "Ping measures how long a tiny message takes to reach " + p.Address + " and come back.\nJitter is how much that time varies (bad for calls). Lost = messages that never came back.\n" +
                       (p.Name.StartsWith("Router") ? "The router is inside the building - problems here are local (cable, switch, Wi-Fi)."
@@ -636,7 +636,7 @@ namespace MelriVan
             l.G("Connection");
             l.Add("Connection type", r.AdapterType ?? "unknown");
             l.Add("Network adapter", r.Adapter);
-            if (r.LinkBps > 0) l.Add("Link speed", Fmt.Bits(r.LinkBps), 0,
+            if (r.LinkBps > 0) l.Add("Link speed", Fmt.Bits(r.LinkBps), Status.None,
                   "The speed this PC is connected to the router/switch at. The internet can never be faster than this.");
             l.Add("Local IP address", r.LocalIp);
             l.Add("Router (gateway)", r.Gateway);
@@ -644,17 +644,17 @@ namespace MelriVan
             {
                 l.Add("Wi-Fi network", r.WifiSsid);
                 l.Add("Wi-Fi signal", r.WifiSignal);
-                l.Add("Wi-Fi band", r.WifiBand, 0, "2.4 GHz reaches further but is slower and more crowded; 5 GHz and 6 GHz are much faster at shorter range.");
-                l.Add("Wi-Fi standard", r.WifiRadio, 0, "802.11ax = Wi-Fi 6, 802.11ac = Wi-Fi 5, 802.11n = Wi-Fi 4 (older and slower).");
+                l.Add("Wi-Fi band", r.WifiBand, Status.None, "2.4 GHz reaches further but is slower and more crowded; 5 GHz and 6 GHz are much faster at shorter range.");
+                l.Add("Wi-Fi standard", r.WifiRadio, Status.None, "802.11ax = Wi-Fi 6, 802.11ac = Wi-Fi 5, 802.11n = Wi-Fi 4 (older and slower).");
                 l.Add("Wi-Fi connection rate", r.WifiRate);
             }
 
             l.G("Internet provider");
-            l.Add("Public IP address", r.PublicIp ?? "unknown", 0, "The address the rest of the internet sees for this location.");
+            l.Add("Public IP address", r.PublicIp ?? "unknown", Status.None, "The address the rest of the internet sees for this location.");
             l.Add("Provider", r.Isp ?? "unknown");
-            if (!string.IsNullOrEmpty(r.Location)) l.Add("Approximate location", r.Location, 0,
+            if (!string.IsNullOrEmpty(r.Location)) l.Add("Approximate location", r.Location, Status.None,
                   "Where the provider registers this IP address - often the provider's hub city rather than the exact building.");
-            l.Add("Test server", (r.ServerCity ?? "unknown") + "  (Cloudflare)", 0,
+            l.Add("Test server", (r.ServerCity ?? "unknown") + "  (Cloudflare)", Status.None,
                   "The Cloudflare data center the speed test used - normally the one nearest to you.");
             l.Add("Tested", Fmt.Date(r.When));
             return l;
