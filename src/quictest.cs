@@ -163,21 +163,21 @@ namespace MelriVan {
         public static Tuple<int, string> Verdict(List<Probe> ps) {
             var reach = ps.Where(p => p.Tcp).ToList();
             if (reach.Count == 0)
-                return Tuple.Create(3, "None of the test sites could be reached at all - this PC has no working internet connection (or everything is blocked by a proxy).");
+                return Tuple.Create(Status.Bad, "None of the test sites could be reached at all - this PC has no working internet connection (or everything is blocked by a proxy).");
             int small = reach.Count(p => p.SmallUdp), large = reach.Count(p => p.LargeUdp);
             // This check comes first. All large probes answering counts as working even if some
             // small ones were lost.
             if (large == reach.Count)
-                return Tuple.Create(1, "QUIC (HTTP/3) works on this network. If a page still shows ERR_QUIC_PROTOCOL_ERROR it's probably security software inspecting web traffic on this PC, or a one-off - turning QUIC off in the browser will cure it either way.");
+                return Tuple.Create(Status.Good, "QUIC (HTTP/3) works on this network. If a page still shows ERR_QUIC_PROTOCOL_ERROR it's probably security software inspecting web traffic on this PC, or a one-off - turning QUIC off in the browser will cure it either way.");
             // Some hosts pass small packets but fewer pass large ones. For example, with 5
             // reachable, small = 5 and large = 2 gives this verdict.
             if (small > 0 && large < small)
-                return Tuple.Create(3, "Small QUIC packets get through but full-size ones are dropped. That's the classic cause of ERR_QUIC_PROTOCOL_ERROR (usually a VPN, tunnel or firewall that can't pass large UDP packets). Turn QUIC off in Edge and Chrome - they'll use normal HTTPS instead.");
+                return Tuple.Create(Status.Bad, "Small QUIC packets get through but full-size ones are dropped. That's the classic cause of ERR_QUIC_PROTOCOL_ERROR (usually a VPN, tunnel or firewall that can't pass large UDP packets). Turn QUIC off in Edge and Chrome - they'll use normal HTTPS instead.");
             if (small == 0)
-                return Tuple.Create(2, "QUIC is blocked on this network (UDP port 443 doesn't get through). Browsers normally notice and quietly use normal HTTPS - but if pages fail with ERR_QUIC_PROTOCOL_ERROR, turn QUIC off in Edge and Chrome.");
+                return Tuple.Create(Status.Warn, "QUIC is blocked on this network (UDP port 443 doesn't get through). Browsers normally notice and quietly use normal HTTPS - but if pages fail with ERR_QUIC_PROTOCOL_ERROR, turn QUIC off in Edge and Chrome.");
             // What reaches here is a mixed result where some hosts answered neither probe, or
             // where more large probes got through than small ones.
-            return Tuple.Create(2, "QUIC works with some sites but not others (" +
+            return Tuple.Create(Status.Warn, "QUIC works with some sites but not others (" +
                 string.Join(", ", reach.Where(p => !p.Quic).Select(p => p.Host).ToArray()) + "). A firewall may be filtering UDP 443 for some addresses. If pages fail with ERR_QUIC_PROTOCOL_ERROR, turn QUIC off in Edge and Chrome.");
         }
 
@@ -225,7 +225,7 @@ namespace MelriVan {
         // ---------------------------------------------------------------- page
 
         private static void Explain(RowList rows, string name, string text, string more) {
-            var r = rows.Add(name, text, 0);
+            var r = rows.Add(name, text, Status.None);
             // rows.Add may return null, so the tooltip is set only when a row came back.
             if (r != null) r.Tip = InfoView.Wrap(text, 110) + "\n\n" + more;
         }
@@ -268,18 +268,18 @@ namespace MelriVan {
                 // This status mirrors the text above it: a lookup error or failed HTTPS is a
                 // warning, both sizes answering is good, small only is a problem, and everything
                 // else is a warning.
-                int st = p.Error != null || !p.Tcp ? 2 : (p.SmallUdp && p.LargeUdp ? 1 : (p.SmallUdp ? 3 : 2));
+                int st = p.Error != null || !p.Tcp ? Status.Warn : (p.SmallUdp && p.LargeUdp ? Status.Good : (p.SmallUdp ? Status.Bad : Status.Warn));
                 rows.Add(p.Host, info, st, "Address " + p.Address + ".  HTTPS = the normal connection (TCP 443).  QUIC = UDP 443, tested with a 1,200-byte and a 1,350-byte packet.");
             }
 
             bool anyOff;
             string state = PolicyState(out anyOff);
-            rows.Add("Browser setting", state, 0, "The 'QuicAllowed' Windows policy for Edge and Chrome (HKLM\\SOFTWARE\\Policies). Open edge://policy or chrome://policy to see it in the browser.");
-            var off = rows.AddLink("Turn QUIC off", "Turn QUIC off in Edge and Chrome (fixes ERR_QUIC_PROTOCOL_ERROR)", 0, "@quic:off");
+            rows.Add("Browser setting", state, Status.None, "The 'QuicAllowed' Windows policy for Edge and Chrome (HKLM\\SOFTWARE\\Policies). Open edge://policy or chrome://policy to see it in the browser.");
+            var off = rows.AddLink("Turn QUIC off", "Turn QUIC off in Edge and Chrome (fixes ERR_QUIC_PROTOCOL_ERROR)", Status.None, "@quic:off");
             if (off != null) off.Tip = "Sets the 'QuicAllowed = 0' policy for Microsoft Edge and Google Chrome for everyone on this PC. They then always use normal HTTPS,\nwhich is a tiny bit slower to start a connection but works everywhere. Needs Administrator. Close and reopen the browser afterwards.\n(Firefox has its own setting: about:config > network.http.http3.enable = false.)";
             // Undo is offered only while at least one of the two browsers has the policy set to 0.
             if (anyOff) {
-                var on = rows.AddLink("Undo", "Allow QUIC again in Edge and Chrome (remove the policy)", 0, "@quic:on");
+                var on = rows.AddLink("Undo", "Allow QUIC again in Edge and Chrome (remove the policy)", Status.None, "@quic:on");
                 if (on != null) on.Tip = "Removes the QuicAllowed policy MelriVan (or someone) set, so the browsers go back to using QUIC where it works.";
             }
 
