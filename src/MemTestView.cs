@@ -202,7 +202,7 @@ namespace MelriVan
             try
             {
                 var r = MemTest.LastWindowsResult();
-                if (r == null) l.Add("Last result", "none recorded", 0, "Windows Memory Diagnostic has not been run on this PC, or its result has left the System event log.");
+                if (r == null) l.Add("Last result", "none recorded", Status.None, "Windows Memory Diagnostic has not been run on this PC, or its result has left the System event log.");
                 else
                 {
                     l.Add("Last result", r.Item2 ? "hardware errors found" : "no errors found", r.Item2 ? Status.Bad : Status.Good,
@@ -213,7 +213,7 @@ namespace MelriVan
             catch (Exception ex)
             {
                 // Where the event log API is missing (as under Mono) the reason goes in the tip.
-                l.Add("Last result", "the event log can't be read here", 0, InfoView.Wrap(ex.Message, 90));
+                l.Add("Last result", "the event log can't be read here", Status.None, InfoView.Wrap(ex.Message, 90));
             }
             return l;
         }
@@ -222,14 +222,14 @@ namespace MelriVan
         {
             var l = new RowList();
             l.G("Memory test");
-            if (last == null) l.Add("Result", "not run yet", 0, "Press Start test.");
+            if (last == null) l.Add("Result", "not run yet", Status.None, "Press Start test.");
             else
             {
                 string what = last.Cancelled ? "cancelled" + (last.Errors > 0 ? " - " + last.Errors + " bit errors before that" : "")
                     : last.Errors == 0 ? "no errors" : last.Errors + " bits read back wrong - the memory is faulty";
                 l.Add("Result", what, last.Errors > 0 ? Status.Bad : last.Cancelled ? Status.None : Status.Good,
                       last.Errors > 0 ? "Run Windows Memory Diagnostic to confirm, then test the modules one at a time to find the faulty one." : null);
-                l.Add("Memory tested", Fmt.Bytes(last.Bytes), 0, "Only memory that was free could be tested. Windows Memory Diagnostic tests all of it at restart.");
+                l.Add("Memory tested", Fmt.Bytes(last.Bytes), Status.None, "Only memory that was free could be tested. Windows Memory Diagnostic tests all of it at restart.");
                 l.Add("Time taken", last.Took.TotalSeconds.ToString("0.0") + " s");
             }
             ulong free = Native.Memory().ullAvailPhys;
