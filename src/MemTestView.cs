@@ -233,7 +233,7 @@ namespace MelriVan
                 l.Add("Time taken", last.Took.TotalSeconds.ToString("0.0") + " s");
             }
             ulong free = Native.Memory().ullAvailPhys;
-            l.Add("Free memory now", free == 0 ? "unknown" : Fmt.Bytes((double)free));
+            l.Add("Free memory now", free == 0 ? "unknown" : Fmt.Bytes(free));
             if (windows != null) l.AddRange(windows);
             info.SetRows(l);
         }
