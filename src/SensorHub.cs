@@ -391,7 +391,7 @@ namespace MelriVan
                 d[phys] = cur + v;
                 instById[luid + "|" + phys] = engType;
             }
-            var d2 = new Dictionary<string, Dictionary<string, double>>();
+            var typesByLuid = new Dictionary<string, Dictionary<string, double>>();
             foreach (var kv in byLuid)
             {
                 var t = new Dictionary<string, double>();
@@ -403,13 +403,13 @@ namespace MelriVan
                     // a sum.
                     double cur; t.TryGetValue(et, out cur); t[et] = Math.Max(cur, p.Value);
                 }
-                d2[kv.Key] = t;
+                typesByLuid[kv.Key] = t;
             }
             // memory
             var mem = new Dictionary<string, Dictionary<string, double>>();
             try { mem = ReadCat("GPU Adapter Memory", "Dedicated Usage", "Shared Usage"); } catch { }
             int n = 0;
-            foreach (var kv in d2.OrderBy(x => x.Key))
+            foreach (var kv in typesByLuid.OrderBy(x => x.Key))
             {
                 // Adapters with no busy engine and no dedicated memory in use, such as idle
                 // virtual or render-only adapters, are skipped. Numbering counts only the adapters
@@ -417,7 +417,7 @@ namespace MelriVan
                 // later pass doesn't hand its number to the next.
                 if (kv.Value.Count == 0 || (kv.Value.Values.All(x => x <= 0) && !mem.Keys.Any(k => k.Contains(kv.Key) && mem[k].ContainsKey("Dedicated Usage") && mem[k]["Dedicated Usage"] > 0))) continue;
                 if (!gpuNumbers.TryGetValue(kv.Key, out n)) gpuNumbers[kv.Key] = n = gpuNumbers.Count + 1;
-                string grp = d2.Count > 1 ? "Graphics " + n : "Graphics";
+                string grp = typesByLuid.Count > 1 ? "Graphics " + n : "Graphics";
                 double overall = Math.Min(100, kv.Value.Values.Max());
                 Set(grp, "GPU usage", SKind.Percent, overall,
                     "Graphics processor usage (busiest engine), matching Task Manager's GPU graph.", 100);
