@@ -436,31 +436,31 @@ namespace MelriVan
             {
                 Thread.Sleep(250);
                 double e = sw.Elapsed.TotalSeconds;
-                long total2 = Interlocked.Read(ref total);
+                long bytesSoFar = Interlocked.Read(ref total);
                 // The warm-up mark is taken once, at the first tick at or after WarmUp seconds.
                 // With 250 ms ticks that is usually a little after 1.5 s.
-                if (warmTotal < 0 && e >= WarmUp) { warmTotal = total2; warmElapsed = e; }
+                if (warmTotal < 0 && e >= WarmUp) { warmTotal = bytesSoFar; warmElapsed = e; }
 
                 // Bits per second over the last tick in Mbps; e.g. 3,000,000 bytes in 0.25 s is
                 // 3e6*8/1e6/0.25 = 96 Mbps. The 0.05 s floor keeps a tiny or zero interval from
                 // dividing by zero or spiking.
-                double instant = (total2 - lastBytes) * 8.0 / 1e6 / Math.Max(0.05, e - lastElapsed);
+                double instant = (bytesSoFar - lastBytes) * 8.0 / 1e6 / Math.Max(0.05, e - lastElapsed);
                 // Exponential smoothing, 60% old and 40% new: 100 then 50 gives 80. Zero marks the
                 // first sample, so a true zero rate restarts the smoothing from the next value.
                 smoothed = smoothed == 0 ? instant : smoothed * 0.6 + instant * 0.4;
-                lastBytes = total2;
+                lastBytes = bytesSoFar;
                 lastElapsed = e;
                 // Once the warm-up mark is taken and half a second has passed, the live figure is
                 // the same post-warm-up average the final result uses, so the display settles on
                 // the reported number.
                 double live = warmTotal >= 0 && e - warmElapsed > 0.5
-                    ? (total2 - warmTotal) * 8.0 / 1e6 / (e - warmElapsed)
+                    ? (bytesSoFar - warmTotal) * 8.0 / 1e6 / (e - warmElapsed)
                     : smoothed;
                 progress(label + " test", (down ? 0.36 : 0.68) + (down ? 0.32 : 0.30) * Math.Min(1, e / seconds),
                          live);
 
                 // Download stops early past MaxDownloadBytes to limit data use on very fast lines.
-                if (down && total2 > MaxDownloadBytes) break;
+                if (down && bytesSoFar > MaxDownloadBytes) break;
             }
 
             // Time and byte count are read before stop.Set so the result covers only the timed
