@@ -131,22 +131,22 @@ namespace MelriVan
             using (GraphicsPath lp = HwDraw.Round(lbl, 3))
             using (SolidBrush w = new SolidBrush(Color.FromArgb(245, 246, 248)))
                 g.FillPath(w, lp);
-            using (Font big0 = new Font("Segoe UI", Math.Max(7f, lbl.Height * 0.48f), FontStyle.Bold, GraphicsUnit.Pixel))
-            using (Font small0 = new Font("Segoe UI", Math.Max(6f, lbl.Height * 0.34f), FontStyle.Regular, GraphicsUnit.Pixel))
+            using (Font bigFont = new Font("Segoe UI", Math.Max(7f, lbl.Height * 0.48f), FontStyle.Bold, GraphicsUnit.Pixel))
+            using (Font smallFont = new Font("Segoe UI", Math.Max(6f, lbl.Height * 0.34f), FontStyle.Regular, GraphicsUnit.Pixel))
             using (StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
             {
                 // With no secondary line, big is centred over the whole label. Otherwise the two
                 // bands (0-58% and 52-98%) overlap a little so the two lines sit close together.
                 if (string.IsNullOrEmpty(small))
                 {
-                    g.DrawString(big, big0, Brushes.Black, lbl, sf);
+                    g.DrawString(big, bigFont, Brushes.Black, lbl, sf);
                 }
                 else
                 {
                     // main text over the secondary line, split into the label's halves
-                    g.DrawString(big, big0, Brushes.Black, new RectangleF(lbl.X, lbl.Y, lbl.Width, lbl.Height * 0.58f), sf);
+                    g.DrawString(big, bigFont, Brushes.Black, new RectangleF(lbl.X, lbl.Y, lbl.Width, lbl.Height * 0.58f), sf);
                     using (SolidBrush d = new SolidBrush(Color.FromArgb(70, 76, 86)))
-                        g.DrawString(small, small0, d, new RectangleF(lbl.X, lbl.Y + lbl.Height * 0.52f, lbl.Width, lbl.Height * 0.46f), sf);
+                        g.DrawString(small, smallFont, d, new RectangleF(lbl.X, lbl.Y + lbl.Height * 0.52f, lbl.Width, lbl.Height * 0.46f), sf);
                 }
             }
         }
