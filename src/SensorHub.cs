@@ -372,7 +372,7 @@ namespace MelriVan
             // instance name: pid_<n>_luid_0x..._0x..._phys_0_eng_<n>_engtype_<Type>
             // sum each engine across processes, then take the busiest engine of each type
             var byLuid = new Dictionary<string, Dictionary<string, double>>();
-            var instById = new Dictionary<string, string>();
+            var typeOfEngine = new Dictionary<string, string>();
             foreach (var e in raw)
             {
                 double v;
@@ -389,7 +389,7 @@ namespace MelriVan
                 if (!byLuid.TryGetValue(luid, out d)) { d = new Dictionary<string, double>(); byLuid[luid] = d; }
                 double cur; d.TryGetValue(phys, out cur);
                 d[phys] = cur + v;
-                instById[luid + "|" + phys] = engType;
+                typeOfEngine[luid + "|" + phys] = engType;
             }
             var typesByLuid = new Dictionary<string, Dictionary<string, double>>();
             foreach (var kv in byLuid)
@@ -397,7 +397,7 @@ namespace MelriVan
                 var t = new Dictionary<string, double>();
                 foreach (var p in kv.Value)
                 {
-                    string et = instById[kv.Key + "|" + p.Key];
+                    string et = typeOfEngine[kv.Key + "|" + p.Key];
                     // The type's value is its busiest engine. For example, two 3D engines at 40 %
                     // and 70 % report 70 %, which also makes the overall GPU figure a maximum, not
                     // a sum.
